@@ -110,10 +110,12 @@ public static class AgentFormat
                 foreach (var name in r.CellErrors) sb.Append("note: error cell ").Append(name).Append('\n');
                 break;
             case ResultKind.Values:
+            case ResultKind.Items:
                 Header(sb, r, r.Items.Count, "");
                 foreach (var it in r.Items) sb.Append(Cell(it)).Append('\n');
                 break;
             case ResultKind.Schema:
+            case ResultKind.Types:
                 // Schema items render without base folding; that folding happens only in Schema().
                 foreach (var d in r.Types) AppendType(sb, (JsonObject)d!, null);
                 break;

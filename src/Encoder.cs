@@ -238,7 +238,7 @@ internal sealed class Encoder
         }
     }
 
-    private JsonObject Inline(object o, Accessors.TypeInfo info, int depth)
+    private JsonObject Inline(object o, TypeInfo info, int depth)
     {
         var obj = new JsonObject();
         foreach (var m in info.ImplicitMembers)
@@ -270,7 +270,7 @@ internal sealed class Encoder
         return obj;
     }
 
-    public JsonObject Summary(object o, Accessors.TypeInfo info)
+    public JsonObject Summary(object o, TypeInfo info)
     {
         // The reference is always present; the name is optional.
         var obj = new JsonObject { ["$ref"] = _x.Engine.RefOf(o) };

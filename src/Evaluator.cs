@@ -53,12 +53,15 @@ namespace Rql.Execution
     /// <summary>
     /// How an RQL literal becomes its .NET value: Engine = one of RQL's own values;
     /// Value = a value .NET could also use; Instanced = needs this adapter.
+    /// None = never built from a literal (pass an existing one); Simple = constructed and populated.
     /// </summary>
     public enum LiteralKind
     {
         Engine,
         Value,
         Instanced,
+        None,
+        Simple,
     }
 
     /// <summary>Adapter handling outcome for coerce/encode callbacks.</summary>

@@ -1,0 +1,13 @@
+namespace Rql.Execution;
+
+/// <summary>Runs a plan: the source, then each stage in turn, then the result.</summary>
+internal sealed class Pipeline
+{
+    private readonly Exec _x;
+
+    public Pipeline(Exec x) { _x = x; }
+
+    public QueryResult Run() => throw new NotImplementedException();
+    public List<object> LiveItems(int maxRows, out List<Diagnostic> diagnostics) => throw new NotImplementedException();
+    public static RqlException? MutationWithoutWrite(QueryPlan plan, QueryOptions options) => throw new NotImplementedException();
+}
