@@ -1,7 +1,7 @@
 namespace Rql.Execution;
 
 /// <summary>Runs a plan: the source, then each stage in turn, then the result.</summary>
-internal sealed class Pipeline
+internal sealed partial class Pipeline
 {
     private readonly Exec _x;
 
@@ -9,5 +9,4 @@ internal sealed class Pipeline
 
     public QueryResult Run() => throw new NotImplementedException();
     public List<object> LiveItems(int maxRows, out List<Diagnostic> diagnostics) => throw new NotImplementedException();
-    public static RqlException? MutationWithoutWrite(QueryPlan plan, QueryOptions options) => throw new NotImplementedException();
 }
