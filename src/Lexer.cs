@@ -3,6 +3,6 @@ namespace Rql.Parsing;
 /// <summary>Splits query text into tokens.</summary>
 public static class Lexer
 {
-    /// <summary>Whether an identifier may start with this character.</summary>
-    public static bool IsIdentStart(char c) => throw new NotImplementedException();
+    /// <summary>Whether an identifier may start with this character: a letter or an underscore.</summary>
+    public static bool IsIdentStart(char c) => char.IsLetter(c) || c == '_';
 }

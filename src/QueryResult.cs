@@ -25,7 +25,8 @@ public sealed class QueryStats
 /// <summary>One statement of a script: its text and either its result or why it did not run.</summary>
 public sealed class StatementResult
 {
-    public StatementResult(string text) { Text = text; }
+    /// <summary>The text is kept without the blanks that stand for the statements before it.</summary>
+    public StatementResult(string text) { Text = text.Trim(); }
 
     public string Text { get; }
     public QueryResult? Result { get; set; }
