@@ -72,9 +72,9 @@ public sealed class QueryResult
     private JsonObject ToNode(bool stats)
     {
         var o = new JsonObject { ["ok"] = Ok };
-        if (Statements == null) o["kind"] = JsonNamingPolicy.CamelCase.ConvertName(Kind.ToString());
         if (Statements == null && Ok)
         {
+            o["kind"] = JsonNamingPolicy.CamelCase.ConvertName(Kind.ToString());
             switch (Kind)
             {
                 case ResultKind.Value:

@@ -3,10 +3,33 @@ namespace Rql.Tests;
 public class ResultTests
 {
     [Fact]
+    public void PresentedListRendersAsTextAndJson()
+    {
+        QueryResult r = new RqlEngine().Present(new List<int> { 1, 2, 3 });
+
+        Assert.Equal("3 results\n1\n2\n3", AgentFormat.Render(r, OutputFormat.Table));
+        string json = AgentFormat.Render(r, OutputFormat.Json);
+        Assert.StartsWith("{\"ok\":true", json);
+        Assert.Contains("\"items\":[1,2,3]", json);
+    }
+
+    [Fact]
+    public void FailedResultRendersItsDiagnosticsOnly()
+    {
+        var r = QueryResult.Fail(new[] { Diagnostic.Error("syntax-error", "expected an expression", "write one") });
+
+        Assert.Equal("error syntax-error: expected an expression — hint: write one", AgentFormat.Render(r, OutputFormat.Table));
+        Assert.Equal("{\"ok\":false,\"diagnostics\":[{\"severity\":\"error\",\"code\":\"syntax-error\",\"message\":\"expected an expression\",\"hint\":\"write one\"}]}",
+            r.ToJson(false, false));
+    }
+
+    [Fact]
     public void RulesForReplacesTheExampleCall()
     {
         string rules = RqlLanguageGuide.RulesFor("scene.Spawn");
+
         Assert.DoesNotContain("editor.CreateObject", rules);
+        Assert.DoesNotContain("stands for", rules);
         Assert.Contains("scene.Spawn(", rules);
     }
 }
