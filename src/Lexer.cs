@@ -85,7 +85,7 @@ public static class Lexer
                 {
                     string hint = c switch
                     {
-                        '&' or '|' => "write and / or",
+                        '&' => "write and / or",
                         '!' => "write not x, or != to compare",
                         '\'' => "strings are written in double quotes",
                         _ => "check the query for a stray character",
