@@ -1,0 +1,101 @@
+using System.Collections;
+
+namespace Rql.Execution;
+
+/// <summary>The source of a plan: a registered source by name, or any expression evaluated once.</summary>
+internal sealed partial class Pipeline
+{
+    /// <summary>Reads the source value now and returns the stream of its items, read lazily.</summary>
+    private IEnumerable<Item> Source(Expr source)
+    {
+        if (source is PathExpr { On: null } path && path.Segments.Count > 0 && path.Segments[0].Kind == SegmentKind.Name)
+        {
+            return NamedSource(path);
+        }
+        // range(...), a list literal, ref(...), help() or a host function: evaluated once, with no current item.
+        var value = _compiler.Compile(source)(_x);
+        var root = _x.TrackPaths ? new PathNode(null, "") : null;
+        return Stream(SourceValue(value, source), root, Array.Empty<Segment>(), value);
+    }
+
+    /// <summary>A registered source, by the longest dotted name that is one, then member reads on its value.</summary>
+    private IEnumerable<Item> NamedSource(PathExpr path)
+    {
+        var segments = path.Segments;
+        var reg = Compiler.MatchSource(_x.Engine, segments, out int used);
+        if (reg is null)
+        {
+            var name = string.Join(".", segments.TakeWhile((s, i) => i == 0 || (s.Kind == SegmentKind.Member && !s.Guarded)).Select(s => s.Name));
+            var names = _x.Engine.Sources.Keys.ToList();
+            var close = Suggest.Closest(name, names, 3);
+            throw new RqlException("unknown-source", $"no source is named '{name}'", path.Span,
+                close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "?"
+                : names.Count > 0 ? "sources: " + string.Join(" ", names) : "the host has registered no sources");
+        }
+        _x.Engine.EnsureSourceType(reg);
+        var value = _x.Types.Live(reg.Getter());
+        _x.Engine.NoteSourceType(reg.Name, value);
+        var root = _x.TrackPaths ? new PathNode(null, reg.Name) : null;
+        var rest = segments.Skip(used).ToList();
+        if (rest.Count == 0)
+        {
+            return Stream(value, root, rest, value);
+        }
+        // The segments after the name read members of the source value, as any path does.
+        var holder = _compiler.Compile(new PathExpr(new LitExpr(value), rest) { Span = path.Span })(_x);
+        if (root is not null)
+        {
+            foreach (var s in rest)
+            {
+                root = s.Kind != SegmentKind.Index ? root.Member(s.Name)
+                    : s.Index is LitExpr lit ? root.Key(lit.Value) : new PathNode(root, "[…]");
+            }
+        }
+        return Stream(SourceValue(holder, path), root, rest, value);
+    }
+
+    /// <summary>A source that came out as an error value fails the query with that error's code.</summary>
+    private static object? SourceValue(object? value, Expr source)
+    {
+        if (value is RqlError e)
+        {
+            throw new RqlException(e.Code, $"the source is {e}", source.Span, e.Detail);
+        }
+        return value;
+    }
+
+    /// <summary>The items of a source value: a list's elements, a map's entries (which remember where they came
+    /// from, so <c>set value = …</c> can write back), or the value itself; null or absent streams nothing.</summary>
+    private IEnumerable<Item> Stream(object? value, PathNode? root, IReadOnlyList<Segment> prefix, object? origin)
+    {
+        if (value is null || V.IsAbsent(value))
+        {
+            yield break;
+        }
+        var info = _x.Types.Info(value.GetType());
+        if (info.IsMap)
+        {
+            var from = new EntryOrigin(origin, prefix, value);
+            foreach (MapEntry e in V.EnumerateMap(value, info))
+            {
+                _x.Visit();
+                yield return new Item(new MapEntry(e.Key, e.Value, from), root?.Key(e.Key), 0);
+            }
+        }
+        else if (info.IsList)
+        {
+            long i = 0;
+            foreach (var element in (IEnumerable)value)
+            {
+                _x.Visit();
+                yield return new Item(element, root?.At(i), 0);
+                i++;
+            }
+        }
+        else
+        {
+            _x.Visit();
+            yield return new Item(value, root, 0);
+        }
+    }
+}
