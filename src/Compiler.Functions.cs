@@ -110,7 +110,7 @@ internal sealed partial class Compiler
 
     private static object? Call(Exec x, string name, object[] vals, TextSpan span)
     {
-        if (name == "range") return Range(x, vals, span);
+        if (name == "range") return Range(vals, span);
         foreach (var v in vals)
             if (v is RqlError) return v;
         if (VectorNames.Contains(name)) return VectorCall(x, name, vals);
@@ -159,7 +159,7 @@ internal sealed partial class Compiler
     }
 
     /// <summary><c>range(start, end[, step])</c>: the whole numbers from start up to (not including) end.</summary>
-    private static object Range(Exec x, object[] vals, TextSpan span)
+    private static object Range(object[] vals, TextSpan span)
     {
         const string hint = "range(start, end[, step]) takes whole numbers, e.g. range(0, 10) or range(10, 0, -2)";
         var n = new long[] { 0, 0, 1 };
@@ -173,11 +173,9 @@ internal sealed partial class Compiler
         if (step == 0) throw new RqlException("invalid-value", "range() step must not be 0", span, hint);
         long count = step > 0 ? (end - start + step - 1) / step : (start - end - step - 1) / -step;
         if (count <= 0) return new List<object?>();
-        // The whole list is built at once, so a range beyond the visit budget fails before it takes the memory.
-        if (count > x.MaxVisited)
-            throw new RqlException("budget-exceeded", $"range() would make {count} numbers, more than {x.MaxVisited}", span, "narrow the range");
-        var list = new List<object?>((int)count);
-        for (long i = 0, v = start; i < count; i++, v += step) list.Add(v is >= int.MinValue and <= int.MaxValue ? (int)v : v);
+        if (count > Array.MaxLength) throw new RqlException("invalid-value", $"range() would make {count} numbers", span, hint);
+        var list = new List<object?>();
+        for (long i = 0, v = start; i < count; i++, v += step) list.Add(v is >= int.MinValue and <= int.MaxValue ? (object)(int)v : v);
         return list;
     }
 

@@ -165,7 +165,7 @@ internal sealed partial class Compiler
                 "+" => a + b,
                 "-" => a - b,
                 "*" => a * b,
-                _ when b == 0 => new RqlError("division-by-zero", $"{ToText(l)} {op} 0"),
+                _ when b == 0 => new RqlError("division-by-zero", $"division by zero: {ToText(l)} {op} 0"),
                 "/" => a / b,
                 _ => a % b,
             };
@@ -184,7 +184,7 @@ internal sealed partial class Compiler
         }
         if (op is "*" or "/" && va is not null && V.TryNumber(r, out var k))
         {
-            if (op == "/" && k == 0) return new RqlError("division-by-zero", What(l) + " / 0");
+            if (op == "/" && k == 0) return new RqlError("division-by-zero", "division by zero: " + What(l) + " / 0");
             return Rebuild(adA, l, va.Select(p => op == "*" ? p * k : p / k).ToArray());
         }
         if (op == "*" && vb is not null && V.TryNumber(l, out var k2))
