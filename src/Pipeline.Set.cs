@@ -88,17 +88,7 @@ internal sealed partial class Pipeline
                 var path = (PathExpr)a.Target;
                 var slot = ResolveSlot(path, item, EvalOf);
                 var value = Present(EvalOf(a.Value)(_x), "the value for " + slot.Text, a.Value.Span);
-                var old = slot.Get(slot.Holder);
-                var coerced = CheckWrite(slot, value, old, a.Target.Span);
-                if (Compiler.Equal(_x.Kernel, old, coerced) == true)
-                {
-                    unchanged++;
-                    continue;
-                }
-                var owners = new List<object?>();
-                for (var s = slot; s is not null; s = s.Parent) owners.Add(s.Holder);
-                writes.Add(new PlannedWrite(slot, old, coerced,
-                    new MutationRecord(item, slot.Holder, slot.Text, old, coerced, null, owners)));
+                unchanged += PlanWrite(slot, value, item, a.Target.Span, writes);
             }
         }
         var batch = writes.Select(w => w.Record).ToList();
@@ -133,10 +123,44 @@ internal sealed partial class Pipeline
             policy.Committed?.Invoke(batch);
         }
 
-        var rows = writes.Select(w => new object?[] { RefCell(w.Record.Item) ?? (w.Record.Item is MapEntry me ? RefCell(me.Origin?.Root) : null), w.Slot.Text, w.Old, w.New }).ToList();
+        // A streamed map entry has no reference of its own: the object its map hangs off stands for it.
+        var rows = writes.Select(w => new object?[] { w.Record.Item is MapEntry me ? RefCell(me.Origin?.Root) : RefCell(w.Record.Item), w.Slot.Text, w.Old, w.New }).ToList();
         var receipt = Receipt(new[] { "$ref", "member", "old", "new" }, rows, "assignments");
         receipt.Unchanged = unchanged;
         return receipt;
+    }
+
+    /// <summary>Checks one write and adds it to the plan; returns 1 when the value is already there (nothing
+    /// to write), else 0.</summary>
+    private int PlanWrite(Slot slot, object? value, object? item, TextSpan span, List<PlannedWrite> writes)
+    {
+        var old = slot.Get(slot.Holder);
+        // A literal without $type fills the object the slot holds (populate-existing). Converting it would fill
+        // that object at once, before the checks are done and in a dry run too, so it becomes one write per key,
+        // each checked, listed and undone like any other.
+        if (value is ObjectValue literal && !literal.ContainsKey("$type") && old is not (null or ObjectValue or Missing)
+            && slot.ValueType.IsInstanceOfType(old) && _x.Types.Info(old.GetType()) is { IsObject: true } or { IsStruct: true })
+        {
+            var info = _x.Types.Info(old.GetType());
+            int same = 0;
+            foreach (var (key, v) in literal)
+            {
+                var member = info.Find(key) ?? throw new RqlException("member-unknown", $"{info.ShortName} has no member '{key}'", span,
+                    Suggest.MemberHint(key, info.Members.Select(m => m.Name).ToList(), Array.Empty<string>()));
+                same += PlanWrite(new Slot
+                {
+                    Holder = old, Parent = slot, Member = member, ValueType = member.Type, Text = slot.Text + "." + key,
+                    HolderIsCopy = old.GetType().IsValueType && !info.WritesThrough,
+                }, v, item, span, writes);
+            }
+            return same;
+        }
+        var coerced = CheckWrite(slot, value, old, span);
+        if (Compiler.Equal(_x.Kernel, old, coerced) == true) return 1;
+        var owners = new List<object?>();
+        for (var s = slot; s is not null; s = s.Parent) owners.Add(s.Holder);
+        writes.Add(new PlannedWrite(slot, old, coerced, new MutationRecord(item, slot.Holder, slot.Text, old, coerced, null, owners)));
+        return 0;
     }
 
     private string Who(object? item) => RefCell(item) ?? V.Describe(item);
@@ -179,6 +203,7 @@ internal sealed partial class Pipeline
             }
             var slot = SlotOf(holder, segs[i], evalOf, ref text);
             slot.Parent = parent;
+            slot.Text = text;
             if (i == segs.Count - 1) return slot;
             holder = slot.Get(holder);
             parent = slot;
@@ -222,7 +247,8 @@ internal sealed partial class Pipeline
                 }
                 slot.Member = member;
                 slot.ValueType = member.Type;
-                text = text.Length == 0 ? member.Name : text + "." + member.Name;
+                // As typed, so the receipt and MutationRecord.Member read like the query.
+                text = text.Length == 0 ? seg.Name : text + "." + seg.Name;
                 return slot;
             case SegmentKind.Index when holder is IDictionary:
                 MapSlot(slot, Present(evalOf(seg.Index!)(_x), "the key", seg.Span), ref text);
@@ -264,14 +290,9 @@ internal sealed partial class Pipeline
         text += "[" + (key is string s ? "\"" + s.Replace("\"", "\\\"") + "\"" : Convert.ToString(key, CultureInfo.InvariantCulture)) + "]";
     }
 
-    /// <summary>The type arguments of the generic interface <paramref name="definition"/> the type implements, or null.</summary>
-    private static Type[]? GenericArgs(Type type, Type definition)
-        => (type.IsGenericType && type.GetGenericTypeDefinition() == definition ? type
-            : type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == definition))?.GetGenericArguments();
-
-    /// <summary>Whether the slot may be written with this value: writability, the host's rule, the value's
-    /// type and the member's or map's own check. Returns the value converted to the slot's type.</summary>
-    private object? CheckWrite(Slot slot, object? value, object? old, TextSpan span)
+    /// <summary>Refuses a slot that may not be written: a read-only member, one the host's rule keeps, or an
+    /// entry of a read-only map or list.</summary>
+    private void CheckWritable(Slot slot, TextSpan span)
     {
         var ownerType = slot.Holder.GetType();
         string owner = _x.Types.Info(ownerType).ShortName;
@@ -293,7 +314,21 @@ internal sealed partial class Pipeline
             throw new RqlException("permission-denied", $"{slot.Text} is read-only: its {(slot.IsList ? "list" : "map")} cannot be written; nothing was changed", span,
                 "leave it out of the change");
         }
-        // The value the slot holds now is what a literal without $type fills in (populate-existing).
+    }
+
+    /// <summary>The type arguments of the generic interface <paramref name="definition"/> the type implements, or null.</summary>
+    private static Type[]? GenericArgs(Type type, Type definition)
+        => (type.IsGenericType && type.GetGenericTypeDefinition() == definition ? type
+            : type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == definition))?.GetGenericArguments();
+
+    /// <summary>Whether the slot may be written with this value: writability (of the slot and of the slots its
+    /// struct copies go back to), the value's type and the member's or map's own check. Returns the value
+    /// converted to the slot's type.</summary>
+    private object? CheckWrite(Slot slot, object? value, object? old, TextSpan span)
+    {
+        // A struct copy goes back through the slot it was read from, so that slot is written too.
+        for (var s = slot; s is not null; s = s.HolderIsCopy ? s.Parent : null) CheckWritable(s, span);
+        // The present value goes along as the outer object, which a host factory may build the new one from.
         if (!Coerce.TryTo(_x.Kernel, value, slot.ValueType, out var result, out var why, old is Missing ? null : old))
         {
             throw new RqlException("type-mismatch", $"cannot set {slot.Text} to {V.Describe(value)}: {why}", span,
