@@ -59,7 +59,7 @@ internal sealed partial class Pipeline
     {
         if (value is RqlError e)
         {
-            throw new RqlException(e.Code, $"the source is {e}", source.Span, e.Detail);
+            throw new RqlException(e.Code, $"the source could not be read: {e.Code}", source.Span, e.Detail);
         }
         return value;
     }
