@@ -132,6 +132,12 @@ internal sealed partial class Compiler
                 return Miss(x, site, owner);
         }
         var type = owner.GetType();
+        // The common case: the same type as the last read at this site, resolved to a member.
+        if (site.CachedType == type && site.CachedMember is { } known)
+        {
+            site.Hits++;
+            return Get(x, owner, known);
+        }
         var info = x.Types.Info(type);
         if (owner is IDictionary || info.IsMap)
         {
@@ -145,17 +151,9 @@ internal sealed partial class Compiler
             if (IsSizeName(name)) { site.Hits++; return V.Count(owner); }
             return Miss(x, site, owner);
         }
-        MemberAccessor? m;
-        if (site.CachedType == type)
-        {
-            m = site.CachedMember;
-        }
-        else
-        {
-            m = FindMember(info, name);
-            site.CachedType = type;
-            site.CachedMember = m;
-        }
+        var m = FindMember(info, name);
+        site.CachedType = type;
+        site.CachedMember = m;
         if (m is null) return Miss(x, site, owner);
         site.Hits++;
         return Get(x, owner, m);
