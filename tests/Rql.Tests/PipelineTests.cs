@@ -19,6 +19,11 @@ public class PipeNode
     public List<PipeNode> Children { get; set; } = new();
 }
 
+public class PipeBoom
+{
+    public int Bad => throw new InvalidOperationException("nope");
+}
+
 public class PipeWorld
 {
     public List<PipeUnit> Units { get; set; } = new();
@@ -49,6 +54,7 @@ public class PipelineTests
             .AddSource("plain", () => plain)
             .AddSource("game.units", () => _units)
             .AddSource("world", () => new PipeWorld { Units = _units })
+            .AddSource("booms", () => new List<PipeBoom> { new() })
             .AddSource("stock", () => new Dictionary<string, int> { ["iron"] = 3, ["gold"] = 0 })
             .AddStage("t.times", (input, args, named) => input.Select(i => (object)(Convert.ToInt32(args[0](i)) * Convert.ToInt32(named["by"](i)))));
     }
@@ -149,14 +155,16 @@ public class PipelineTests
         Assert.StartsWith("error member-unknown:", Text(r));
     }
 
-    [Fact]
-    public void PastMaxRowsSaysHowManyOfHowMany()
+    [Theory]
+    [InlineData(2, null, "2 of 4 (truncated;")]
+    [InlineData(null, 10, "warning output-truncated: output limited to 10 bytes; 1 of 4 rows returned")]
+    public void PastMaxRowsOrBytesSaysHowManyOfHowMany(int? maxRows, int? maxBytes, string start)
     {
-        var r = Engine().Execute("units | select name", new Budgets { MaxRows = 2 });
+        var r = Engine().Execute("units | select name", new Budgets { MaxRows = maxRows, MaxOutputBytes = maxBytes });
 
         Assert.True(r.Truncated);
         Assert.Equal(4, r.Total);
-        Assert.StartsWith("2 of 4 (truncated;", Text(r));
+        Assert.StartsWith(start, Text(r));
         Assert.Contains("\"total\":4,\"truncated\":true", Json(r));
     }
 
@@ -173,6 +181,8 @@ public class PipelineTests
 
         Assert.Empty(diagnostics);
         Assert.Equal(new object[] { _units[0], _units[2], _units[3] }, live);
+        Assert.Empty(Engine().EvaluateLive("units | where nme > 5", out diagnostics));
+        Assert.Equal("member-unknown", Assert.Single(diagnostics).Code);
     }
 
     [Fact]
@@ -241,6 +251,7 @@ public class PipelineTests
     [Theory]
     [InlineData("plain | select name, level", "warning member-missing: no item has 'level'", "PipeHero")]
     [InlineData("plain | where $ is PipeHero", "warning no-match: no item is PipeHero", "PipeUnit")]
+    [InlineData("booms | select bad", "warning getter-threw: 1 member read(s) threw", "InvalidOperationException: nope")]
     public void SitesThatNeverHitWarnAfterTheRun(string query, string warning, string named)
     {
         var text = Run(query);
