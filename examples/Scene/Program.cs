@@ -31,6 +31,6 @@ if (rest.Count == 0)
     return 2;
 }
 var options = new QueryOptions { AllowMutation = flags.Contains("--change"), DryRun = flags.Contains("--dry-run") };
-QueryResult result = engine.Execute(string.Join(" ", rest), null, options);
+QueryResult result = engine.Execute(string.Join(" ", rest), options: options);
 Console.WriteLine(AgentFormat.Render(result, flags.Contains("--json") ? OutputFormat.Json : OutputFormat.Table));
 return result.Ok ? 0 : 1;
