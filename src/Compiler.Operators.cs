@@ -189,6 +189,8 @@ internal sealed partial class Compiler
         }
         if (op == "*" && vb is not null && V.TryNumber(l, out var k2))
             return Rebuild(adB, r, vb.Select(p => p * k2).ToArray());
+        if (op is "+" or "-" && (va is not null && V.IsNumber(r) || vb is not null && V.IsNumber(l)))
+            throw Mismatch($"'{op}' cannot combine a vector and a number ({What(l)} {op} {What(r)}): add [x, y, z] instead", span);
         throw Mismatch($"'{op}' cannot combine {What(l)} and {What(r)}", span);
     }
 
