@@ -6,7 +6,7 @@ namespace Rql.Execution;
 /// <summary>Paths: sources, meta members, member reads and indexing, with the compile-time name checks.</summary>
 internal sealed partial class Compiler
 {
-    private static readonly string MetaList = "meta members: $ $type $ref $path $index $depth $count";
+    private const string MetaList = "meta members: $ $type $ref $path $index $depth $count";
 
     /// <summary>Copies of CopyOnRead members, kept per query so that every read of one sees one snapshot.</summary>
     private static readonly ConditionalWeakTable<Exec, Dictionary<object, Dictionary<MemberAccessor, object?>>> Copies = new();
