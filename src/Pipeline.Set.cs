@@ -163,6 +163,9 @@ internal sealed partial class Pipeline
         return 0;
     }
 
+    /// <summary>A value in a message: numbers, flags and names as themselves, anything else by its kind.</summary>
+    private static string Shown(object? v) => v is Enum || (v is not null and not string && TypeModel.IsScalarType(v.GetType())) ? Compiler.ToText(v) : V.Describe(v);
+
     private string Who(object? item) => RefCell(item) ?? V.Describe(item);
 
     /// <summary>Finds where a target path writes on this item: every step but the last is read, the last
@@ -331,14 +334,14 @@ internal sealed partial class Pipeline
         // The present value goes along as the outer object, which a host factory may build the new one from.
         if (!Coerce.TryTo(_x.Kernel, value, slot.ValueType, out var result, out var why, old is Missing ? null : old))
         {
-            throw new RqlException("type-mismatch", $"cannot set {slot.Text} to {V.Describe(value)}: {why}", span,
+            throw new RqlException("type-mismatch", $"cannot set {slot.Text} to {Shown(value)}: {why}", span,
                 $"{slot.Text} takes {TypeModel.FriendlyName(slot.ValueType)}");
         }
         var rejection = slot.Member?.Validate?.Invoke(slot.Holder, result)
             ?? (slot.Holder is IVirtualMap vm && slot.Key is string key ? vm.ValidateEntry(key, result) : null);
         if (rejection is not null)
         {
-            throw new RqlException("invalid-value", $"{slot.Text} = {V.Describe(result)} refused: {rejection}; nothing was changed", span,
+            throw new RqlException("invalid-value", $"{slot.Text} = {Shown(result)} refused: {rejection}; nothing was changed", span,
                 "give a value the host accepts");
         }
         return result;
