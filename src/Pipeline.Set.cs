@@ -164,7 +164,8 @@ internal sealed partial class Pipeline
     }
 
     /// <summary>A value in a message: numbers, flags and names as themselves, anything else by its kind.</summary>
-    private static string Shown(object? v) => v is Enum || (v is not null and not string && TypeModel.IsScalarType(v.GetType())) ? Compiler.ToText(v) : V.Describe(v);
+    private static string Shown(object? v) => v is ObjectValue ? "an object literal" : V.IsList(v) ? "a list"
+        : v is Enum || (v is not null and not string && TypeModel.IsScalarType(v.GetType())) ? Compiler.ToText(v) : V.Describe(v);
 
     private string Who(object? item) => RefCell(item) ?? V.Describe(item);
 
@@ -278,14 +279,19 @@ internal sealed partial class Pipeline
     /// <summary>An entry of a map: the key converted to the map's key type, the value type from the map.</summary>
     private void MapSlot(Slot slot, object? key, ref string text)
     {
+        if (key is null)
+        {
+            throw new RqlException("invalid-value", $"{text}[null] names no entry: a map key cannot be null", null, "give the key: m[\"k\"]");
+        }
         var args = GenericArgs(slot.Holder.GetType(), typeof(IDictionary<,>));
         if (args is not null)
         {
-            if (!Coerce.TryTo(_x.Kernel, key, args[0], out key, out var error))
+            if (!Coerce.TryTo(_x.Kernel, key, args[0], out var typed, out var error))
             {
-                throw new RqlException("type-mismatch", $"the key {V.Describe(key)} does not fit this map: {error}", null,
+                throw new RqlException("type-mismatch", $"the key {Shown(key)} does not fit this map: {error}", null,
                     $"its keys are {TypeModel.FriendlyName(args[0])}");
             }
+            key = typed;
             slot.ValueType = args[1];
         }
         if (slot.Holder is IVirtualMap vm && key is string k && vm.EntryType(k) is { } entryType) slot.ValueType = entryType;
@@ -332,8 +338,17 @@ internal sealed partial class Pipeline
         // A struct copy goes back through the slot it was read from, so that slot is written too.
         for (var s = slot; s is not null; s = s.HolderIsCopy ? s.Parent : null) CheckWritable(s, span);
         // The present value goes along as the outer object, which a host factory may build the new one from.
-        if (!Coerce.TryTo(_x.Kernel, value, slot.ValueType, out var result, out var why, old is Missing ? null : old))
+        var outer = old is Missing ? null : old;
+        if (!Coerce.TryTo(_x.Kernel, value, slot.ValueType, out var result, out var why, outer))
         {
+            // A literal that would fill a member the host keeps is refused as a permission, as populating an
+            // existing object and call arguments are; only the probe tells that apart from a type fault.
+            try { if (value is ObjectValue) Coerce.CanConvert(_x.Kernel, value, slot.ValueType, out _, out _, outer); }
+            catch (RqlException ex) when (ex.Code == "permission-denied")
+            {
+                throw new RqlException("permission-denied", $"cannot set {slot.Text}: {ex.Message}; nothing was changed", span,
+                    "leave the members that may not be written out of the literal");
+            }
             throw new RqlException("type-mismatch", $"cannot set {slot.Text} to {Shown(value)}: {why}", span,
                 $"{slot.Text} takes {TypeModel.FriendlyName(slot.ValueType)}");
         }

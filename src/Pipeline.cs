@@ -42,14 +42,8 @@ internal sealed partial class Pipeline
         var live = new List<object>();
         try
         {
-            var (stream, change, _, _) = Build();
-            if (change is not null)
-            {
-                // Only a change reaches here (a read holding set/call was refused); its receipt is all it gives.
-                var receipt = RunChange(change, stream);
-                diagnostics.AddRange(receipt.Diagnostics);
-                return live;
-            }
+            // EvaluateLive runs reads only, and Build refuses a read holding set or call, so no change gets here.
+            var (stream, _, _, _) = Build();
             foreach (var it in stream)
             {
                 if (live.Count >= maxRows)

@@ -17,6 +17,7 @@ public class ChangeTests
         public List<int> Slots { get; set; } = new() { 1, 2 };
         public Dictionary<string, int> Props { get; set; } = new();
         public Pet Pet { get; set; } = new();
+        public Unit? Buddy { get; set; }
         [RqlReadOnly] public Vec3 Home { get; set; }
         public string Mood { get => _mood; set => _mood = value == "bad" ? throw new ArgumentException("no bad moods") : value; }
         [RqlCallable] public void Heal(int amount) => Hp += amount;
@@ -211,6 +212,8 @@ public class ChangeTests
     [InlineData("units | call nowhere.Heal(1)", "unknown-source")]
     [InlineData("units | set hp = 99, mood = \"bad\"", "write-failed")]
     [InlineData("units | set hp = 1, home.x = 1", "permission-denied")]
+    [InlineData("units | set hp = 1, buddy = {name: \"x\", level: 2}", "permission-denied")]
+    [InlineData("units | set hp = 1, props[null] = 1", "invalid-value")]
     public void RefusedChangesWriteNothing(string query, string code)
     {
         var r = Run(query);
