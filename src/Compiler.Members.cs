@@ -349,16 +349,24 @@ internal sealed partial class Compiler
         {
             if (stage is SelectStage s)
             {
-                foreach (var f in s.Fields) names.Add(f.Name);
+                foreach (var f in s.Fields) AddColumn(f, names);
             }
             else if (stage is GroupByStage g)
             {
                 names.UnionWith(new[] { "key", "count", "items" });
-                foreach (var k in g.Keys) names.Add(k.Name);
+                foreach (var k in g.Keys) AddColumn(k, names);
             }
         }
         foreach (var e in PlanScan.AllExprs(_x.Plan)) LiteralKeys(e, names);
         return _queryNames = names;
+    }
+
+    /// <summary>A column's name, unless the column is named after the member it reads (<c>select child.nme</c>):
+    /// that read must be known on its own, or a misspelt member would vouch for itself.</summary>
+    private static void AddColumn(Field f, HashSet<string> names)
+    {
+        if (f.Expr is PathExpr p && p.Segments[^1].Kind is SegmentKind.Member or SegmentKind.Name && p.Segments[^1].Name == f.Name) return;
+        names.Add(f.Name);
     }
 
     private static void LiteralKeys(Expr? e, HashSet<string> names)

@@ -18,6 +18,7 @@ internal sealed partial class Compiler
         if (b is not null && AdapterEqual(kernel, b, a) is bool rb) return rb;
         if (a is null || b is null) return a is null && b is null;
         if (ReferenceEquals(a, b)) return true;
+        if (ExactWhole(a, b) is int ew) return ew == 0;
         if (V.TryNumber(a, out var na) && V.TryNumber(b, out var nb)) return na == nb;
         if (V.IsString(a) && V.IsString(b)) return string.Equals(V.AsString(a), V.AsString(b), StringComparison.Ordinal);
         if (a is Enum || b is Enum) return EnumOrder(kernel, a, b) is int c ? c == 0 : a is Enum && b is Enum ? (bool?)null : false;
@@ -88,6 +89,7 @@ internal sealed partial class Compiler
         if (a is not null && AdapterCompare(kernel, a, b) is int ca) return ca;
         if (b is not null && AdapterCompare(kernel, b, a) is int cb) return -cb;
         if (a is null || b is null || V.IsAbsent(a) || V.IsAbsent(b)) return null;
+        if (ExactWhole(a, b) is int ew) return ew;
         if (V.TryNumber(a, out var na) && V.TryNumber(b, out var nb)) return na.CompareTo(nb);
         if (V.IsString(a) && V.IsString(b)) return Math.Sign(string.CompareOrdinal(V.AsString(a), V.AsString(b)));
         if (a is Enum || b is Enum) return EnumOrder(kernel, a, b);
@@ -95,6 +97,14 @@ internal sealed partial class Compiler
         if (a.GetType() == b.GetType() && a is IComparable c) return c.CompareTo(b);
         return null;
     }
+
+    /// <summary>Two whole numbers, one of them 64-bit, ordered exactly: as doubles, longs past 2^53 would merge.
+    /// Null for any other pair.</summary>
+    private static int? ExactWhole(object a, object b) =>
+        (a is long or ulong || b is long or ulong) && V.IsNumber(a) && V.IsNumber(b)
+        && Type.GetTypeCode(a.GetType()) <= TypeCode.UInt64 && Type.GetTypeCode(b.GetType()) <= TypeCode.UInt64
+            ? decimal.Compare(Convert.ToDecimal(a, CultureInfo.InvariantCulture), Convert.ToDecimal(b, CultureInfo.InvariantCulture))
+            : null;
 
     private static int? AdapterCompare(RqlKernel kernel, object v, object? other)
     {

@@ -79,8 +79,6 @@ public static class Lexer
                 {
                     if (string.CompareOrdinal(text, i, candidate, 0, candidate.Length) == 0) { p = candidate; break; }
                 }
-                // "c ? .5 : 1" is a condition, not a guarded step.
-                if (p == "?." && i + 2 < text.Length && char.IsAsciiDigit(text[i + 2])) p = "?";
                 if (p is null)
                 {
                     string hint = c switch

@@ -137,6 +137,7 @@ public class CompilerTests
     [InlineData("has(ship.props[\"none\"]) or not has(ship.props[\"fuel\"])", false)]
     [InlineData("ship is Ship and not (ship is Crate)", true)]
     [InlineData("true or 1", true)]
+    [InlineData("9007199254740993 == 9007199254740992 or 9007199254740993 <= 9007199254740992", false)]
     [InlineData("(1 + 2) * 3 == 9 and 2 - 1 - 1 == 0 and -2 * 3 == -6 and 7 % 4 * 2 == 6", true)]
     public void EqualityOrderingAndPrecedenceRules(string text, bool expected) => Assert.Equal(expected, Eval(text, typeof(bool)));
 
@@ -158,6 +159,7 @@ public class CompilerTests
     [InlineData("ship | where type == \"x\"", "member-unknown", "did you mean $type")]
     [InlineData("ship | where $ is Shp", "unknown-type", "did you mean 'Ship'?")]
     [InlineData("ship | where name", "type-mismatch", "compare it")]
+    [InlineData("ship | select cargo.lable", "member-unknown", "did you mean Label?")]
     public void QueryFailsAtCompileTime(string query, string code, string hint)
     {
         var d = Assert.Single(Engine().Execute(query).Diagnostics);
