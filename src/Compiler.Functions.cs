@@ -110,7 +110,7 @@ internal sealed partial class Compiler
 
     private static object? Call(Exec x, string name, object[] vals, TextSpan span)
     {
-        if (name == "range") return Range(vals, span);
+        if (name == "range") return Range(x, vals, span);
         foreach (var v in vals)
             if (v is RqlError) return v;
         if (VectorNames.Contains(name)) return VectorCall(x, name, vals);
@@ -159,7 +159,7 @@ internal sealed partial class Compiler
     }
 
     /// <summary><c>range(start, end[, step])</c>: the whole numbers from start up to (not including) end.</summary>
-    private static object Range(object[] vals, TextSpan span)
+    private static object Range(Exec x, object[] vals, TextSpan span)
     {
         const string hint = "range(start, end[, step]) takes whole numbers, e.g. range(0, 10) or range(10, 0, -2)";
         var n = new long[] { 0, 0, 1 };
@@ -175,7 +175,13 @@ internal sealed partial class Compiler
         if (count <= 0) return new List<object?>();
         if (count > Array.MaxLength) throw new RqlException("invalid-value", $"range() would make {count} numbers", span, hint);
         var list = new List<object?>();
-        for (long i = 0, v = start; i < count; i++, v += step) list.Add(v is >= int.MinValue and <= int.MaxValue ? (object)(int)v : v);
+        for (long i = 0, v = start; i < count; i++, v += step)
+        {
+            // The list is built before any item streams, so the time budget is checked here, before a huge
+            // range runs the process out of memory.
+            if ((i & 0xFFFF) == 0xFFFF) x.CheckTime();
+            list.Add(v is >= int.MinValue and <= int.MaxValue ? (object)(int)v : v);
+        }
         return list;
     }
 
