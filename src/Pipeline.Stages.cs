@@ -24,15 +24,16 @@ internal sealed partial class Pipeline
             {
                 var keys = o.Keys.Select(k => _compiler.Compile(k.Expr)).ToArray();
                 var comparer = new SortComparer(o.Keys.Select(k => k.Desc).ToArray(), _x.Types);
-                // sort … | first N keeps only the top N while reading; first then passes them all.
-                long? top = i + 1 < end && stages[i + 1] is ExprStage { Verb: "first", Expr: { } n } && !_x.Engine.DisableTopN
+                // sort … | first N keeps only the top N while reading; first then passes them all. Not when the plan
+                // reads $count: first's $count is then the whole sorted input, which top-N never holds.
+                long? top = i + 1 < end && stages[i + 1] is ExprStage { Verb: "first", Expr: { } n } && !_x.Engine.DisableTopN && !_counting
                     ? NonNegative(n, "first") : null;
                 return Sort(input, keys, comparer, top);
             }
             case ExprStage { Verb: "first", Expr: { } n }:
-                return First(input, NonNegative(n, "first"));
+                return First(input, n);
             case ExprStage { Verb: "skip", Expr: { } n }:
-                return Skip(input, NonNegative(n, "skip"));
+                return Skip(input, n);
             case ExprStage { Verb: "count" }:
                 columns = null;
                 return Count(input);
@@ -78,9 +79,11 @@ internal sealed partial class Pipeline
         _x.Count = count;
     }
 
-    /// <summary>Evaluates first / skip / max-depth N, which must be a non-negative integer.</summary>
-    private long NonNegative(Expr expr, string what)
+    /// <summary>Evaluates first / skip / max-depth N, which must be a non-negative integer; no item is current and
+    /// <c>$count</c> is the number of items entering the stage.</summary>
+    private long NonNegative(Expr expr, string what, long count = -1)
     {
+        Enter(new Item(null, null, 0), 0, count);
         var v = _compiler.Compile(expr)(_x);
         if (V.TryNumber(v, out var d) && d >= 0 && d == Math.Floor(d) && d <= long.MaxValue)
         {
@@ -198,15 +201,17 @@ internal sealed partial class Pipeline
         }
     }
 
-    private static IEnumerable<Item> First(IEnumerable<Item> input, long n)
+    private IEnumerable<Item> First(IEnumerable<Item> input, Expr count)
     {
+        var items = Counted(input, out var entering);
+        long n = NonNegative(count, "first", entering);
         if (n == 0)
         {
             yield break;
         }
         long taken = 0;
         // Stops reading as soon as N are through, so the rest of the source is never visited.
-        foreach (var it in input)
+        foreach (var it in items)
         {
             yield return it;
             if (++taken >= n)
@@ -216,10 +221,12 @@ internal sealed partial class Pipeline
         }
     }
 
-    private static IEnumerable<Item> Skip(IEnumerable<Item> input, long n)
+    private IEnumerable<Item> Skip(IEnumerable<Item> input, Expr count)
     {
+        var items = Counted(input, out var entering);
+        long n = NonNegative(count, "skip", entering);
         long seen = 0;
-        foreach (var it in input)
+        foreach (var it in items)
         {
             if (seen++ >= n)
             {

@@ -198,6 +198,7 @@ public class PipelineTests
     [InlineData("units | sort kind | first 3 | select name", "ann cy bob")]
     [InlineData("units | sort kind desc, hp | first 3 | select name", "bob di cy")]
     [InlineData("units | sort hp desc | first 0 | select name", "")]
+    [InlineData("units | sort hp | first $count - 1 | select name", "bob cy ann")]
     public void TopNGivesTheRowsOfTheFullSort(string query, string names)
     {
         foreach (var disable in new[] { false, true })
@@ -233,6 +234,7 @@ public class PipelineTests
     [InlineData("game.units | count", "4")]
     [InlineData("world.units | where hp > 8 | count", "2")]
     [InlineData("units | select name | count", "4")]
+    [InlineData("units | sort hp | skip $count - 3 | first 1 | select name", "1 result\nname\ncy")]
     [InlineData("units | where hp > 100 | select name", "0 results\nname")]
     [InlineData("[1, \"a\", null]", "3 results\n1\na\nnull")]
     public void StagesSourcesAndResultKinds(string query, string expected)
