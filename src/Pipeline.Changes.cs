@@ -105,8 +105,9 @@ internal sealed partial class Pipeline
         return r;
     }
 
-    /// <summary>The $ref of an object; null for anything else, which has no reference to pass back.</summary>
-    private string? RefCell(object? v) => v is not null && _x.Types.Info(v.GetType()).IsObject ? _x.Engine.RefOf(v) : null;
+    /// <summary>The $ref of an object; null for anything else, which has no reference to pass back (a map entry or
+    /// a row made by select is a wrapper the query made, not an object of the host).</summary>
+    private string? RefCell(object? v) => v is not null and not (MapEntry or RowValue) && _x.Types.Info(v.GetType()).IsObject ? _x.Engine.RefOf(v) : null;
 
     /// <summary>A set value or call argument that came out absent cannot be written: an error value keeps its
     /// own code, a missing one is invalid.</summary>

@@ -140,6 +140,12 @@ public class ChangeTests
     }
 
     [Fact]
+    public void MapEntriesDrivingACallAreNamedByWhatItMade()
+    {
+        Assert.Equal("Unit#100 Unit#101", string.Join(" ", Run("settings | call editor.CreateObject(key)").Rows.Select(row => row[0])));
+    }
+
+    [Fact]
     public void APerItemCallRunsOnEachItem()
     {
         var r = Run("units | call Heal(2)");
