@@ -181,14 +181,21 @@ internal sealed partial class Pipeline
             {
                 continue;
             }
-            var types = s.MissTypes.Where(t => t.IsObject || t.IsStruct).ToList();
+            var types = s.MissTypes.Where(t => (t.IsObject || t.IsStruct) && t.Type != typeof(RowValue)).ToList();
             var members = types.SelectMany(t => t.Members.Select(m => m.Name)).Concat(s.RowColumns ?? Array.Empty<string>()).Distinct().ToList();
-            var hint = Suggest.MemberHint(s.Name, members, _x.Engine.TypesDeclaring(s.Name, s.MissTypes));
+            // Rows made by select or group-by hold only their columns, so a type filter cannot bring the name back.
+            bool rows = s.RowColumns is not null && s.MissTypes.All(t => t.Type == typeof(RowValue));
+            var hint = Suggest.MemberHint(s.Name, members, rows ? Array.Empty<string>() : _x.Engine.TypesDeclaring(s.Name, s.MissTypes));
+            if (rows)
+            {
+                var advice = s.GroupRows ? $"each row is a group: read its items, e.g. items.first().{s.Name}" : $"add {s.Name} to the select that made these rows";
+                hint = hint.Length > 0 ? advice + "; " + hint : advice;
+            }
             if (Suggest.MetaHint(s.Name) is { } meta)
             {
                 hint = hint.Length > 0 ? hint + "; " + meta : meta;
             }
-            var seen = s.MissTypes.Select(t => t.ShortName).Distinct().ToList();
+            var seen = s.MissTypes.Select(t => t.Type == typeof(RowValue) ? "rows of " + string.Join(", ", s.RowColumns!) : t.ShortName).Distinct().ToList();
             Warn("member-missing", $"no item has '{s.Name}'" + (seen.Count > 0 ? " (read on " + string.Join(", ", seen) + ")" : ""),
                 hint.Length > 0 ? hint : null, "member-missing\n" + s.Name);
         }

@@ -253,6 +253,7 @@ public class PipelineTests
     [Theory]
     [InlineData("plain | select name, level", "warning member-missing: no item has 'level'", "PipeHero")]
     [InlineData("plain | where $ is PipeHero", "warning no-match: no item is PipeHero", "PipeUnit")]
+    [InlineData("units | group-by kind | select key, name", "warning member-missing: no item has 'name' (read on rows of key, count, items)", "items.first().name")]
     [InlineData("booms | select bad", "warning getter-threw: 1 member read(s) threw", "InvalidOperationException: nope")]
     public void SitesThatNeverHitWarnAfterTheRun(string query, string warning, string named)
     {
