@@ -111,7 +111,7 @@ internal sealed partial class Pipeline
 
     /// <summary>A set value or call argument that came out absent cannot be written: an error value keeps its
     /// own code, a missing one is invalid.</summary>
-    private static object? Present(object? value, string what, TextSpan span)
+    private object? Present(object? value, string what, TextSpan span)
     {
         if (value is RqlError e)
         {
@@ -120,7 +120,7 @@ internal sealed partial class Pipeline
         }
         if (value is Missing or Unknown)
         {
-            throw new RqlException("invalid-value", $"{what} is missing on this item; nothing was changed", span,
+            throw new RqlException("invalid-value", $"{what} is missing on {Who(_x.Current)}; nothing was changed", span,
                 "a member this item's type lacks reads as missing: filter the items first (where has(m)) or use a default (has(m) ? m : 0)");
         }
         return value;

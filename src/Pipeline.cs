@@ -156,7 +156,11 @@ internal sealed partial class Pipeline
     /// <summary>Adds what the run gathered besides the data: the after-run warnings and the error cells.</summary>
     private QueryResult Finish(QueryResult res)
     {
-        SiteWarnings();
+        // A change that failed stopped part way, so what its sites saw says nothing about the items as a whole.
+        if (res.Ok)
+        {
+            SiteWarnings();
+        }
         foreach (var d in _x.Diagnostics)
         {
             if (!res.Diagnostics.Contains(d))
