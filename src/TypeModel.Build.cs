@@ -21,7 +21,7 @@ public sealed partial class TypeModel
         info.KeyType = key;
         info.ShortName = NameOf(t);
         info.FriendlyName = FriendlyNameOf(info.Type);
-        info.TypeNames = TypeNamesOf(t);
+        info.TypeNames = TypeNamesOf(t, info.Kind);
 
         var adapters = _registry.For(t);   // most specific first
         info.AdapterArray = adapters;
@@ -170,7 +170,8 @@ public sealed partial class TypeModel
         members.RemoveAll(m => m.Member is FieldInfo f && !include(f));
         foreach (var f in Levels(t).SelectMany(PublicFields))
         {
-            if (!include(f) || !Readable(f.FieldType) || members.Any(m => m.Name == f.Name)) continue;
+            if (!include(f) || !Readable(f.FieldType) || f.IsDefined(typeof(RqlIgnoreAttribute)) || IsExcluded(f.FieldType)
+                || members.Any(m => m.Name == f.Name)) continue;
             members.Add(Reflected(f, f.FieldType, members.Count == 0 ? 0 : members.Max(m => m.Order) + 1));
         }
     }

@@ -45,11 +45,13 @@ public sealed partial class TypeModel
         return tick < 0 ? t.Name : t.Name[..tick];
     }
 
-    /// <summary>The short names of the type, its bases (not object, ValueType, Enum) and its interfaces.</summary>
-    private string[] TypeNamesOf(Type t)
+    /// <summary>For objects and structs, the short names of the type, its bases (not object or ValueType) and its
+    /// interfaces; scalars, enums, lists and maps are only themselves (an enum's IComparable is no type to ask for).</summary>
+    private string[] TypeNamesOf(Type t, TypeKind kind)
     {
-        var names = new List<string>();
-        for (var b = t; b != null && b != typeof(object) && b != typeof(ValueType) && b != typeof(Enum); b = b.BaseType)
+        if (kind is not (TypeKind.Object or TypeKind.Struct)) return [NameOf(t)];
+        var names = new List<string> { NameOf(t) };   // itself even when it is object
+        for (var b = t.BaseType; b != null && b != typeof(object) && b != typeof(ValueType); b = b.BaseType)
             names.Add(NameOf(b));
         names.AddRange(t.GetInterfaces().Select(NameOf));
         return names.Distinct().ToArray();

@@ -98,6 +98,16 @@ namespace Rql.Tests
         }
 
         [Theory]
+        [InlineData("$ is IFighter", "2")]
+        [InlineData("$ is Hero", "1")]
+        [InlineData("Side is Faction", "2")]
+        [InlineData("Side is IComparable", "error unknown-type: no known type is named 'IComparable' — hint: known types: Gear Faction Hero IFighter Position Unit;")]
+        public void IsNamesTheTypeItsBasesAndInterfacesButAnEnumOnlyItself(string test, string expected)
+        {
+            Assert.StartsWith(expected, AgentFormat.Render(Engine(Graph()).Execute("units | where " + test + " | count"), OutputFormat.Table));
+        }
+
+        [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void ModulesConfigureInOrderAndReportFailures(bool fromAssembly)
@@ -138,6 +148,7 @@ namespace Rql.Tests
             Assert.Equal(new[] { "h5", "h", "u", "i" }, e.Types.Info(typeof(Hero)).Adapters.Select(a => a.Name));
             Assert.Equal("h5", e.Types.Info(typeof(Hero)).Find("Hp")!.Description);
             Assert.Equal("u", e.Types.Info(typeof(Unit)).Find("Hp")!.Description);
+            Assert.Null(e.Types.Info(typeof(Unit)).Find("Hidden"));   // IncludeFields keeps [RqlIgnore]
         }
 
         [Fact]
@@ -217,6 +228,7 @@ namespace Rql.Tests.Model
         [RqlReadOnly] public int Level { get; set; }
         [RqlDescription("hit points")] public int Hp { get; set; }
         [RqlIgnore] public string Secret { get; set; } = "";
+        [RqlIgnore] public int Hidden;
         [RqlReference] public Unit? Leader { get; set; }
         public Faction Side { get; set; }
         public Position Pos;
@@ -253,7 +265,7 @@ namespace Rql.Tests.Model
     public sealed class Note(Type target, int priority, string tag) : RqlTypeAdapter(target, priority)
     {
         public override string Name => tag;
-        public override void ConfigureMembers(MemberTable members) { if (members.Contains("Hp")) members.Describe("Hp", tag); }
+        public override void ConfigureMembers(MemberTable members) { if (members.Contains("Hp")) members.Describe("Hp", tag).IncludeFields(f => true); }
     }
 
     public sealed class HeroesDie : RqlTypeAdapter<Unit>
