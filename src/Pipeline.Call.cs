@@ -53,7 +53,9 @@ internal sealed partial class Pipeline
             {
                 given[a] = Present(args[a](_x), $"argument {a + 1} of {call.Method}", call.Args[a].Span);
             }
-            var (method, bound, why, denied) = Overloads.Resolve(_x.Kernel, candidates, given!, target);
+            // No outer object: an argument is a new value, and a literal given one of the target's type (or object)
+            // would fill the target itself while binding, before any check and in a dry run too.
+            var (method, bound, why, denied) = Overloads.Resolve(_x.Kernel, candidates, given!, null!);
             if (method is null)
             {
                 throw new RqlException(denied ? "permission-denied" : "invalid-value", $"{call.Method} on {Who(target)}: {why}; nothing was called", call.Span,

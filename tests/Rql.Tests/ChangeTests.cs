@@ -21,6 +21,7 @@ public class ChangeTests
         [RqlReadOnly] public Vec3 Home { get; set; }
         public string Mood { get => _mood; set => _mood = value == "bad" ? throw new ArgumentException("no bad moods") : value; }
         [RqlCallable] public void Heal(int amount) => Hp += amount;
+        [RqlCallable] public int HpOf(Unit u) => u.Hp;
         [RqlCallable] public void Explode() { if (Name == "Bob") throw new InvalidOperationException("boom"); Hp = 0; }
     }
 
@@ -143,6 +144,15 @@ public class ChangeTests
     public void MapEntriesDrivingACallAreNamedByWhatItMade()
     {
         Assert.Equal("Unit#100 Unit#101", string.Join(" ", Run("settings | call editor.CreateObject(key)").Rows.Select(row => row[0])));
+    }
+
+    [Fact]
+    public void ALiteralArgumentIsANewValueNotTheTargetFilledIn()
+    {
+        var r = Run("units | call HpOf({hp: 50})", new QueryOptions { AllowMutation = true, DryRun = true });
+
+        Assert.True(r.Ok);
+        Assert.Equal("5,10,0", Hps);
     }
 
     [Fact]
