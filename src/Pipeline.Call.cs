@@ -18,7 +18,7 @@ internal sealed partial class Pipeline
                 throw new RqlException("unknown-source", $"no source '{call.Source}'", call.Span,
                     close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "?" : "sources: " + string.Join(", ", _x.Engine.Sources.Keys));
             }
-            source = _x.Types.Live(reg.Getter());
+            source = ReadSource(reg, call.Span);
             if (source is null)
             {
                 throw new RqlException("invalid-value", $"the source '{call.Source}' is null now, so it has nothing to call", call.Span, "try again once it exists");

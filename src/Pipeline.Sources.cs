@@ -33,7 +33,7 @@ internal sealed partial class Pipeline
                 : names.Count > 0 ? "sources: " + string.Join(" ", names) : "the host has registered no sources");
         }
         _x.Engine.EnsureSourceType(reg);
-        var value = _x.Types.Live(reg.Getter());
+        var value = ReadSource(reg, path.Span);
         _x.Engine.NoteSourceType(reg.Name, value);
         var root = _x.TrackPaths ? new PathNode(null, reg.Name) : null;
         var rest = segments.Skip(used).ToList();
@@ -52,6 +52,21 @@ internal sealed partial class Pipeline
             }
         }
         return Stream(SourceValue(holder, path), root, rest, value);
+    }
+
+    /// <summary>The live value of a registered source; a getter that throws is the host's fault, reported as such
+    /// (not as an engine bug).</summary>
+    private object? ReadSource(SourceRegistration reg, TextSpan? span)
+    {
+        try
+        {
+            return _x.Types.Live(reg.Getter());
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            throw new RqlException("getter-threw", $"the source '{reg.Name}' threw {ex.GetType().Name}: {ex.Message}", span,
+                "the host could not give this source now; try again later or query another source");
+        }
     }
 
     /// <summary>A source that came out as an error value fails the query with that error's code.</summary>

@@ -56,6 +56,7 @@ public class PipelineTests
             .AddSource("world", () => new PipeWorld { Units = _units })
             .AddSource("booms", () => new List<PipeBoom> { new() })
             .AddSource("stock", () => new Dictionary<string, int> { ["iron"] = 3, ["gold"] = 0 })
+            .AddSource("broken", () => throw new InvalidOperationException("off"))
             .AddStage("t.times", (input, args, named) => input.Select(i => (object)(Convert.ToInt32(args[0](i)) * Convert.ToInt32(named["by"](i)))));
     }
 
@@ -217,6 +218,7 @@ public class PipelineTests
     [InlineData("unitz | count", "unknown-source", "did you mean units")]
     [InlineData("units | t.nope(1)", "unknown-stage", "registered stages: t.times")]
     [InlineData("units | where name", "type-mismatch", "")]
+    [InlineData("broken | count", "getter-threw", "InvalidOperationException: off")]
     public void QueryFaultsFailWithTheirOwnCode(string query, string code, string text)
     {
         var r = Engine().Execute(query);
