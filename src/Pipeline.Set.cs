@@ -134,7 +134,7 @@ internal sealed partial class Pipeline
     /// to write), else 0.</summary>
     private int PlanWrite(Slot slot, object? value, object? item, TextSpan span, List<PlannedWrite> writes)
     {
-        var old = slot.Get(slot.Holder);
+        var old = Read(slot, slot.Holder, span);
         // A literal without $type fills the object the slot holds (populate-existing). Converting it would fill
         // that object at once, before the checks are done and in a dry run too, so it becomes one write per key,
         // each checked, listed and undone like any other.
@@ -161,6 +161,20 @@ internal sealed partial class Pipeline
         for (var s = slot; s is not null; s = s.Parent) owners.Add(s.Holder);
         writes.Add(new PlannedWrite(slot, old, coerced, new MutationRecord(item, slot.Holder, slot.Text, old, coerced, null, owners)));
         return 0;
+    }
+
+    /// <summary>The slot's present value; a getter that throws stops the change, as that value could not be put back.</summary>
+    private static object? Read(Slot slot, object holder, TextSpan span)
+    {
+        try
+        {
+            return slot.Get(holder);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            throw new RqlException("getter-threw", $"reading {slot.Text} threw {ex.GetType().Name}: {ex.Message}; nothing was changed", span,
+                "leave this member, or the items whose getter fails, out of the change");
+        }
     }
 
     /// <summary>A value in a message: numbers, flags and names as themselves, anything else by its kind.</summary>
@@ -209,7 +223,7 @@ internal sealed partial class Pipeline
             slot.Parent = parent;
             slot.Text = text;
             if (i == segs.Count - 1) return slot;
-            holder = slot.Get(holder);
+            holder = Read(slot, holder, path.Span);
             parent = slot;
         }
     }

@@ -18,6 +18,7 @@ public class ChangeTests
         public Dictionary<string, int> Props { get; set; } = new();
         public Pet Pet { get; set; } = new();
         public Unit? Buddy { get; set; }
+        public int Flaky { get => throw new InvalidOperationException(); set { } }
         [RqlReadOnly] public Vec3 Home { get; set; }
         public string Mood { get => _mood; set => _mood = value == "bad" ? throw new ArgumentException("no bad moods") : value; }
         [RqlCallable] public void Heal(int amount) => Hp += amount;
@@ -230,6 +231,7 @@ public class ChangeTests
     [InlineData("units | set hp = 1, home.x = 1", "permission-denied")]
     [InlineData("units | set hp = 1, buddy = {name: \"x\", level: 2}", "permission-denied")]
     [InlineData("units | set hp = 1, props[null] = 1", "invalid-value")]
+    [InlineData("units | set hp = 1, flaky = 1", "getter-threw")]
     public void RefusedChangesWriteNothing(string query, string code)
     {
         var r = Run(query);
