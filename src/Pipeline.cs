@@ -44,15 +44,21 @@ internal sealed partial class Pipeline
         {
             // EvaluateLive runs reads only, and Build refuses a read holding set or call, so no change gets here.
             var (stream, _, _, _) = Build();
+            bool cut = false;
             foreach (var it in stream)
             {
                 if (live.Count >= maxRows)
                 {
+                    cut = true;
                     break;
                 }
                 live.Add(it.Value);
             }
-            SiteWarnings();
+            // Cut at the cap, the sites saw only the first items, which says nothing of the rest.
+            if (!cut)
+            {
+                SiteWarnings();
+            }
             diagnostics.AddRange(_x.Diagnostics);
             return live;
         }

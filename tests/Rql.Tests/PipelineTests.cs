@@ -184,6 +184,8 @@ public class PipelineTests
         Assert.Equal(new object[] { _units[0], _units[2], _units[3] }, live);
         Assert.Empty(Engine().EvaluateLive("units | where nme > 5", out diagnostics));
         Assert.Equal("member-unknown", Assert.Single(diagnostics).Code);
+        Engine().EvaluateLive("units | sort hp desc | select level", out diagnostics, new Budgets { MaxRows = 1 });
+        Assert.Empty(diagnostics);
     }
 
     [Fact]
