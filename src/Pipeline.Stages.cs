@@ -160,6 +160,7 @@ internal sealed partial class Pipeline
     {
         var items = Counted(input, out var count);
         var rows = new List<(object?[] Keys, Item It)>();
+        object?[]? last = null;
         long i = 0;
         foreach (var it in items)
         {
@@ -174,27 +175,22 @@ internal sealed partial class Pipeline
                 rows.Add((k, it));
                 continue;
             }
-            // An item equal to the last kept one comes later in the input, so it loses the tie.
-            if (rows.Count >= n && (n == 0 || comparer.Compare(k, rows[^1].Keys) >= 0))
+            // An item that does not sort above the last of a full top N comes later in the input, so it loses the tie.
+            if (n == 0 || (last is not null && comparer.Compare(k, last) >= 0))
             {
                 continue;
             }
-            // After every kept item that does not sort above it: ties stay in input order.
-            int lo = 0, hi = rows.Count;
-            while (lo < hi)
+            rows.Add((k, it));
+            // Cut back to the top N whenever twice that many are held, so each item costs a log, not a shift of
+            // every kept one; the stable sort keeps ties in input order.
+            if (rows.Count >= 2 * n)
             {
-                int mid = (lo + hi) / 2;
-                if (comparer.Compare(rows[mid].Keys, k) <= 0) lo = mid + 1;
-                else hi = mid;
-            }
-            rows.Insert(lo, (k, it));
-            if (rows.Count > n)
-            {
-                rows.RemoveAt(rows.Count - 1);
+                rows = rows.OrderBy(r => r.Keys, comparer).Take((int)n).ToList();
+                last = rows[^1].Keys;
             }
         }
         // OrderBy is stable, so equal keys keep their input order.
-        var sorted = top is null ? rows.OrderBy(r => r.Keys, comparer) : (IEnumerable<(object?[] Keys, Item It)>)rows;
+        var sorted = rows.OrderBy(r => r.Keys, comparer).Take(top is long t ? (int)Math.Min(t, int.MaxValue) : int.MaxValue);
         foreach (var r in sorted)
         {
             yield return r.It;

@@ -239,6 +239,7 @@ public class PipelineTests
     [InlineData("world.units | where hp > 8 | count", "2")]
     [InlineData("units | select name | count", "4")]
     [InlineData("units | sort hp | skip $count - 3 | first 1 | select name", "1 result\nname\ncy")]
+    [InlineData("range(0, 100000) | sort $ desc | first 50000 | count", "50000")]
     [InlineData("units | where hp > 100 | select name", "0 results\nname")]
     [InlineData("[1, \"a\", null]", "3 results\n1\na\nnull")]
     public void StagesSourcesAndResultKinds(string query, string expected)
