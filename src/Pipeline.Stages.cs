@@ -311,7 +311,15 @@ internal sealed partial class Pipeline
         }
         var value = it.Value!;
         var info = _x.Types.Info(value.GetType());
-        if (info.IsList || info.IsMap)
+        if (value is RowValue row)
+        {
+            // A row made by select or group-by holds its columns, not the members of its own class.
+            for (int c = 0; c < row.Columns.Length; c++)
+            {
+                AddReached(children, row.Values[c], it.Path?.Member(row.Columns[c]), depth);
+            }
+        }
+        else if (info.IsList || info.IsMap)
         {
             AddReached(children, value, it.Path, depth);
         }

@@ -236,6 +236,7 @@ public class PipelineTests
     [InlineData("units | where hp > 5 | select name, i = $index, n = $count", "3 results\nname|i|n\nann|0|3\ncy|1|3\ndi|2|3")]
     [InlineData("stock | where value > 0 | select key, p = $path", "1 result\nkey|p\niron|stock[\"iron\"]")]
     [InlineData("root | recurse | count", "5")]
+    [InlineData("units | group-by kind | recurse max-depth 1 | count", "6")]
     [InlineData("game.units | count", "4")]
     [InlineData("world.units | where hp > 8 | count", "2")]
     [InlineData("units | select name | count", "4")]
