@@ -127,7 +127,7 @@ public sealed partial class RqlEngine
         var stack = new Stack<(object Value, int Depth)>();
         foreach (SourceRegistration s in _sources.Values)
         {
-            object root; try { root = s.Getter(); } catch { continue; }  // a source that cannot be read now holds nothing to find
+            object root = s.Getter();
             if (root != null) stack.Push((root, 0));
         }
         int budget = Defaults.MaxVisited;

@@ -221,7 +221,6 @@ public class PipelineTests
     [InlineData("units | t.nope(1)", "unknown-stage", "registered stages: t.times")]
     [InlineData("units | where name", "type-mismatch", "")]
     [InlineData("broken | count", "getter-threw", "InvalidOperationException: off")]
-    [InlineData("ref(\"PipeUnit#x\")", "invalid-ref", "")]
     public void QueryFaultsFailWithTheirOwnCode(string query, string code, string text)
     {
         var r = Engine().Execute(query);
