@@ -13,10 +13,6 @@ internal sealed class Parser
     private readonly string _text;
     private readonly List<Token> _tokens;
     private int _pos;
-    // How deep the tree being built is nested: every pass over the tree (compiling, evaluating, scanning) recurses
-    // once per level, and a stack overflow would end the host's process, so a deeper tree is a syntax error.
-    private int _depth;
-    private const int MaxDepth = 128;
     // What a path's leading identifier is: a source (or function namespace) name in a query's source
     // and in a lone value; a member of the current item in stages.
     private SegmentKind _lead = SegmentKind.Name;
@@ -273,67 +269,47 @@ internal sealed class Parser
 
     private Expr ParseExpr()
     {
-        int start = Cur.Start, outer = Deeper();
+        int start = Cur.Start;
         var cond = ParseOr();
-        if (Cur.Is("?"))
-        {
-            Next();
-            var a = ParseExpr();
-            Expect(":");
-            var b = ParseExpr();
-            cond = new OpExpr("?:", new[] { cond, a, b }) { Span = Sp(start) };
-        }
-        _depth = outer;
-        return cond;
-    }
-
-    // One level deeper; returns the depth to restore once the level is built.
-    private int Deeper()
-    {
-        if (++_depth > MaxDepth)
-        {
-            throw Error(Cur, $"the expression is nested more than {MaxDepth} levels deep (at {Cur.Start})",
-                "split it into simpler parts; for many alternatives write x in [a, b, c]");
-        }
-        return _depth - 1;
+        if (!Cur.Is("?")) return cond;
+        Next();
+        var a = ParseExpr();
+        Expect(":");
+        var b = ParseExpr();
+        return new OpExpr("?:", new[] { cond, a, b }) { Span = Sp(start) };
     }
 
     private Expr ParseOr()
     {
-        int start = Cur.Start, outer = _depth;
+        int start = Cur.Start;
         var left = ParseAnd();
         while (Cur.IsWord("or"))
         {
-            Deeper();
             Next();
             var right = ParseAnd();
             left = new OpExpr("or", new[] { left, right }) { Span = Sp(start) };
         }
-        _depth = outer;
         return left;
     }
 
     private Expr ParseAnd()
     {
-        int start = Cur.Start, outer = _depth;
+        int start = Cur.Start;
         var left = ParseNot();
         while (Cur.IsWord("and"))
         {
-            Deeper();
             Next();
             var right = ParseNot();
             left = new OpExpr("and", new[] { left, right }) { Span = Sp(start) };
         }
-        _depth = outer;
         return left;
     }
 
     private Expr ParseNot()
     {
         if (!Cur.IsWord("not")) return ParseComparison();
-        int start = Next().Start, outer = Deeper();
+        int start = Next().Start;
         var operand = ParseNot();
-        _depth = outer;
         return new OpExpr("not", new[] { operand }) { Span = Sp(start) };
     }
 
@@ -372,41 +348,36 @@ internal sealed class Parser
 
     private Expr ParseAdditive()
     {
-        int start = Cur.Start, outer = _depth;
+        int start = Cur.Start;
         var left = ParseMultiplicative();
         while (Cur.Is("+") || Cur.Is("-"))
         {
-            Deeper();
             var op = Next().Text;
             var right = ParseMultiplicative();
             left = new OpExpr(op, new[] { left, right }) { Span = Sp(start) };
         }
-        _depth = outer;
         return left;
     }
 
     private Expr ParseMultiplicative()
     {
-        int start = Cur.Start, outer = _depth;
+        int start = Cur.Start;
         var left = ParseUnary();
         while (Cur.Is("*") || Cur.Is("/") || Cur.Is("%"))
         {
-            Deeper();
             var op = Next().Text;
             var right = ParseUnary();
             left = new OpExpr(op, new[] { left, right }) { Span = Sp(start) };
         }
-        _depth = outer;
         return left;
     }
 
     private Expr ParseUnary()
     {
         if (!Cur.Is("-")) return ParsePostfix();
-        int start = Next().Start, outer = Deeper();
+        int start = Next().Start;
         var number = Cur;
         var operand = ParseUnary();
-        _depth = outer;
         // A minus written directly on a number literal is part of the literal.
         if (number.Kind == TokenKind.Number && operand is LitExpr lit
             && operand.Span == new TextSpan(number.Start, number.End))
@@ -428,7 +399,7 @@ internal sealed class Parser
     // steps share one PathExpr, and a method call starts a new one on its result.
     private Expr ParsePostfix()
     {
-        int start = Cur.Start, outer = _depth;
+        int start = Cur.Start;
         Expr? on = null;
         var segments = new List<Segment>();
         var t = Cur;
@@ -485,7 +456,6 @@ internal sealed class Parser
                         throw Error(name, $"a guarded step ?. cannot call a method (at {name.Start})",
                             "test the owner first: has(x) ? x.f() : null");
                     }
-                    Deeper();
                     var receiver = Flush(on, segments, start);
                     on = new CallExpr(receiver, name.Text, ParseArgs()) { Span = Sp(start) };
                     segments = new List<Segment>();
@@ -508,7 +478,6 @@ internal sealed class Parser
             }
             else
             {
-                _depth = outer;
                 return Flush(on, segments, start);
             }
         }

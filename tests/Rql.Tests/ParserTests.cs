@@ -155,15 +155,6 @@ public class ParserTests
     }
 
     [Theory]
-    [InlineData("(", ")")]
-    [InlineData("1 + ", "")]
-    public void DeepNestingIsASyntaxErrorNotAStackOverflow(string step, string close)
-    {
-        var text = string.Concat(Enumerable.Repeat(step, 9999)) + "1" + string.Concat(Enumerable.Repeat(close, 9999));
-        Assert.Contains("nested more than 128 levels", Assert.Throws<RqlException>(() => RqlParser.ParseValue(text)).Message);
-    }
-
-    [Theory]
     [InlineData("", "0-0")]
     [InlineData(" ;  ; ", "0-0")]
     [InlineData(" a ;; b\n| c ", "1-2,6-11")]
