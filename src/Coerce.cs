@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Globalization;
 
 namespace Rql.Execution;
@@ -9,9 +8,6 @@ namespace Rql.Execution;
 /// type's literal kind.</summary>
 internal static class Coerce
 {
-    /// <summary>Types named by <c>$type</c>, per target type and name.</summary>
-    private static readonly ConcurrentDictionary<(Type, string), Type?> Named = new();
-
     /// <summary>Convert <paramref name="value"/> to <paramref name="target"/>; <paramref name="outer"/> is the
     /// object a literal without <c>$type</c> populates when it already is of the target type.</summary>
     public static bool TryTo(RqlKernel kernel, object? value, Type target, out object? result, out string? error, object? outer = null)
@@ -248,7 +244,7 @@ internal static class Coerce
         if (typed)
         {
             if (typeName is not string tn) return Fail(out why, "$type takes a type name as text, got " + Compiler.What(typeName));
-            if (FindType(tn, target) is not { } found)
+            if (FindType(k.Types, tn, target) is not { } found)
                 return Fail(out why, $"no type named '{tn}' is a {Name(target)}");
             type = found;
         }
@@ -317,21 +313,11 @@ internal static class Coerce
         return true;
     }
 
-    /// <summary>The loaded, constructible type that <c>$type</c> names (by name or full name) and that is a
-    /// <paramref name="target"/>; one in the target's own assembly wins.</summary>
-    private static Type? FindType(string name, Type target) => Named.GetOrAdd((target, name), key =>
-    {
-        Type? hit = null;
-        foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-        {
-            if (asm.IsDynamic) continue;
-            foreach (var t in TypeModel.LoadableTypes(asm))
-            {
-                if ((t.Name != key.Item2 && t.FullName != key.Item2) || t.IsAbstract || t.IsGenericTypeDefinition || !key.Item1.IsAssignableFrom(t)) continue;
-                if (t.Assembly == key.Item1.Assembly) return t;
-                hit ??= t;
-            }
-        }
-        return hit;
-    });
+    /// <summary>The known, constructible type that <c>$type</c> names (by its short name, name or full name) and
+    /// that is a <paramref name="target"/>: the types reachable from the target (its derived classes among them) and
+    /// the types the model has described for this engine's sources.</summary>
+    private static Type? FindType(TypeModel model, string name, Type target) =>
+        Describe.Reachable(model, new[] { target }, 1000).Concat(model.KnownTypes).FirstOrDefault(t =>
+            (model.Info(t).ShortName == name || t.Name == name || t.FullName == name)
+            && !t.IsAbstract && !t.IsGenericTypeDefinition && target.IsAssignableFrom(t));
 }

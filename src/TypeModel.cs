@@ -74,6 +74,9 @@ public sealed partial class TypeModel
         }
     }
 
+    /// <summary>The types this model has described so far: what the engine's queries have reached.</summary>
+    internal IEnumerable<Type> KnownTypes => _infos.Keys;
+
     /// <summary>The shared model's info, for helpers that hold no model.</summary>
     public static TypeInfo Get(Type type) => Shared.Info(type);
 

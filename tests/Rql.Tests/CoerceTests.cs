@@ -2,12 +2,12 @@ using static Rql.Tests.CompilerTests;
 
 namespace Rql.Tests;
 
+public abstract class Cargo { public double Weight { get; set; } }
+
+public sealed class Barrel : Cargo { public string Fluid { get; set; } = ""; }
+
 public class CoerceTests
 {
-    public abstract class Cargo { public double Weight { get; set; } }
-
-    public sealed class Barrel : Cargo { public string Fluid { get; set; } = ""; }
-
     [Theory]
     [InlineData("300", typeof(byte), "out of range for")]
     [InlineData("null", typeof(int), "null does not convert to")]
