@@ -25,16 +25,10 @@ internal sealed partial class Compiler
         if (VectorNames.Contains(c.Name))
         {
             CheckArity(c, c.Name, Builtins[c.Name].Min - 1, Builtins[c.Name].Max - 1);
-            var on = Compile(c.On);
-            var rest = c.Args.Select(Compile).ToArray();
+            // The receiver is the vector, the first of the function form's arguments.
+            var args = c.Args.Prepend(c.On).Select(Compile).ToArray();
             var name = c.Name;
-            return x =>
-            {
-                var vals = new object[rest.Length + 1];
-                vals[0] = on(x);
-                for (int i = 0; i < rest.Length; i++) vals[i + 1] = rest[i](x);
-                return VectorCall(x, name, vals)!;
-            };
+            return x => VectorCall(x, name, Values(x, args))!;
         }
         if (ListMethods.Contains(c.Name)) return CompileListMethod(c);
         throw UnknownCall(c, dotted);
@@ -54,8 +48,7 @@ internal sealed partial class Compiler
         var args = c.Args.Select(Compile).ToArray();
         return x =>
         {
-            var vals = new object[args.Length];
-            for (int i = 0; i < args.Length; i++) vals[i] = args[i](x);
+            var vals = Values(x, args);
             try { return fn(vals); }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -91,12 +84,15 @@ internal sealed partial class Compiler
         var args = a.Select(Compile).ToArray();
         var name = c.Name;
         var span = c.Span;
-        return x =>
-        {
-            var vals = new object[args.Length];
-            for (int i = 0; i < args.Length; i++) vals[i] = args[i](x);
-            return Call(x, name, vals, span)!;
-        };
+        return x => Call(x, name, Values(x, args), span)!;
+    }
+
+    /// <summary>The arguments' values, in order.</summary>
+    private static object[] Values(Exec x, Eval[] args)
+    {
+        var vals = new object[args.Length];
+        for (int i = 0; i < args.Length; i++) vals[i] = args[i](x);
+        return vals;
     }
 
     private static void CheckArity(CallExpr c, string name, int min, int max)
@@ -252,7 +248,7 @@ internal sealed partial class Compiler
     {
         if (list is null || V.IsAbsent(list)) return list;
         var info = x.Types.Info(list.GetType());
-        if (V.IsString(list) || !(info.IsList || info.IsMap || list is System.Collections.IDictionary))
+        if (!(info.IsList || info.IsMap))
             return new RqlError("type-mismatch", $"{name}() is a list method, got {What(list)}");
         var items = V.Enumerate(list);
         bool Holds(object? e) => each is null || Truth(Each(x, e, each), arg!);

@@ -124,9 +124,9 @@ internal sealed partial class Compiler
                 site.GroupRows = row.Columns.Contains("items");
                 return Miss(x, site, owner);
             case MapEntry e:
-                if (string.Equals(name, "key", StringComparison.OrdinalIgnoreCase)) { site.Hits++; return e.Key; }
-                if (string.Equals(name, "value", StringComparison.OrdinalIgnoreCase)) { site.Hits++; return e.Value; }
-                return Miss(x, site, owner);
+                if (!EntryPart(e, name, out var part)) return Miss(x, site, owner);
+                site.Hits++;
+                return part;
             case string s:
                 if (IsSizeName(name)) { site.Hits++; return s.Length; }
                 return Miss(x, site, owner);
@@ -139,7 +139,7 @@ internal sealed partial class Compiler
             return Get(x, owner, known);
         }
         var info = x.Types.Info(type);
-        if (owner is IDictionary || info.IsMap)
+        if (info.IsMap)
         {
             // An entry wins over the map's size, so a key named "count" still reads its entry.
             if (TryMapEntry(x, owner, info, name, out var found)) { site.Hits++; return found; }
@@ -151,7 +151,8 @@ internal sealed partial class Compiler
             if (IsSizeName(name)) { site.Hits++; return V.Count(owner); }
             return Miss(x, site, owner);
         }
-        var m = FindMember(info, name);
+        // Exact name first, else ignoring case: queries may write hp for Hp, as the known-name check lets them.
+        var m = info.Find(name);
         site.CachedType = type;
         site.CachedMember = m;
         if (m is null) return Miss(x, site, owner);
@@ -166,6 +167,14 @@ internal sealed partial class Compiler
         return Missing.Value;
     }
 
+    /// <summary>A map entry's key or value, named ignoring case.</summary>
+    private static bool EntryPart(MapEntry e, string name, out object? part)
+    {
+        bool key = string.Equals(name, "key", StringComparison.OrdinalIgnoreCase);
+        part = key ? e.Key : e.Value;
+        return key || string.Equals(name, "value", StringComparison.OrdinalIgnoreCase);
+    }
+
     private static bool IsSizeName(string name) =>
         string.Equals(name, "count", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "length", StringComparison.OrdinalIgnoreCase);
 
@@ -176,16 +185,6 @@ internal sealed partial class Compiler
         for (i = 0; i < columns.Length; i++)
             if (string.Equals(columns[i], name, StringComparison.OrdinalIgnoreCase)) return i;
         return -1;
-    }
-
-    /// <summary>A member by exact name, else ignoring case: queries may write <c>hp</c> for <c>Hp</c>, as the
-    /// known-name check (which ignores case) lets them.</summary>
-    internal static MemberAccessor? FindMember(TypeInfo info, string name)
-    {
-        if (info.Find(name) is { } m) return m;
-        foreach (var a in info.Members)
-            if (string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase)) return a;
-        return null;
     }
 
     /// <summary>Read a member through its getter: counted, a throwing getter recorded and turned into an error
@@ -280,28 +279,21 @@ internal sealed partial class Compiler
                 int c = index is string col ? ColumnOf(row.Columns, col) : -1;
                 return c >= 0 ? row.Values[c] : Missing.Value;
             case MapEntry e:
-                return index is string k && string.Equals(k, "key", StringComparison.OrdinalIgnoreCase) ? e.Key
-                    : index is string v && string.Equals(v, "value", StringComparison.OrdinalIgnoreCase) ? e.Value
-                    : Missing.Value;
+                return index is string k && EntryPart(e, k, out var part) ? part : Missing.Value;
             case string s:
                 if (Position(index, s.Length, out var at) is { } bad) return bad;
                 return s[at].ToString();
         }
         var info = x.Types.Info(owner.GetType());
-        if (owner is IDictionary || info.IsMap)
+        if (info.IsMap)
         {
             return TryMapEntry(x, owner, info, index, out var found) ? found : Missing.Value;
         }
         if (info.IsList)
         {
-            if (owner is IList list)
-            {
-                if (Position(index, list.Count, out var i) is { } bad) return bad;
-                return list[i];
-            }
-            var items = V.Iterate(owner).ToList();
-            if (Position(index, items.Count, out var j) is { } bad2) return bad2;
-            return items[j];
+            var items = owner as IList ?? V.Iterate(owner).ToList();
+            if (Position(index, items.Count, out var i) is { } bad) return bad;
+            return items[i];
         }
         return new RqlError("type-mismatch", "cannot index " + What(owner) + "; [ ] reads lists, maps and rows");
     }

@@ -107,7 +107,7 @@ internal sealed partial class Compiler
                 : new RqlError("type-mismatch", "text ~ takes text on its right, got " + What(r));
         }
         var info = x.Types.Info(l.GetType());
-        if (l is System.Collections.IDictionary || info.IsMap) return V.Bool(TryMapEntry(x, l, info, Nullish(r), out _));
+        if (info.IsMap) return V.Bool(TryMapEntry(x, l, info, Nullish(r), out _));
         if (info.IsList)
         {
             r = Nullish(r);
