@@ -10,17 +10,8 @@ internal static class Coerce
 {
     /// <summary>Convert <paramref name="value"/> to <paramref name="target"/>; <paramref name="outer"/> is the
     /// object a literal without <c>$type</c> populates when it already is of the target type.</summary>
-    public static bool TryTo(RqlKernel kernel, object? value, Type target, out object? result, out string? error, object? outer = null)
-    {
-        int reached = 0;
-        try { return Run(kernel, value, target, outer, false, out result, out error, ref reached); }
-        catch (RqlException ex) when (ex.Code == "permission-denied")
-        {
-            result = null;
-            error = ex.Message;
-            return false;
-        }
-    }
+    public static bool TryTo(RqlKernel kernel, object? value, Type target, out object? result, out string? error, object? outer = null) =>
+        Nested(kernel, value, target, out result, out error, outer, false);
 
     /// <summary>Whether the value would convert, without building or writing anything; <paramref name="reached"/>
     /// counts the steps that fitted before a failure, to rank overload misses. A member the literal may not write
@@ -285,7 +276,7 @@ internal static class Coerce
         foreach (var (key, value) in literal)
         {
             if (key == "$type") continue;
-            var m = Compiler.FindMember(info, key);
+            var m = info.Find(key);
             if (m is null)
             {
                 var close = Suggest.ClosestMembers(key, info.Members.Select(a => a.Name).ToList(), null, 1);

@@ -156,12 +156,9 @@ internal sealed partial class Compiler
         {
             case null: return "null";
             case string s: return s;
-            case char ch: return ch.ToString();
             case bool b: return b ? "true" : "false";
             case double d: return V.FormatNumber(d);
             case float f: return V.FormatNumber(f);
-            case Enum e: return e.ToString();
-            case IFormattable n when V.IsNumber(value): return n.ToString(null, CultureInfo.InvariantCulture);
         }
         if (V.IsList(value)) return "[" + string.Join(", ", V.Iterate(value).Select(ToText)) + "]";
         return value is IFormattable fmt ? fmt.ToString(null, CultureInfo.InvariantCulture) : value.ToString() ?? "";
