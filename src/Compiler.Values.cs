@@ -14,8 +14,8 @@ internal sealed partial class Compiler
     /// objects by reference. Null means incomparable (two different enum types).</summary>
     public static bool? Equal(RqlKernel kernel, object? a, object? b)
     {
-        if (a is not null && AdapterEqual(kernel, a, b) is bool ra) return ra;
-        if (b is not null && AdapterEqual(kernel, b, a) is bool rb) return rb;
+        if (a is not null && Ask<bool>(kernel, a, b, RqlKernel.OpEqual, static (ad, v, o, k) => ad.AreEqual(v, o, k)) is bool ra) return ra;
+        if (b is not null && Ask<bool>(kernel, b, a, RqlKernel.OpEqual, static (ad, v, o, k) => ad.AreEqual(v, o, k)) is bool rb) return rb;
         if (a is null || b is null) return a is null && b is null;
         if (ReferenceEquals(a, b)) return true;
         if (ExactWhole(a, b) is int ew) return ew == 0;
@@ -61,17 +61,21 @@ internal sealed partial class Compiler
         return true;
     }
 
-    private static bool? AdapterEqual(RqlKernel kernel, object v, object? other)
+    /// <summary>The first answer of <paramref name="v"/>'s equality or ordering adapters (by <paramref name="op"/>);
+    /// null when none answers.</summary>
+    private static TR? Ask<TR>(RqlKernel kernel, object v, object? other, int op, Func<RqlTypeAdapter, object, object?, RqlKernel, TR?> ask)
+        where TR : struct
     {
         // Primitive values and text are the engine's own; no adapter speaks for them.
         var type = v.GetType();
         if (type.IsPrimitive || v is string) return null;
-        foreach (var adapter in kernel.Types.Info(type).EqualityAdapters)
+        var info = kernel.Types.Info(type);
+        foreach (var adapter in op == RqlKernel.OpEqual ? info.EqualityAdapters : info.OrderingAdapters)
         {
             // An adapter already answering this question for this type is skipped, not re-entered.
-            if (!RqlKernel.Enter(adapter, type, RqlKernel.OpEqual)) continue;
-            bool? r;
-            try { r = adapter.AreEqual(v, other, kernel); }
+            if (!RqlKernel.Enter(adapter, type, op)) continue;
+            TR? r;
+            try { r = ask(adapter, v, other, kernel); }
             finally { RqlKernel.Exit(); }
             if (r is not null) return r;
         }
@@ -86,8 +90,8 @@ internal sealed partial class Compiler
     /// Null means the pair cannot be ordered.</summary>
     public static int? Compare(RqlKernel kernel, object? a, object? b)
     {
-        if (a is not null && AdapterCompare(kernel, a, b) is int ca) return ca;
-        if (b is not null && AdapterCompare(kernel, b, a) is int cb) return -cb;
+        if (a is not null && Ask<int>(kernel, a, b, RqlKernel.OpCompare, static (ad, v, o, k) => ad.Compare(v, o, k)) is int ca) return ca;
+        if (b is not null && Ask<int>(kernel, b, a, RqlKernel.OpCompare, static (ad, v, o, k) => ad.Compare(v, o, k)) is int cb) return -cb;
         if (a is null || b is null || V.IsAbsent(a) || V.IsAbsent(b)) return null;
         if (ExactWhole(a, b) is int ew) return ew;
         if (V.TryNumber(a, out var na) && V.TryNumber(b, out var nb)) return na.CompareTo(nb);
@@ -105,21 +109,6 @@ internal sealed partial class Compiler
         && Type.GetTypeCode(a.GetType()) <= TypeCode.UInt64 && Type.GetTypeCode(b.GetType()) <= TypeCode.UInt64
             ? decimal.Compare(Convert.ToDecimal(a, CultureInfo.InvariantCulture), Convert.ToDecimal(b, CultureInfo.InvariantCulture))
             : null;
-
-    private static int? AdapterCompare(RqlKernel kernel, object v, object? other)
-    {
-        var type = v.GetType();
-        if (type.IsPrimitive || v is string) return null;
-        foreach (var adapter in kernel.Types.Info(type).OrderingAdapters)
-        {
-            if (!RqlKernel.Enter(adapter, type, RqlKernel.OpCompare)) continue;
-            int? r;
-            try { r = adapter.Compare(v, other, kernel); }
-            finally { RqlKernel.Exit(); }
-            if (r is not null) return r;
-        }
-        return null;
-    }
 
     /// <summary>An enum against an enum of its own type, text (resolved through its names) or a number (its
     /// value); two enum types, or text that names no member, cannot be ordered.</summary>
