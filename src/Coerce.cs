@@ -279,7 +279,7 @@ internal static class Coerce
             var m = info.Find(key);
             if (m is null)
             {
-                var close = Suggest.ClosestMembers(key, info.Members.Select(a => a.Name).ToList(), null, 1);
+                var close = Suggest.Closest(key, info.Members.Select(a => a.Name).ToList(), 1);
                 return Fail(out why, $"{Name(type)} has no member '{key}'" + (close.Count > 0 ? $" (did you mean '{close[0]}'?)" : ""));
             }
             if (!m.CanWrite || m.IsDefined(typeof(RqlReadOnlyAttribute)) || k.WritePolicy?.Invoke(type, m) == false)

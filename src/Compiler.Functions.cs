@@ -187,13 +187,14 @@ internal sealed partial class Compiler
         var topic = Compile(c.Args[0]);
         return x =>
         {
-            var t = topic(x) as string;
+            var given = topic(x);
+            var t = given as string;
             var guides = x.Engine.Guides;
             var guide = guides.FirstOrDefault(g => g.Key == t);
             if (guide.Key is null) guide = guides.FirstOrDefault(g => string.Equals(g.Key, t, StringComparison.OrdinalIgnoreCase));
             if (guide.Key is null)
             {
-                throw new RqlException("invalid-value", $"no help topic {(t is null ? What(topic(x)) : "'" + t + "'")}", c.Span,
+                throw new RqlException("invalid-value", $"no help topic {(t is null ? What(given) : "'" + t + "'")}", c.Span,
                     guides.Count == 0 ? "no guide topics are registered; help() gives the rules" : "topics: " + string.Join(", ", guides.Select(g => g.Key)));
             }
             return Lines(guide.Value);

@@ -249,9 +249,8 @@ internal sealed partial class Compiler
                 value = d[k];
                 return true;
             }
-            foreach (var o in V.EnumerateMap(map, info))
+            foreach (MapEntry e in V.EnumerateMap(map, info))
             {
-                var e = (MapEntry)o;
                 if (x.Kernel.Equal(e.Key, key) == true)
                 {
                     value = e.Value;

@@ -48,18 +48,25 @@ internal sealed partial class Compiler
         var left = Compile(a[0]);
         var right = Compile(a[1]);
         var span = o.Span;
-        return o.Op switch
+        Func<Exec, object?, object?, object?> apply = o.Op switch
         {
-            "==" => x => EqualOp(x, left(x), right(x), false),
-            "!=" => x => EqualOp(x, left(x), right(x), true),
-            "<" => x => OrderOp(x, left(x), right(x), c => c < 0),
-            "<=" => x => OrderOp(x, left(x), right(x), c => c <= 0),
-            ">" => x => OrderOp(x, left(x), right(x), c => c > 0),
-            ">=" => x => OrderOp(x, left(x), right(x), c => c >= 0),
-            "in" => x => In(x, left(x), right(x)),
-            "~" => x => Contains(x, left(x), right(x)),
-            "+" or "-" or "*" or "/" or "%" => x => Arith(x, o.Op, left(x), right(x), span)!,
+            "==" => (x, l, r) => EqualOp(x, l, r, false),
+            "!=" => (x, l, r) => EqualOp(x, l, r, true),
+            "<" => (x, l, r) => OrderOp(x, l, r, c => c < 0),
+            "<=" => (x, l, r) => OrderOp(x, l, r, c => c <= 0),
+            ">" => (x, l, r) => OrderOp(x, l, r, c => c > 0),
+            ">=" => (x, l, r) => OrderOp(x, l, r, c => c >= 0),
+            "in" => In,
+            "~" => Contains,
+            "+" or "-" or "*" or "/" or "%" => (x, l, r) => Arith(x, o.Op, l, r, span),
             _ => throw new RqlException("syntax-error", "unknown operator '" + o.Op + "'", o.Span, null),
+        };
+        return x =>
+        {
+            var l = left(x);
+            var r = right(x);
+            // An error value on either side is the result, before the operator looks at its operands.
+            return (l as RqlError ?? r as RqlError ?? apply(x, l, r))!;
         };
     }
 
@@ -68,8 +75,6 @@ internal sealed partial class Compiler
 
     private static object EqualOp(Exec x, object? l, object? r, bool negate)
     {
-        if (l is RqlError) return l;
-        if (r is RqlError) return r;
         // Incomparable (null from Equal) is not equal.
         bool eq = x.Kernel.Equal(Nullish(l), Nullish(r)) == true;
         return V.Bool(eq != negate);
@@ -77,15 +82,11 @@ internal sealed partial class Compiler
 
     private static object OrderOp(Exec x, object? l, object? r, Func<int, bool> test)
     {
-        if (l is RqlError) return l;
-        if (r is RqlError) return r;
         return V.Bool(x.Kernel.Compare(l, r) is int c && test(c));
     }
 
     private static object In(Exec x, object? l, object? r)
     {
-        if (l is RqlError) return l;
-        if (r is RqlError) return r;
         if (r is null || V.IsAbsent(r)) return V.False;
         if (!V.IsList(r)) return new RqlError("type-mismatch", "in takes a list on its right, got " + What(r));
         l = Nullish(l);
@@ -97,8 +98,6 @@ internal sealed partial class Compiler
     /// <summary><c>a ~ b</c>: a list holding b, text containing text (ignoring case), a map with key b.</summary>
     private static object Contains(Exec x, object? l, object? r)
     {
-        if (l is RqlError) return l;
-        if (r is RqlError) return r;
         if (l is null || V.IsAbsent(l)) return V.False;
         if (V.IsString(l))
         {
@@ -151,8 +150,6 @@ internal sealed partial class Compiler
     /// cannot take part fails the query (type-mismatch), while division by zero is an error value.</summary>
     private static object? Arith(Exec x, string op, object? l, object? r, TextSpan span)
     {
-        if (l is RqlError) return l;
-        if (r is RqlError) return r;
         if (op == "+" && (V.IsString(l) || V.IsString(r)))
             return V.IsAbsent(l) ? l : V.IsAbsent(r) ? r : ToText(l) + ToText(r);
         if (V.IsAbsent(l)) return l;
