@@ -118,23 +118,17 @@ internal sealed class Parser
         => Cur.IsWord(first) && Peek(1).Is("-") && Peek(1).Start == Cur.End
            && Peek(2).IsWord(second) && Peek(2).Start == Peek(1).End;
 
-    private List<Field> ParseFields()
+    private List<Field> ParseFields() => Several(() =>
     {
-        var fields = new List<Field>();
-        while (true)
+        string? name = null;
+        if (Cur.Kind == TokenKind.Ident && Peek(1).Is("="))
         {
-            string? name = null;
-            if (Cur.Kind == TokenKind.Ident && Peek(1).Is("="))
-            {
-                name = Next().Text;
-                Next();
-            }
-            var e = ParseExpr();
-            fields.Add(new Field(name ?? FieldName(e), e));
-            if (!Cur.Is(",")) return fields;
+            name = Next().Text;
             Next();
         }
-    }
+        var e = ParseExpr();
+        return new Field(name ?? FieldName(e), e);
+    });
 
     // An unnamed field is named by its last member (or meta) step, else by its source text.
     private string FieldName(Expr e)
@@ -148,20 +142,13 @@ internal sealed class Parser
         return _text.Substring(e.Span.Start, e.Span.Length).Trim();
     }
 
-    private List<SortKey> ParseSortKeys()
+    private List<SortKey> ParseSortKeys() => Several(() =>
     {
-        var keys = new List<SortKey>();
-        while (true)
-        {
-            var e = ParseExpr();
-            bool desc = false;
-            if (Cur.IsWord("asc")) Next();
-            else if (Cur.IsWord("desc")) { Next(); desc = true; }
-            keys.Add(new SortKey(e, desc));
-            if (!Cur.Is(",")) return keys;
-            Next();
-        }
-    }
+        var e = ParseExpr();
+        bool desc = Cur.IsWord("desc");
+        if (desc || Cur.IsWord("asc")) Next();
+        return new SortKey(e, desc);
+    });
 
     private Stage ParseRecurse(int start)
     {
@@ -171,12 +158,7 @@ internal sealed class Parser
         if (Cur.IsWord("via"))
         {
             Next();
-            via = new List<Expr> { ParsePostfix() };
-            while (Cur.Is(","))
-            {
-                Next();
-                via.Add(ParsePostfix());
-            }
+            via = Several(ParsePostfix);
         }
         if (AtHyphenWord("max", "depth"))
         {
@@ -186,28 +168,34 @@ internal sealed class Parser
         return new RecurseStage(via, maxDepth) { Span = Sp(start) };
     }
 
-    private List<Assignment> ParseAssignments()
+    private List<Assignment> ParseAssignments() => Several(() =>
     {
-        var list = new List<Assignment>();
-        while (true)
+        var at = Cur;
+        var target = ParsePostfix();
+        if (target is not PathExpr { On: null })
         {
-            var at = Cur;
-            var target = ParsePostfix();
-            if (target is not PathExpr { On: null })
-            {
-                throw new RqlException("syntax-error",
-                    $"expected a member to set, found '{_text.Substring(target.Span.Start, target.Span.Length)}' (at {at.Start})",
-                    target.Span, "set targets are m, a.b.m, m[\"k\"], list[i] or value");
-            }
-            if (!Cur.Is("="))
-            {
-                throw Expected("'='", Cur.Is("==") ? "set assigns with =; == compares" : null);
-            }
-            Next();
-            list.Add(new Assignment(target, ParseExpr()));
-            if (!Cur.Is(",")) return list;
-            Next();
+            throw new RqlException("syntax-error",
+                $"expected a member to set, found '{_text.Substring(target.Span.Start, target.Span.Length)}' (at {at.Start})",
+                target.Span, "set targets are m, a.b.m, m[\"k\"], list[i] or value");
         }
+        if (!Cur.Is("="))
+        {
+            throw Expected("'='", Cur.Is("==") ? "set assigns with =; == compares" : null);
+        }
+        Next();
+        return new Assignment(target, ParseExpr());
+    });
+
+    // One or more items separated by commas.
+    private List<T> Several<T>(Func<T> item)
+    {
+        var list = new List<T> { item() };
+        while (Cur.Is(","))
+        {
+            Next();
+            list.Add(item());
+        }
+        return list;
     }
 
     private Stage ParseCallStage(int start)
@@ -279,31 +267,9 @@ internal sealed class Parser
         return new OpExpr("?:", new[] { cond, a, b }) { Span = Sp(start) };
     }
 
-    private Expr ParseOr()
-    {
-        int start = Cur.Start;
-        var left = ParseAnd();
-        while (Cur.IsWord("or"))
-        {
-            Next();
-            var right = ParseAnd();
-            left = new OpExpr("or", new[] { left, right }) { Span = Sp(start) };
-        }
-        return left;
-    }
+    private Expr ParseOr() => LeftChain(ParseAnd, "or");
 
-    private Expr ParseAnd()
-    {
-        int start = Cur.Start;
-        var left = ParseNot();
-        while (Cur.IsWord("and"))
-        {
-            Next();
-            var right = ParseNot();
-            left = new OpExpr("and", new[] { left, right }) { Span = Sp(start) };
-        }
-        return left;
-    }
+    private Expr ParseAnd() => LeftChain(ParseNot, "and");
 
     private Expr ParseNot()
     {
@@ -346,28 +312,19 @@ internal sealed class Parser
         return result;
     }
 
-    private Expr ParseAdditive()
-    {
-        int start = Cur.Start;
-        var left = ParseMultiplicative();
-        while (Cur.Is("+") || Cur.Is("-"))
-        {
-            var op = Next().Text;
-            var right = ParseMultiplicative();
-            left = new OpExpr(op, new[] { left, right }) { Span = Sp(start) };
-        }
-        return left;
-    }
+    private Expr ParseAdditive() => LeftChain(ParseMultiplicative, "+", "-");
 
-    private Expr ParseMultiplicative()
+    private Expr ParseMultiplicative() => LeftChain(ParseUnary, "*", "/", "%");
+
+    // operand { op operand }, grouped to the left; an op is punctuation or a word (and, or).
+    private Expr LeftChain(Func<Expr> operand, params string[] ops)
     {
         int start = Cur.Start;
-        var left = ParseUnary();
-        while (Cur.Is("*") || Cur.Is("/") || Cur.Is("%"))
+        var left = operand();
+        while (ops.Any(op => Cur.Is(op) || Cur.IsWord(op)))
         {
             var op = Next().Text;
-            var right = ParseUnary();
-            left = new OpExpr(op, new[] { left, right }) { Span = Sp(start) };
+            left = new OpExpr(op, new[] { left, operand() }) { Span = Sp(start) };
         }
         return left;
     }
@@ -489,16 +446,7 @@ internal sealed class Parser
     private List<Expr> ParseArgs()
     {
         Expect("(");
-        var args = new List<Expr>();
-        if (!Cur.Is(")"))
-        {
-            while (true)
-            {
-                args.Add(ParseExpr());
-                if (!Cur.Is(",")) break;
-                Next();
-            }
-        }
+        var args = Cur.Is(")") ? new List<Expr>() : Several(ParseExpr);
         if (!Cur.Is(")"))
         {
             throw Expected("',' or ')'", Cur.Is(":")
@@ -512,16 +460,7 @@ internal sealed class Parser
     private Expr ParseList()
     {
         int start = Expect("[").Start;
-        var items = new List<Expr>();
-        if (!Cur.Is("]"))
-        {
-            while (true)
-            {
-                items.Add(ParseExpr());
-                if (!Cur.Is(",")) break;
-                Next();
-            }
-        }
+        var items = Cur.Is("]") ? new List<Expr>() : Several(ParseExpr);
         Expect("]");
         return new ListExpr(items) { Span = Sp(start) };
     }
