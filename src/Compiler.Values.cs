@@ -173,7 +173,7 @@ internal sealed partial class Compiler
     /// <summary>A list whose every element is a number, as doubles; null for anything else.</summary>
     public static double[]? NumericList(object? value)
     {
-        if (value is null || value is string || !V.IsList(value)) return null;
+        if (!V.IsList(value)) return null;
         var parts = new List<double>();
         foreach (var e in V.Iterate(value))
         {

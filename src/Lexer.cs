@@ -54,8 +54,7 @@ public static class Lexer
             if (IsIdentStart(c))
             {
                 while (i < text.Length && IsIdentPart(text[i])) i++;
-                string word = text[start..i];
-                tokens.Add(new Token(TokenKind.Ident, word, word, start, i));
+                tokens.Add(new Token(TokenKind.Ident, text[start..i], null, start, i));
             }
             else if (char.IsAsciiDigit(c))
             {
