@@ -468,30 +468,24 @@ internal sealed class Parser
     private Expr ParseObject()
     {
         int start = Expect("{").Start;
-        var entries = new List<KeyValuePair<string, Expr>>();
-        if (!Cur.Is("}"))
+        var seen = new HashSet<string>();
+        var entries = Cur.Is("}") ? new List<KeyValuePair<string, Expr>>() : Several(() =>
         {
-            while (true)
+            var key = Cur;
+            string name = key.Kind switch
             {
-                var key = Cur;
-                string name = key.Kind switch
-                {
-                    TokenKind.Ident => key.Text,
-                    TokenKind.String => (string)key.Value!,
-                    TokenKind.Meta => key.Text,
-                    _ => throw Expected("a key", "object literals are {key: value, \"k\": value, $type: \"T\"}"),
-                };
-                Next();
-                if (entries.Any(kv => kv.Key == name))
-                {
-                    throw Error(key, $"duplicate key '{name}' in an object literal (at {key.Start})", "give each key once");
-                }
-                Expect(":");
-                entries.Add(new KeyValuePair<string, Expr>(name, ParseExpr()));
-                if (!Cur.Is(",")) break;
-                Next();
+                TokenKind.Ident or TokenKind.Meta => key.Text,
+                TokenKind.String => (string)key.Value!,
+                _ => throw Expected("a key", "object literals are {key: value, \"k\": value, $type: \"T\"}"),
+            };
+            Next();
+            if (!seen.Add(name))
+            {
+                throw Error(key, $"duplicate key '{name}' in an object literal (at {key.Start})", "give each key once");
             }
-        }
+            Expect(":");
+            return new KeyValuePair<string, Expr>(name, ParseExpr());
+        });
         Expect("}");
         return new ObjectExpr(entries) { Span = Sp(start) };
     }
