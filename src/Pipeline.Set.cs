@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Globalization;
 
 namespace Rql.Execution;
 
@@ -59,11 +58,11 @@ internal sealed partial class Pipeline
 
     private sealed record PlannedWrite(Slot Slot, object? Old, object? New, MutationRecord Record);
 
-    private QueryResult RunSet(SetStage set, List<Item> targets, Compiler compiler)
+    private QueryResult RunSet(SetStage set, List<Item> targets)
     {
         // Compiled before the first item, so a misspelt member fails the statement at once.
         var evals = new Dictionary<Expr, Eval>(ReferenceEqualityComparer.Instance);
-        Eval EvalOf(Expr e) => evals.TryGetValue(e, out var ev) ? ev : evals[e] = compiler.Compile(e);
+        Eval EvalOf(Expr e) => evals.TryGetValue(e, out var ev) ? ev : evals[e] = _compiler.Compile(e);
         foreach (var a in set.Assignments)
         {
             if (a.Target is not PathExpr path)
@@ -71,7 +70,7 @@ internal sealed partial class Pipeline
                 throw new RqlException("invalid-value", "set writes to a member, a map entry or a list item", a.Target.Span,
                     "write the target as a path: set m = v, set a.b = v, set m[\"k\"] = v, set list[0] = v");
             }
-            compiler.Compile(path);
+            _compiler.Compile(path);
             if (path.On is not null) EvalOf(path.On);
             foreach (var seg in path.Segments) if (seg.Index is not null) EvalOf(seg.Index);
             EvalOf(a.Value);
@@ -281,7 +280,7 @@ internal sealed partial class Pipeline
                 slot.IsList = true;
                 slot.Key = index;
                 slot.ValueType = holder.GetType().IsArray ? holder.GetType().GetElementType()!
-                    : GenericArgs(holder.GetType(), typeof(IList<>))?[0] ?? typeof(object);
+                    : TypeModel.FindGeneric(holder.GetType(), typeof(IList<>))?.GetGenericArguments()[0] ?? typeof(object);
                 text += "[" + Compiler.ToText(index) + "]";
                 return slot;
             default:
@@ -297,7 +296,7 @@ internal sealed partial class Pipeline
         {
             throw new RqlException("invalid-value", $"{text}[null] names no entry: a map key cannot be null", null, "give the key: m[\"k\"]");
         }
-        var args = GenericArgs(slot.Holder.GetType(), typeof(IDictionary<,>));
+        var args = TypeModel.FindGeneric(slot.Holder.GetType(), typeof(IDictionary<,>))?.GetGenericArguments();
         if (args is not null)
         {
             if (!Coerce.TryTo(_x.Kernel, key, args[0], out var typed, out var error))
@@ -310,7 +309,8 @@ internal sealed partial class Pipeline
         }
         if (slot.Holder is IVirtualMap vm && key is string k && vm.EntryType(k) is { } entryType) slot.ValueType = entryType;
         slot.Key = key;
-        text += "[" + (key is string s ? "\"" + s.Replace("\"", "\\\"") + "\"" : Convert.ToString(key, CultureInfo.InvariantCulture)) + "]";
+        // Written as a path writes a key, so the receipt reads like $path.
+        text = new PathNode(null, text).Key(key).ToString();
     }
 
     /// <summary>Refuses a slot that may not be written: a read-only member, one the host's rule keeps, or an
@@ -338,11 +338,6 @@ internal sealed partial class Pipeline
                 "leave it out of the change");
         }
     }
-
-    /// <summary>The type arguments of the generic interface <paramref name="definition"/> the type implements, or null.</summary>
-    private static Type[]? GenericArgs(Type type, Type definition)
-        => (type.IsGenericType && type.GetGenericTypeDefinition() == definition ? type
-            : type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == definition))?.GetGenericArguments();
 
     /// <summary>Whether the slot may be written with this value: writability (of the slot and of the slots its
     /// struct copies go back to), the value's type and the member's or map's own check. Returns the value
