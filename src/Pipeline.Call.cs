@@ -5,7 +5,7 @@ internal sealed partial class Pipeline
 {
     private sealed record PlannedCall(object Target, CallableMethod Method, object?[] Args, MutationRecord Record);
 
-    private QueryResult RunCall(CallStage call, List<Item> targets, Compiler compiler)
+    private QueryResult RunCall(CallStage call, List<Item> targets)
     {
         // A qualified call runs the one source object's method, once per item.
         object? source = null;
@@ -34,7 +34,7 @@ internal sealed partial class Pipeline
                     + _x.Engine.SourcesWithCallable(call.Method));
             }
         }
-        var args = call.Args.Select(a => compiler.Compile(a)).ToList();
+        var args = call.Args.Select(_compiler.Compile).ToList();
 
         var calls = new List<PlannedCall>();
         for (int i = 0; i < targets.Count; i++)

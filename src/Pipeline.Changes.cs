@@ -24,35 +24,30 @@ internal sealed partial class Pipeline
         return null;
     }
 
-    /// <summary>Why this plan may not run as asked (a read holding set/call, mutations disabled, a change not
-    /// ending with set/call, a target limit that does not fit), checked before any work; null when it may.</summary>
-    private RqlException? ChangeRefusal()
+    /// <summary>Refuses a plan that may not run as asked (a read holding set/call, mutations disabled, a change not
+    /// ending with set/call, a target limit that does not fit), before any work.</summary>
+    private void CheckChange()
     {
         var change = _x.Plan.Stages.FirstOrDefault(s => s is SetStage or CallStage);
         if (!_x.Options.AllowMutation)
         {
-            return change is null ? null : new RqlException("permission-denied",
-                $"{Verb(change)} changes objects, and this request is a read", change.Span,
-                $"send it as a change through {_x.Engine.MutateTool}");
+            if (change is not null)
+            {
+                throw new RqlException("permission-denied", $"{Verb(change)} changes objects, and this request is a read", change.Span,
+                    $"send it as a change through {_x.Engine.MutateTool}");
+            }
+            return;
         }
         if (!_x.Engine.Mutations.Enabled)
         {
-            return new RqlException("permission-denied", "this host does not allow changes", change?.Span,
+            throw new RqlException("permission-denied", "this host does not allow changes", change?.Span,
                 "changes are turned off here; only reads run (query without set or call)");
         }
         if (MutationWithoutWrite(_x.Plan, _x.Options) is { } error)
         {
-            return error;
+            throw error;
         }
-        try
-        {
-            _x.CheckTargetLimit();
-        }
-        catch (RqlException ex)
-        {
-            return ex;
-        }
-        return null;
+        _x.CheckTargetLimit();
     }
 
     /// <summary>Runs the final set or call stage over the items that reach it and returns the receipt.</summary>
@@ -75,8 +70,7 @@ internal sealed partial class Pipeline
                     policy.LimitHint?.Invoke(op, limit) ?? Exec.MutationLimitHint(op, limit, matched, _x.LimitArgument, policy.HardMaxTargets));
             }
             _x.Count = targets.Count;
-            var compiler = new Compiler(_x);
-            return stage is SetStage set ? RunSet(set, targets, compiler) : RunCall((CallStage)stage, targets, compiler);
+            return stage is SetStage set ? RunSet(set, targets) : RunCall((CallStage)stage, targets);
         }
         catch (RqlException ex)
         {

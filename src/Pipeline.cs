@@ -79,10 +79,7 @@ internal sealed partial class Pipeline
         // Plain reads never touch the change part; a change is vetted before the source is read.
         if (_x.Options.AllowMutation || stages.Any(s => s is SetStage or CallStage))
         {
-            if (ChangeRefusal() is { } refusal)
-            {
-                throw refusal;
-            }
+            CheckChange();
         }
         _x.TrackPaths = _x.Options.TrackPaths || _x.Engine.AlwaysTrackPaths || PlanScan.UsesMeta(plan, "path");
         _counting = PlanScan.UsesMeta(plan, "count");
