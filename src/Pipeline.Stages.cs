@@ -79,6 +79,21 @@ internal sealed partial class Pipeline
         _x.Count = count;
     }
 
+    /// <summary>The stage's input, each item made current as it is read.</summary>
+    private IEnumerable<Item> Entered(IEnumerable<Item> input)
+    {
+        var items = Counted(input, out var count);
+        long i = 0;
+        foreach (var it in items)
+        {
+            Enter(it, i++, count);
+            yield return it;
+        }
+    }
+
+    /// <summary>The evaluators' values on the current item, in order.</summary>
+    private object?[] ValuesOf(Eval[] evals) => Array.ConvertAll(evals, e => (object?)e(_x));
+
     /// <summary>Evaluates first / skip / max-depth N, which must be a non-negative integer; no item is current and
     /// <c>$count</c> is the number of items entering the stage.</summary>
     private long NonNegative(Expr expr, string what, long count = -1)
@@ -94,53 +109,21 @@ internal sealed partial class Pipeline
     }
 
     private IEnumerable<Item> Where(IEnumerable<Item> input, Eval condition)
-    {
-        var items = Counted(input, out var count);
-        long i = 0;
-        foreach (var it in items)
-        {
-            Enter(it, i++, count);
-            if (condition(_x) is true)
-            {
-                yield return it;
-            }
-        }
-    }
+        => Entered(input).Where(_ => condition(_x) is true);
 
     private IEnumerable<Item> Select(IEnumerable<Item> input, string[] columns, Eval[] fields)
-    {
-        var items = Counted(input, out var count);
-        long i = 0;
-        foreach (var it in items)
-        {
-            Enter(it, i++, count);
-            var values = new object?[fields.Length];
-            for (int f = 0; f < fields.Length; f++)
-            {
-                values[f] = fields[f](_x);
-            }
-            yield return new Item(new RowValue(columns, values), it.Path, it.Depth);
-        }
-    }
+        => Entered(input).Select(it => new Item(new RowValue(columns, ValuesOf(fields)), it.Path, it.Depth));
 
     /// <summary>One row per distinct key, in the order the keys were first seen.</summary>
     private IEnumerable<Item> GroupBy(IEnumerable<Item> input, string[] columns, Eval[] keys)
     {
-        var items = Counted(input, out var count);
         // The key values travel as one row, so one key and several compare alike, null included.
         var keyNames = columns.Take(keys.Length).ToArray();
         var groups = new Dictionary<object, List<object>>(new DistinctComparer(_x.Types));
         var order = new List<(RowValue Key, List<object> Items)>();
-        long i = 0;
-        foreach (var it in items)
+        foreach (var it in Entered(input))
         {
-            Enter(it, i++, count);
-            var values = new object?[keys.Length];
-            for (int k = 0; k < keys.Length; k++)
-            {
-                values[k] = keys[k](_x);
-            }
-            var key = new RowValue(keyNames, values);
+            var key = new RowValue(keyNames, ValuesOf(keys));
             if (!groups.TryGetValue(key, out var members))
             {
                 groups.Add(key, members = new List<object>());
@@ -158,18 +141,11 @@ internal sealed partial class Pipeline
     /// order, which gives the same rows as the full sort.</summary>
     private IEnumerable<Item> Sort(IEnumerable<Item> input, Eval[] keys, SortComparer comparer, long? top)
     {
-        var items = Counted(input, out var count);
         var rows = new List<(object?[] Keys, Item It)>();
         object?[]? last = null;
-        long i = 0;
-        foreach (var it in items)
+        foreach (var it in Entered(input))
         {
-            Enter(it, i++, count);
-            var k = new object?[keys.Length];
-            for (int j = 0; j < keys.Length; j++)
-            {
-                k[j] = keys[j](_x);
-            }
+            var k = ValuesOf(keys);
             if (top is not long n)
             {
                 rows.Add((k, it));
@@ -350,10 +326,9 @@ internal sealed partial class Pipeline
 
     /// <summary>Adds a reached value: a list's or map's elements, or the value itself; null, absent, dead and scalar
     /// values are not objects to recurse into.</summary>
-    private void AddReached(List<Item> children, object? value, PathNode? path, int depth)
+    private void AddReached(List<Item> children, object? reached, PathNode? path, int depth)
     {
-        value = value is null || V.IsAbsent(value) ? null : _x.Types.Live(value);
-        if (value is null || value is Enum || TypeModel.IsScalarType(value.GetType()))
+        if (Reachable(reached) is not { } value)
         {
             return;
         }
@@ -381,12 +356,15 @@ internal sealed partial class Pipeline
 
     private void AddElement(List<Item> children, object? element, PathNode? path, int depth)
     {
-        element = element is null || V.IsAbsent(element) ? null : _x.Types.Live(element);
-        if (element is not null && element is not Enum && !TypeModel.IsScalarType(element.GetType()))
+        if (Reachable(element) is { } value)
         {
-            children.Add(new Item(element, path, depth));
+            children.Add(new Item(value, path, depth));
         }
     }
+
+    /// <summary>The live value, unless it is null, absent, dead or a scalar: none of those is an object to recurse into.</summary>
+    private object? Reachable(object? v)
+        => v is null || V.IsAbsent(v) || _x.Types.Live(v) is not { } live || live is Enum || TypeModel.IsScalarType(live.GetType()) ? null : live;
 
     /// <summary>A registered extension stage, with one evaluator per argument.</summary>
     private IEnumerable<Item> Extension(IEnumerable<Item> input, GenericStage g)
