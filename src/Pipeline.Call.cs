@@ -14,9 +14,7 @@ internal sealed partial class Pipeline
         {
             if (!_x.Engine.Sources.TryGetValue(call.Source, out var reg))
             {
-                var close = Suggest.Closest(call.Source, _x.Engine.Sources.Keys.ToList(), 3);
-                throw new RqlException("unknown-source", $"no source '{call.Source}'", call.Span,
-                    close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "?" : "sources: " + string.Join(", ", _x.Engine.Sources.Keys));
+                throw UnknownSource(call.Source, call.Span);
             }
             source = ReadSource(reg, call.Span);
             if (source is null)
