@@ -133,7 +133,7 @@ internal sealed partial class Pipeline
     /// to write), else 0.</summary>
     private int PlanWrite(Slot slot, object? value, object? item, TextSpan span, List<PlannedWrite> writes)
     {
-        var old = Read(slot, slot.Holder, span);
+        var old = Read(slot, span);
         // A literal without $type fills the object the slot holds (populate-existing). Converting it would fill
         // that object at once, before the checks are done and in a dry run too, so it becomes one write per key,
         // each checked, listed and undone like any other.
@@ -163,11 +163,12 @@ internal sealed partial class Pipeline
     }
 
     /// <summary>The slot's present value; a getter that throws stops the change, as that value could not be put back.</summary>
-    private static object? Read(Slot slot, object holder, TextSpan span)
+    private static object? Read(Slot slot, TextSpan span)
     {
         try
         {
-            return slot.Get(holder);
+            // The slot's own holder: for a streamed map entry that is the map, not the entry.
+            return slot.Get(slot.Holder);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -222,7 +223,7 @@ internal sealed partial class Pipeline
             slot.Parent = parent;
             slot.Text = text;
             if (i == segs.Count - 1) return slot;
-            holder = Read(slot, holder, path.Span);
+            holder = Read(slot, path.Span);
             parent = slot;
         }
     }
