@@ -271,7 +271,7 @@ internal sealed partial class Pipeline
             case SegmentKind.Index when holder is IDictionary:
                 MapSlot(slot, Present(evalOf(seg.Index!)(_x), "the key", seg.Span), ref text);
                 return slot;
-            case SegmentKind.Index when holder is IList list && holder is not string:
+            case SegmentKind.Index when holder is IList list:
                 var at = Present(evalOf(seg.Index!)(_x), "the index", seg.Span);
                 if (!Coerce.TryTo(_x.Kernel, at, typeof(int), out var index, out _) || (int)index! < 0 || (int)index >= list.Count)
                 {

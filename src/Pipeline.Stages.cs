@@ -209,11 +209,7 @@ internal sealed partial class Pipeline
 
     private static IEnumerable<Item> Count(IEnumerable<Item> input)
     {
-        long n = 0;
-        foreach (var _ in input)
-        {
-            n++;
-        }
+        long n = input.LongCount();
         yield return new Item(n <= int.MaxValue ? (int)n : n, null, 0);
     }
 
