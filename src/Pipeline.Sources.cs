@@ -27,7 +27,6 @@ internal sealed partial class Pipeline
         {
             throw UnknownSource(string.Join(".", segments.TakeWhile((s, i) => i == 0 || (s.Kind == SegmentKind.Member && !s.Guarded)).Select(s => s.Name)), path.Span);
         }
-        _x.Engine.EnsureSourceType(reg);
         var value = ReadSource(reg, path.Span);
         _x.Engine.NoteSourceType(reg.Name, value);
         var root = _x.TrackPaths ? new PathNode(null, reg.Name) : null;
