@@ -70,9 +70,8 @@ internal sealed partial class Pipeline
                 throw new RqlException("invalid-value", "set writes to a member, a map entry or a list item", a.Target.Span,
                     "write the target as a path: set m = v, set a.b = v, set m[\"k\"] = v, set list[0] = v");
             }
+            // The whole target, its holder and index expressions included; those compile again on first use.
             _compiler.Compile(path);
-            if (path.On is not null) EvalOf(path.On);
-            foreach (var seg in path.Segments) if (seg.Index is not null) EvalOf(seg.Index);
             EvalOf(a.Value);
         }
 
