@@ -359,8 +359,7 @@ internal sealed partial class Pipeline
     }
 
     /// <summary>The live value, unless it is null, absent, dead or a scalar: none of those is an object to recurse into.</summary>
-    private object? Reachable(object? v)
-        => v is null || V.IsAbsent(v) || _x.Types.Live(v) is not { } live || live is Enum || TypeModel.IsScalarType(live.GetType()) ? null : live;
+    private object? Reachable(object? v) => IsPlain(v) ? null : _x.Types.Live(v);
 
     /// <summary>A registered extension stage, with one evaluator per argument.</summary>
     private IEnumerable<Item> Extension(IEnumerable<Item> input, GenericStage g)
