@@ -178,7 +178,7 @@ internal sealed partial class Pipeline
 
     /// <summary>A value in a message: numbers, flags and names as themselves, anything else by its kind.</summary>
     private static string Shown(object? v) => v is ObjectValue ? "an object literal" : V.IsList(v) ? "a list"
-        : v is Enum || (v is not null and not string && TypeModel.IsScalarType(v.GetType())) ? Compiler.ToText(v) : V.Describe(v);
+        : v is not string && IsPlain(v) ? Compiler.ToText(v) : V.Describe(v);
 
     private string Who(object? item) => RefCell(item) ?? V.Describe(item);
 
