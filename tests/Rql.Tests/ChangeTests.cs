@@ -53,6 +53,7 @@ public class ChangeTests
         _engine.AddSource("units", () => _units);
         _engine.AddSource("editor", () => _editor);
         _engine.AddSource("settings", () => _settings);
+        _engine.AddSource("byName", () => _units.ToDictionary(u => u.Name));
         _engine.Mutations.Enabled = true;
     }
 
@@ -267,6 +268,7 @@ public class ChangeTests
     {
         var r = Run("units | where name == \"Bob\" | set position.x = 3, position.y = 4, props[\"k\"] = 7, slots[1] = 9");
         Run("settings | where key == \"b\" | set value = 5");
+        Run("byName | where key == \"Cid\" | set value.hp = 7");
 
         var bob = _units[1];
         Assert.True(r.Ok, Text(r));
@@ -274,6 +276,7 @@ public class ChangeTests
         Assert.Equal(7, bob.Props["k"]);
         Assert.Equal(new[] { 1, 9 }, bob.Slots);
         Assert.Equal(5, _settings["b"]);
+        Assert.Equal(7, _units[2].Hp);
     }
 
     [Theory]
