@@ -38,7 +38,7 @@ internal sealed partial class Compiler
                         start = x => ReadSource(x, reg);
                         break;
                     }
-                    if (_elementScope == 0) throw UnknownSource(lead);
+                    if (_elementScope == 0) throw UnknownSource(_x.Engine, lead.Name, lead.Span);
                     start = x => x.Current!;
                     break;
                 case SegmentKind.Meta:
@@ -388,13 +388,14 @@ internal sealed partial class Compiler
         }
     }
 
-    private RqlException UnknownSource(Segment lead)
+    /// <summary>The unknown-source error for a name no source is registered under, with the close names and the sources.</summary>
+    internal static RqlException UnknownSource(RqlEngine engine, string name, TextSpan? span)
     {
-        var names = _x.Engine.Sources.Keys.ToList();
-        var close = Suggest.Closest(lead.Name, names, 3);
+        var names = engine.Sources.Keys.ToList();
+        var close = Suggest.Closest(name, names, 3);
         var hint = (close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "? " : "")
             + (names.Count > 0 ? "sources: " + string.Join(", ", names) : "no sources are registered");
-        return new RqlException("unknown-source", $"no source named '{lead.Name}'", lead.Span, hint);
+        return new RqlException("unknown-source", $"no source named '{name}'", span, hint);
     }
 
     /// <summary>The type names of every type the sources can reach (and every adapter's type): what

@@ -14,7 +14,7 @@ internal sealed partial class Pipeline
         {
             if (!_x.Engine.Sources.TryGetValue(call.Source, out var reg))
             {
-                throw UnknownSource(call.Source, call.Span);
+                throw Compiler.UnknownSource(_x.Engine, call.Source, call.Span);
             }
             source = ReadSource(reg, call.Span);
             if (source is null)

@@ -25,7 +25,7 @@ internal sealed partial class Pipeline
         var reg = Compiler.MatchSource(_x.Engine, segments, out int used);
         if (reg is null)
         {
-            throw UnknownSource(string.Join(".", segments.TakeWhile((s, i) => i == 0 || (s.Kind == SegmentKind.Member && !s.Guarded)).Select(s => s.Name)), path.Span);
+            throw Compiler.UnknownSource(_x.Engine, string.Join(".", segments.TakeWhile((s, i) => i == 0 || (s.Kind == SegmentKind.Member && !s.Guarded)).Select(s => s.Name)), path.Span);
         }
         var value = ReadSource(reg, path.Span);
         _x.Engine.NoteSourceType(reg.Name, value);
@@ -46,16 +46,6 @@ internal sealed partial class Pipeline
             }
         }
         return Stream(SourceValue(holder, path), root, rest, value);
-    }
-
-    /// <summary>A source name that is not registered, with the closest names or else the registered ones.</summary>
-    private RqlException UnknownSource(string name, TextSpan? span)
-    {
-        var names = _x.Engine.Sources.Keys.ToList();
-        var close = Suggest.Closest(name, names, 3);
-        return new RqlException("unknown-source", $"no source is named '{name}'", span,
-            close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "?"
-            : names.Count > 0 ? "sources: " + string.Join(" ", names) : "the host has registered no sources");
     }
 
     /// <summary>The live value of a registered source; a getter that throws is the host's fault, reported as such
