@@ -303,18 +303,8 @@ internal sealed partial class Pipeline
                 {
                     continue;
                 }
-                object? child;
-                try
-                {
-                    child = m.Getter(value);
-                }
-                catch (Exception ex) when (ex is not OutOfMemoryException)
-                {
-                    _x.GetterThrew(m.Name, ex);
-                    continue;
-                }
-                _x.MembersRead++;
-                AddReached(children, child, it.Path?.Member(m.Name), depth);
+                // Read as every query read is (counted, a throwing getter recorded, a copy-on-read member's snapshot).
+                AddReached(children, Compiler.Get(_x, value, m), it.Path?.Member(m.Name), depth);
             }
         }
         return children;
