@@ -314,8 +314,10 @@ internal sealed partial class Compiler
     private void CheckKnown(string name, TextSpan span)
     {
         if (IsKnownName(name)) return;
-        var hint = Suggest.MemberHint(name, _x.Engine.KnownMemberNames(), Array.Empty<string>());
+        var hint = Suggest.MemberHint(name, _x.Engine.KnownMemberNames(), Array.Empty<string>(),
+            Suggest.NestedMembers(_x.Types, _x.Engine.Known().Types.Select(_x.Types.Info)));
         if (Suggest.MetaHint(name) is { } meta) hint = hint.Length == 0 ? meta : hint + "; " + meta;
+        hint += (hint.Length == 0 ? "" : "; ") + $"{_x.Engine.SchemaTool} lists the members of every type";
         throw new RqlException("member-unknown", $"no known type has a member '{name}'", span, hint);
     }
 

@@ -127,7 +127,7 @@ internal sealed class Parser
             Next();
         }
         var e = ParseExpr();
-        return new Field(name ?? FieldName(e), e);
+        return new Field(name ?? FieldName(e), e) { Named = name is not null };
     });
 
     // An unnamed field is named by its last member (or meta) step, else by its source text.

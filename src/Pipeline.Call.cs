@@ -24,12 +24,9 @@ internal sealed partial class Pipeline
             sourceMethods = MethodsNamed(source, call.Method);
             if (sourceMethods.Count == 0)
             {
-                var names = _x.Types.Info(source.GetType()).Callable.Select(m => m.Name).Distinct().ToList();
-                var close = Suggest.Closest(call.Method, names, 3);
+                var close = MethodHint(source, call.Method);
                 throw new RqlException("member-unknown", $"the source '{call.Source}' has no method '{call.Method}'", call.Span,
-                    (close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "?"
-                        : names.Count > 0 ? "its methods: " + string.Join(", ", names) : "it has no methods")
-                    + _x.Engine.SourcesWithCallable(call.Method));
+                    (close.Length > 0 ? close : "it has no methods") + _x.Engine.SourcesWithCallable(call.Method));
             }
         }
         var args = call.Args.Select(_compiler.Compile).ToList();
@@ -43,8 +40,9 @@ internal sealed partial class Pipeline
             var candidates = sourceMethods ?? (item is null ? Array.Empty<CallableMethod>() : MethodsNamed(item, call.Method));
             if (target is null || candidates.Count == 0)
             {
+                var close = item is null ? "" : MethodHint(item, call.Method);
                 throw new RqlException("member-unknown", $"{V.Describe(item)} has no method '{call.Method}'", call.Span,
-                    _x.Engine.PerItemCallHint(call.Method) + _x.Engine.SourcesWithCallable(call.Method));
+                    (close.Length > 0 ? close + "; " : "") + _x.Engine.PerItemCallHint(call.Method) + _x.Engine.SourcesWithCallable(call.Method));
             }
             var given = new object?[args.Count];
             for (int a = 0; a < args.Count; a++)
@@ -100,6 +98,10 @@ internal sealed partial class Pipeline
         }
         return Receipt(new[] { "$ref", "method", "result" }, rows, "calls");
     }
+
+    /// <summary>The closest methods of the value's type to a name it lacks, else its methods; empty when it has none.</summary>
+    private string MethodHint(object value, string name)
+        => Suggest.MemberHint(name, _x.Types.Info(value.GetType()).Callable.Select(m => m.Name).Distinct().ToList(), Array.Empty<string>());
 
     /// <summary>The methods of the value's type with this name, ignoring case.</summary>
     private IReadOnlyList<CallableMethod> MethodsNamed(object value, string name)

@@ -144,7 +144,7 @@ internal sealed partial class Pipeline
             foreach (var (key, v) in literal)
             {
                 var member = info.Find(key) ?? throw new RqlException("member-unknown", $"{info.ShortName} has no member '{key}'", span,
-                    Suggest.MemberHint(key, info.Members.Select(m => m.Name).ToList(), Array.Empty<string>()));
+                    Suggest.MemberHint(key, info.Members.Select(m => m.Name).ToList(), Array.Empty<string>(), Suggest.NestedMembers(_x.Types, new[] { info })));
                 same += PlanWrite(new Slot
                 {
                     Holder = old, Parent = slot, Member = member, ValueType = member.Type, Text = slot.Text + "." + key,
@@ -260,7 +260,7 @@ internal sealed partial class Pipeline
                 if (member is null)
                 {
                     throw new RqlException("member-unknown", $"{info.ShortName} has no member '{seg.Name}'", seg.Span,
-                        Suggest.MemberHint(seg.Name, info.Members.Select(m => m.Name).ToList(), _x.Engine.TypesDeclaring(seg.Name)));
+                        Suggest.MemberHint(seg.Name, info.Members.Select(m => m.Name).ToList(), _x.Engine.TypesDeclaring(seg.Name), Suggest.NestedMembers(_x.Types, new[] { info })));
                 }
                 slot.Member = member;
                 slot.ValueType = member.Type;
@@ -324,7 +324,7 @@ internal sealed partial class Pipeline
             if (!m.CanWrite || m.IsDefined(typeof(RqlReadOnlyAttribute)))
             {
                 throw new RqlException("permission-denied", $"{owner}.{m.Name} is read-only; nothing was changed", span,
-                    "read-only members cannot be set (the schema marks them ro); look for a method that changes it");
+                    $"read-only members cannot be set ({_x.Engine.SchemaTool} marks them ro); look for a method that changes it");
             }
             if (_x.Kernel.WritePolicy?.Invoke(ownerType, m) == false)
             {

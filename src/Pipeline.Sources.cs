@@ -88,6 +88,8 @@ internal sealed partial class Pipeline
             foreach (MapEntry e in V.EnumerateMap(value, info))
             {
                 _x.Visit();
+                // A destroyed object is absent, as a destroyed source value is: it does not stream.
+                if (e.Value is not null && _x.Types.IsDead(e.Value)) continue;
                 yield return new Item(new MapEntry(e.Key, e.Value, from), root?.Key(e.Key), 0);
             }
         }
@@ -97,7 +99,7 @@ internal sealed partial class Pipeline
             foreach (var element in (IEnumerable)value)
             {
                 _x.Visit();
-                yield return new Item(element, root?.At(i), 0);
+                if (element is null || !_x.Types.IsDead(element)) yield return new Item(element, root?.At(i), 0);
                 i++;
             }
         }

@@ -18,7 +18,7 @@ internal sealed partial class Pipeline
                 columns = s.Fields.Select(f => f.Name).ToArray();
                 return Select(input, columns, s.Fields.Select(f => _compiler.Compile(f.Expr)).ToArray());
             case GroupByStage g:
-                columns = (g.Keys.Count == 1 ? new[] { "key" } : g.Keys.Select(k => k.Name)).Concat(new[] { "count", "items" }).ToArray();
+                columns = (g.Keys.Count == 1 && !g.Keys[0].Named ? new[] { "key" } : g.Keys.Select(k => k.Name)).Concat(new[] { "count", "items" }).ToArray();
                 return GroupBy(input, columns, g.Keys.Select(k => _compiler.Compile(k.Expr)).ToArray());
             case SortStage o:
             {
@@ -210,7 +210,7 @@ internal sealed partial class Pipeline
     private static IEnumerable<Item> Count(IEnumerable<Item> input)
     {
         long n = input.LongCount();
-        yield return new Item(n <= int.MaxValue ? (int)n : n, null, 0);
+        yield return new Item(n <= int.MaxValue ? (object)(int)n : n, null, 0);
     }
 
     /// <summary>Drops later duplicates, compared by value as group-by compares keys.</summary>

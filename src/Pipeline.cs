@@ -192,7 +192,8 @@ internal sealed partial class Pipeline
             var members = types.SelectMany(t => t.Members.Select(m => m.Name)).Concat(s.RowColumns ?? Array.Empty<string>()).Distinct().ToList();
             // Rows made by select or group-by hold only their columns, so a type filter cannot bring the name back.
             bool rows = s.RowColumns is not null && s.MissTypes.All(t => t.Type == typeof(RowValue));
-            var hint = Suggest.MemberHint(s.Name, members, rows ? Array.Empty<string>() : _x.Engine.TypesDeclaring(s.Name, s.MissTypes));
+            var hint = Suggest.MemberHint(s.Name, members, rows ? Array.Empty<string>() : _x.Engine.TypesDeclaring(s.Name, s.MissTypes),
+                Suggest.NestedMembers(_x.Types, types));
             if (rows)
             {
                 var advice = s.GroupRows ? $"each row is a group: read its items, e.g. items.first().{s.Name}" : $"add {s.Name} to the select that made these rows";

@@ -418,7 +418,7 @@ public sealed partial class RqlEngine
     /// <summary>The cached vocabulary: the name set and the reachable-type
     /// list (which both may crawl a large static object graph, so build once
     /// per source set).</summary>
-    private (HashSet<string> Names, List<Type> Types) Known()
+    internal (HashSet<string> Names, List<Type> Types) Known()
     {
         lock (_sourceTypes)
         {

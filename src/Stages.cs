@@ -35,6 +35,8 @@ public sealed class Field
 
     public string Name { get; }
     public Expr Expr { get; }
+    /// <summary>The name was written (<c>k = kind</c>), not taken from the expression.</summary>
+    public bool Named { get; init; }
 }
 
 /// <summary>One sort key and its direction.</summary>

@@ -175,6 +175,30 @@ public class ChangeTests
         Assert.Contains("the source 'editor' has createObject", r.Diagnostics[0].Hint);
     }
 
+    [Theory]
+    [InlineData("units | where x > 0", false, "Position.X")]
+    [InlineData("units | where zzz > 0", false, "lib_schema lists the members")]
+    [InlineData("units | set level = 2", true, "lib_schema marks them ro")]
+    [InlineData("units | call Heel(2)", true, "did you mean Heal?")]
+    public void HintsOfferNestedMembersCloseMethodsAndTheSchemaTool(string query, bool change, string hint)
+    {
+        _engine.SchemaHint = "lib_schema";
+
+        Assert.Contains(Run(query, new QueryOptions { AllowMutation = change }).Diagnostics, d => d.Hint?.Contains(hint) == true);
+    }
+
+    [Fact]
+    public void DestroyedItemsAreNeitherCountedSelectedSetNorCalled()
+    {
+        _engine.IsAlive = o => o is not Unit { Name: "Bob" };
+
+        Assert.Equal(2, (int)_engine.EvaluateLive("units | count", out _)[0]);
+        Assert.Equal("2 results\nname\nAnn\nCid", Text(Run("units | select name", new QueryOptions())));
+        Run("units | set hp = 1");
+        Run("units | call Heal(2)");
+        Assert.Equal("3,10,3", Hps);
+    }
+
     [Fact]
     public void ThePolicyHooksSeeTheBatch()
     {

@@ -79,6 +79,7 @@ public class PipelineTests
     public void GroupByGivesKeyCountAndItems()
     {
         Assert.Equal("2 results\nkey|count|avg\narcher|2|8\nknight|2|7.5", Run("units | group-by kind | select key, count, avg = items.avg(hp)"));
+        Assert.Equal("2 results\nk|count\narcher|2\nknight|2", Run("units | group-by k = kind | select k, count"));
     }
 
     [Fact]
