@@ -89,10 +89,7 @@ internal static class Coerce
             {
                 foreach (var a in adapters)
                 {
-                    object? built;
-                    try { built = a.MakeFromComponents(type, parts); }
-                    catch (Exception ex) when (ex is not OutOfMemoryException) { built = null; }
-                    if (built is not null && type.IsInstanceOfType(built))
+                    if (a.MakeFromComponents(type, parts) is { } built && type.IsInstanceOfType(built))
                     {
                         result = built;
                         return Done(ref reached);

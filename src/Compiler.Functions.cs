@@ -65,12 +65,7 @@ internal sealed partial class Compiler
         switch (c.Name)
         {
             case "if":
-            {
-                var cond = Compile(a[0]);
-                var then = Compile(a[1]);
-                var otherwise = Compile(a[2]);
-                return x => Truth(cond(x), a[0]) ? then(x) : otherwise(x);
-            }
+                return Compile(new OpExpr("?:", a) { Span = c.Span });
             case "has":
             {
                 var v = Compile(a[0]);
@@ -112,7 +107,7 @@ internal sealed partial class Compiler
         if (VectorNames.Contains(name)) return VectorCall(x, name, vals);
         if (name == "ref")
         {
-            if (vals[0] is not string text) return new RqlError("invalid-ref", "ref() takes a $ref as text, e.g. ref(\"Unit#3\"); got " + What(vals[0]));
+            if (vals[0] is not string text) return new RqlError("invalid-ref", "ref() takes a $ref as text, e.g. ref(\"Type#id\"); got " + What(vals[0]));
             return x.Engine.ResolveRef(text, out _, x) ?? new RqlError("invalid-ref", x.Engine.RefHint(text));
         }
         var arg = vals[0];
@@ -191,7 +186,6 @@ internal sealed partial class Compiler
             var t = given as string;
             var guides = x.Engine.Guides;
             var guide = guides.FirstOrDefault(g => g.Key == t);
-            if (guide.Key is null) guide = guides.FirstOrDefault(g => string.Equals(g.Key, t, StringComparison.OrdinalIgnoreCase));
             if (guide.Key is null)
             {
                 throw new RqlException("invalid-value", $"no help topic {(t is null ? What(given) : "'" + t + "'")}", c.Span,
@@ -230,19 +224,13 @@ internal sealed partial class Compiler
         return x => ListMethod(x, name, on(x), each, arg)!;
     }
 
-    /// <summary>Evaluate a per-element expression with the element as <c>$</c>, the outer item pushed on
-    /// <see cref="Exec.Outer"/>.</summary>
+    /// <summary>Evaluate a per-element expression with the element as <c>$</c>, then restore the outer item.</summary>
     private static object? Each(Exec x, object? element, Eval f)
     {
         var saved = x.Current;
-        x.Outer.Add(saved!);
         x.Current = element;
         try { return f(x); }
-        finally
-        {
-            x.Current = saved;
-            x.Outer.RemoveAt(x.Outer.Count - 1);
-        }
+        finally { x.Current = saved; }
     }
 
     private static object? ListMethod(Exec x, string name, object? list, Eval? each, Expr? arg)

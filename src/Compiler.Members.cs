@@ -406,11 +406,7 @@ internal sealed partial class Compiler
     {
         if (_knownTypeNames is not null) return _knownTypeNames;
         foreach (var s in _x.Engine.Sources.Values) _x.Engine.EnsureSourceType(s);
-        var roots = _x.Engine.SourceTypes().Select(st => st.Type)
-            .Concat(_x.Types.Adapters.Select(a => a.Target).Where(t => !t.ContainsGenericParameters))
-            .Distinct().ToList();
-        var names = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var t in Describe.Reachable(_x.Types, roots, 1000)) names.UnionWith(_x.Types.Info(t).TypeNames);
-        return _knownTypeNames = names;
+        var types = _x.Engine.Known().Types.Concat(_x.Types.Adapters.Select(a => a.Target).Where(t => !t.ContainsGenericParameters));
+        return _knownTypeNames = types.SelectMany(t => _x.Types.Info(t).TypeNames).ToHashSet(StringComparer.Ordinal);
     }
 }

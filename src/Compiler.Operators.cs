@@ -167,25 +167,25 @@ internal sealed partial class Compiler
                 _ => a % b,
             };
         }
-        var va = Vector(x, l, out var adA);
-        var vb = Vector(x, r, out var adB);
+        var va = Vectors.Of(x.Types, l);
+        var vb = Vectors.Of(x.Types, r);
         if (op is "+" or "-" && va is not null && vb is not null)
         {
-            if (adA is not null && adB is not null && l.GetType() != r.GetType())
+            if (va.Adapter is not null && vb.Adapter is not null && l.GetType() != r.GetType())
                 throw Mismatch($"'{op}' needs vectors of one type, got {What(l)} and {What(r)}", span);
-            if (va.Length != vb.Length)
-                throw Mismatch($"'{op}' needs vectors of the same width, got {va.Length} and {vb.Length} components", span);
-            var parts = new double[va.Length];
-            for (int i = 0; i < parts.Length; i++) parts[i] = op == "+" ? va[i] + vb[i] : va[i] - vb[i];
-            return adA is not null ? Rebuild(adA, l, parts) : Rebuild(adB, r, parts);
+            if (va.Parts.Length != vb.Parts.Length)
+                throw Mismatch($"'{op}' needs vectors of the same width, got {va.Parts.Length} and {vb.Parts.Length} components", span);
+            var parts = new double[va.Parts.Length];
+            for (int i = 0; i < parts.Length; i++) parts[i] = op == "+" ? va.Parts[i] + vb.Parts[i] : va.Parts[i] - vb.Parts[i];
+            return Vectors.Build(op, va.Adapter is not null ? va : vb, parts);
         }
         if (op is "*" or "/" && va is not null && V.TryNumber(r, out var k))
         {
             if (op == "/" && k == 0) return new RqlError("division-by-zero", "division by zero: " + What(l) + " / 0");
-            return Rebuild(adA, l, va.Select(p => op == "*" ? p * k : p / k).ToArray());
+            return Vectors.Build(op, va, va.Parts.Select(p => op == "*" ? p * k : p / k).ToArray());
         }
         if (op == "*" && vb is not null && V.TryNumber(l, out var k2))
-            return Rebuild(adB, r, vb.Select(p => p * k2).ToArray());
+            return Vectors.Build(op, vb, vb.Parts.Select(p => p * k2).ToArray());
         if (op is "+" or "-" && (va is not null && V.IsNumber(r) || vb is not null && V.IsNumber(l)))
             throw Mismatch($"'{op}' cannot combine a vector and a number ({What(l)} {op} {What(r)}): add [x, y, z] instead", span);
         throw Mismatch($"'{op}' cannot combine {What(l)} and {What(r)}", span);
@@ -195,26 +195,10 @@ internal sealed partial class Compiler
     {
         if (v is null || V.IsAbsent(v)) return v;
         if (V.TryNumber(v, out var d)) return -d;
-        if (Vector(x, v, out var adapter) is { } parts) return Rebuild(adapter, v, parts.Select(p => -p).ToArray());
+        if (Vectors.Of(x.Types, v) is { } vector) return Vectors.Build("-", vector, vector.Parts.Select(p => -p).ToArray());
         throw Mismatch("'-' cannot negate " + What(v), span);
     }
 
     private static RqlException Mismatch(string message, TextSpan span) => new("type-mismatch", message, span, VectorAdvice);
 
-    /// <summary>A value's components: a marked struct's, else a list of numbers'; null when it is no vector.</summary>
-    private static double[]? Vector(Exec x, object v, out RqlTypeAdapter? adapter) =>
-        Components(x.Types, v, out adapter) ?? NumericList(v);
-
-    /// <summary>A vector result in the form of its operand: the struct type it came from, else a list.</summary>
-    private static object Rebuild(RqlTypeAdapter? adapter, object like, double[] parts)
-    {
-        if (adapter is null)
-        {
-            var list = new List<object?>(parts.Length);
-            foreach (var p in parts) list.Add(p);
-            return list;
-        }
-        return BuildFromComponents(adapter, like, parts)
-            ?? new RqlError("type-mismatch", "cannot build " + V.Describe(like) + " from components");
-    }
 }

@@ -186,8 +186,5 @@ internal sealed partial class Compiler
     /// <summary>A value of <paramref name="like"/>'s type rebuilt from components by its adapter; null when the
     /// adapter cannot.</summary>
     public static object? BuildFromComponents(RqlTypeAdapter adapter, object like, double[] parts)
-    {
-        try { return adapter.MakeFromComponents(like.GetType(), parts); }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { return null; }
-    }
+        => adapter.MakeFromComponents(like.GetType(), parts);
 }

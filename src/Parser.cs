@@ -42,7 +42,7 @@ internal sealed class Parser
     /// <summary>source { '|' stage }, then the end of the text.</summary>
     public QueryPlan ParseStatement()
     {
-        if (Cur.Kind == TokenKind.End) throw Expected("a source", "start with a source, e.g. units | where hp > 0");
+        if (Cur.Kind == TokenKind.End) throw Expected("a source", "start with a source, e.g. <source> | where <condition>");
         _lead = SegmentKind.Name;
         var source = ParseExpr();
         _lead = SegmentKind.Member;

@@ -104,7 +104,7 @@ internal static class Vectors
     }
 
     /// <summary>Rebuild a result from its components: as the type it came from when it is a struct, else as a list.</summary>
-    private static object Build(string name, Vec like, double[] parts)
+    internal static object Build(string name, Vec like, double[] parts)
     {
         // No adapter means the input was a plain numeric list, so the result is a list of doubles
         // of the same width.
@@ -121,7 +121,7 @@ internal static class Vectors
     }
 
     /// <summary>A vector means a Rql list of numbers, or a struct that fully defines component-wide arithmetic.</summary>
-    private static Vec? Of(TypeModel model, object? v)
+    internal static Vec? Of(TypeModel model, object? v)
     {
         // Struct components are tried before numeric lists, so a value that qualifies as both is
         // treated as a struct and rebuilt as its own type.
@@ -137,7 +137,7 @@ internal static class Vectors
         (v != null && (V.IsString(v) || V.IsList(v) || model.Info(v.GetType()).IsMap)
             ? "; for the size of a string, list or map use len(…)" : ""));
 
-    private sealed class Vec
+    internal sealed class Vec
     {
         public double[] Parts = Array.Empty<double>();
         public object Value;
