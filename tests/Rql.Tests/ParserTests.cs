@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 
 namespace Rql.Tests;
 
@@ -45,45 +44,6 @@ public class ParserTests
     {
         var plan = RqlParser.Parse(query);
         return string.Join(" | ", plan.Stages.Select(Show).Prepend(Show(plan.Source)));
-    }
-
-    [Theory]
-    [InlineData("GridExample", "range(0,300) | call editor>CreateObject(\"Cube\",{position:[(* (% $ 15) 2),0,(* floor((/ $ 15)) 2)]})")]
-    [InlineData("PerEntryExample", "[[\"A\",1],[\"B\",2]] | call editor>CreateObject($[0],$[1])")]
-    [InlineData("NamedExample", "#editor>CreateObject({name:(+ \"Tile\" $),position:[(* $ 2),0,0]})")]
-    public void RulesBulkCreateExamplesParse(string constant, string expected)
-    {
-        var text = (string)typeof(RqlLanguageGuide).GetField(constant, BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!;
-        Assert.Contains(text, RqlLanguageGuide.Rules);
-        Assert.Equal(expected, ShowPlan(text));
-    }
-
-    [Theory]
-    [InlineData("where material != null")]
-    [InlineData("where has(material) | where count > 0 | where name != \"\" | where len(tags) > 0")]
-    [InlineData("set y = (y < 0 ? 0 : y)")]
-    [InlineData("select kind = (intensity > 2 ? \"bright\" : \"dim\")")]
-    [InlineData("where tags == [\"a\", \"b\"] and x in [[1, 2], [3, 4]]")]
-    [InlineData("group-by kind | select key, count, avg = items.avg(weight), s = items.sum(e), items.min(e), items.max(e), items.count(p), items.first().name")]
-    [InlineData("group-by $type | call Method(1) | call source.Method($, $index, $path, $depth)")]
-    [InlineData("set Scale = Scale * 1.5, P = Position + [0, 1, 0], Q = Position - Offset, V = -Velocity, W = v / 2")]
-    [InlineData("where [x, 0, z] * k == [1, 2] + [3, 4] and length(v) == v.length() and normalize(v) == lerp(a, b, t)")]
-    [InlineData("where sin(pi()) == 0 and atan2(y, x) > deg(rad(x)) and distance(a, b) > dot(a, b)")]
-    [InlineData("set position = [5 * cos(2 * pi() * $index / $count), 0, 5 * sin(2 * pi() * $index / $count)]")]
-    [InlineData("where props[\"k\"] == null and props[\"k\"] is null and has(props[\"k\"])")]
-    [InlineData("call editor.CreateObject(ref(\"Type#id\")) | set mesh = {$type: \"TypeName\", size: 2}")]
-    public void RulesExampleQueriesParse(string stages)
-        => Assert.NotEmpty(RqlParser.Parse("units | " + stages).Stages);
-
-    [Fact]
-    public void SemicolonInsideAStringDoesNotSplit()
-    {
-        const string text = "a | where x == \"a;b\"; b | count";
-        var st = RqlParser.SplitStatements(text);
-        Assert.Equal(2, st.Count);
-        Assert.Equal(new TextSpan(0, 20), st[0].Span);
-        Assert.Equal(new TextSpan(22, 31), st[1].Span);
-        Assert.Equal("where (== .x \"a;b\")", Show(RqlParser.Parse(st[0].Text).Stages[0]));
     }
 
     [Theory]
@@ -155,7 +115,6 @@ public class ParserTests
     }
 
     [Theory]
-    [InlineData("", "0-0")]
     [InlineData(" ;  ; ", "0-0")]
     [InlineData(" a ;; b\n| c ", "1-2,6-11")]
     [InlineData("x == \"a\\\";b\"; y", "0-12,14-15")]

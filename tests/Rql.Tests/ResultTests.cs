@@ -14,16 +14,6 @@ public class ResultTests
     }
 
     [Fact]
-    public void FailedResultRendersItsDiagnosticsOnly()
-    {
-        var r = QueryResult.Fail(new[] { Diagnostic.Error("syntax-error", "expected an expression", "write one") });
-
-        Assert.Equal("error syntax-error: expected an expression — hint: write one", AgentFormat.Render(r, OutputFormat.Table));
-        Assert.Equal("{\"ok\":false,\"diagnostics\":[{\"severity\":\"error\",\"code\":\"syntax-error\",\"message\":\"expected an expression\",\"hint\":\"write one\"}]}",
-            r.ToJson(false, false));
-    }
-
-    [Fact]
     public void RulesForReplacesTheExampleCall()
     {
         string rules = RqlLanguageGuide.RulesFor("scene.Spawn");

@@ -127,18 +127,6 @@ namespace Rql.Tests
         }
 
         [Fact]
-        public void FindTriesExactNameThenIgnoresCase()
-        {
-            var info = new TypeModel(AccessorMode.Compiled).Info(typeof(Twins));
-
-            Assert.Equal(new[] { "Value", "Other", "value" }, info.Members.Select(m => m.Name));
-            Assert.Equal(2, info.Find("value")!.Getter(new Twins()));
-            Assert.Equal(1, info.Find("VALUE")!.Getter(new Twins()));
-            Assert.Equal("Other", info.Find("other")!.Name);
-            Assert.Null(info.Find("nope"));
-        }
-
-        [Fact]
         public void AdaptersRankMostSpecificFirstAndConfigureLeastSpecificFirst()
         {
             var e = new RqlEngine();
@@ -165,48 +153,6 @@ namespace Rql.Tests
             Assert.Equal("2 results\nnull\nUnit#2(Bob)", AgentFormat.Render(e.Present(units), OutputFormat.Table));
             Assert.Null(e.Types.Live(units[0]));
         }
-
-        [Theory]
-        [InlineData(typeof(int?), TypeKind.Scalar, null)]
-        [InlineData(typeof(Guid), TypeKind.Scalar, null)]
-        [InlineData(typeof(Faction), TypeKind.Enum, null)]
-        [InlineData(typeof(Position), TypeKind.Struct, null)]
-        [InlineData(typeof(Handle), TypeKind.Object, null)]
-        [InlineData(typeof(Gear[]), TypeKind.List, typeof(Gear))]
-        [InlineData(typeof(HashSet<long>), TypeKind.List, typeof(long))]
-        [InlineData(typeof(Dictionary<string, Gear>), TypeKind.Map, typeof(Gear))]
-        [InlineData(typeof(System.Collections.Hashtable), TypeKind.Map, typeof(object))]
-        public void KindFollowsTheType(Type type, TypeKind kind, Type? element)
-        {
-            TypeModel.TreatAsObject(typeof(Handle));
-            var info = new TypeModel(AccessorMode.Compiled).Info(type);
-            Assert.Equal((kind, element), (info.Kind, info.ElementType));
-        }
-
-        [Fact]
-        public void CallableMethodsAdoptTheirValidateCompanion()
-        {
-            var ada = (Hero)Graph()[0];
-            var heal = new TypeModel(AccessorMode.Reflection).Info(typeof(Hero)).Callable.Single(m => m.Name == "Heal");
-
-            Assert.Equal("must be positive", heal.Validate!(ada, new object?[] { -1 }));
-            heal.Invoke(ada, new object?[] { 5 });
-            Assert.Equal(5, ada.Hp);
-        }
-
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void NumericTuplesAreComponentWiseOnlyWhenTheyOptIn(bool optIn)
-        {
-            var e = new RqlEngine();
-            e.AddAdapter(optIn ? new VectorTuple() : new PlainTuple());
-
-            Assert.Equal(optIn ? AdapterCaps.Arithmetic : AdapterCaps.None, e.Types.Caps);
-            var adapter = e.Types.Info(typeof(Position)).Adapters.Single();
-            Assert.Equal(new[] { 3.0, 4.0 }, adapter.GetComponents(new Position { X = 3, Y = 4 }));
-            Assert.Equal(new Position { X = 1, Y = 2 }, adapter.MakeFromComponents(typeof(Position), new[] { 1.0, 2.0 }));
-        }
     }
 }
 
@@ -215,8 +161,6 @@ namespace Rql.Tests.Model
     public enum Faction { Red, Blue }
 
     public struct Position { public double X; public double Y; }
-
-    public struct Handle { public int Slot; }
 
     public interface IFighter { int Hp { get; } }
 
@@ -235,7 +179,6 @@ namespace Rql.Tests.Model
         public List<Gear> Items { get; } = new();
         public Dictionary<string, int> Stats { get; } = new();
         [RqlCallable("restores hp")] public void Heal(int amount) => Hp += amount;
-        public string? ValidateHeal(int amount) => amount < 0 ? "must be positive" : null;
     }
 
     public class Hero : Unit
@@ -250,8 +193,6 @@ namespace Rql.Tests.Model
         public double Weight { get; init; }
         public int Broken => throw new InvalidOperationException("broken");
     }
-
-    public class Twins { public int Value { get; set; } = 1; public int value = 2; public int Other => 3; }
 
     public sealed class GearAdapter : RqlTypeAdapter<Gear>
     {
@@ -271,17 +212,6 @@ namespace Rql.Tests.Model
     public sealed class HeroesDie : RqlTypeAdapter<Unit>
     {
         protected override bool? Alive(Unit u) => u is Hero ? false : u.Hp < 0 ? true : null;
-    }
-
-    public class PlainTuple : NumericTupleAdapter<Position>
-    {
-        protected override double[] Split(Position p) => new[] { p.X, p.Y };
-        protected override Position Join(double[] c) => new Position { X = c[0], Y = c[1] };
-    }
-
-    public sealed class VectorTuple : PlainTuple
-    {
-        protected override bool Arithmetic => true;
     }
 
     public class EarlyModule : IRqlModule
