@@ -172,6 +172,21 @@ public class PipelineTests
     }
 
     [Fact]
+    public void RefGivesBackTheLiveObjectForAnIdAndAHandle()
+    {
+        var ada = new Model.Unit { Id = 3, Name = "Ada" };
+        var engine = new RqlEngine().AddSource("units", () => _units).AddSource("army", () => new List<Model.Unit> { ada });
+        var handle = (string)engine.Execute("units | first 1 | select $ref").Rows[0][0]!;
+
+        var live = engine.EvaluateLive($"[ref(\"Unit#3\"), ref(\"{handle}\")]", out var diagnostics);
+
+        Assert.Empty(diagnostics);
+        Assert.StartsWith("PipeUnit@", handle);
+        Assert.Same(ada, live[0]);
+        Assert.Same(_units[0], live[1]);
+    }
+
+    [Fact]
     public void SeveralStatementsGiveSeveralBlocks()
     {
         var r = Engine().Execute("units | count; units | first 1 | select name");
