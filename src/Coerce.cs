@@ -275,11 +275,8 @@ internal static class Coerce
             if (key == "$type") continue;
             var m = info.Find(key);
             if (m is null)
-            {
-                var close = Suggest.Closest(key, info.Members.Select(a => a.Name).ToList(), 1);
-                return Fail(out why, $"{Name(type)} has no member '{key}'" + (close.Count > 0 ? $" (did you mean '{close[0]}'?)" : ""));
-            }
-            if (!m.CanWrite || m.IsDefined(typeof(RqlReadOnlyAttribute)) || k.WritePolicy?.Invoke(type, m) == false)
+                return Fail(out why, $"{Name(type)} has no member '{key}'" + Suggest.TypeNameHint(key, info.Members.Select(a => a.Name).ToList()));
+            if (!m.CanWrite || k.WritePolicy?.Invoke(type, m) == false)
                 throw new RqlException("permission-denied", $"'{m.Name}' of {Name(type)} may not be written", null, null);
             // The member's present value is the outer of a nested literal, so {transform: {x: 1}} fills the
             // transform in place.

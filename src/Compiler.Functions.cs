@@ -292,14 +292,12 @@ internal sealed partial class Compiler
             || (dotted is not null && c.On is PathExpr { On: null } p && p.Segments[0].Kind == SegmentKind.Name && MatchSource(_x.Engine, p.Segments, out _) is null);
         var hosts = _x.Engine.Functions.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList();
         var name = function ? dotted ?? c.Name : c.Name;
-        var close = function
-            ? Suggest.Closest(name, Builtins.Keys.Concat(hosts).ToList(), 3)
+        var hint = function
+            ? "functions: " + string.Join(" ", Builtins.Keys) + (hosts.Count > 0 ? "; host functions: " + string.Join(" ", hosts) : "")
+                + Suggest.TypeNameHint(name, Builtins.Keys.Concat(hosts).ToList())
             // A method may also be a misspelt host function written on a namespace: a.b.fn(…).
-            : Suggest.Closest(name, VectorNames.Concat(ListMethods).ToList(), 3).Concat(dotted is null ? [] : Suggest.Closest(dotted, hosts, 3)).ToList();
-        var hint = (close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "? " : "")
-            + (function
-                ? "functions: " + string.Join(" ", Builtins.Keys) + (hosts.Count > 0 ? "; host functions: " + string.Join(" ", hosts) : "")
-                : "methods: " + string.Join(" ", ListMethods) + " (lists), " + string.Join(" ", VectorNames) + " (vectors)");
+            : "methods: " + string.Join(" ", ListMethods) + " (lists), " + string.Join(" ", VectorNames) + " (vectors)"
+                + Suggest.TypeNameHint(name, VectorNames.Concat(ListMethods).ToList()) + (dotted is null ? "" : Suggest.TypeNameHint(dotted, hosts));
         return new RqlException("unknown-function", function ? $"no function '{name}'" : $"no method '{name}'", c.Span, hint);
     }
 }

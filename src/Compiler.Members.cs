@@ -91,13 +91,14 @@ internal sealed partial class Compiler
         _ => throw new RqlException("member-unknown", "no meta member $" + s.Name, s.Span, MetaList),
     };
 
-    private static object ReadSource(Exec x, SourceRegistration reg)
+    /// <summary>The live value of a registered source; a getter that throws gives an error value naming the source.</summary>
+    internal static object ReadSource(Exec x, SourceRegistration reg)
     {
         object? v;
         try { v = reg.Getter(); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            return new RqlError("getter-threw", $"source '{reg.Name}' threw {ex.GetType().Name}: {ex.Message}");
+            return new RqlError("getter-threw", $"the source '{reg.Name}' threw {ex.GetType().Name}: {ex.Message}");
         }
         return x.Types.Live(v)!;
     }
@@ -394,9 +395,7 @@ internal sealed partial class Compiler
     internal static RqlException UnknownSource(RqlEngine engine, string name, TextSpan? span)
     {
         var names = engine.Sources.Keys.ToList();
-        var close = Suggest.Closest(name, names, 3);
-        var hint = (close.Count > 0 ? "did you mean " + string.Join(" / ", close) + "? " : "")
-            + (names.Count > 0 ? "sources: " + string.Join(", ", names) : "no sources are registered");
+        var hint = names.Count > 0 ? "sources: " + string.Join(", ", names) + Suggest.TypeNameHint(name, names) : "no sources are registered";
         return new RqlException("unknown-source", $"no source named '{name}'", span, hint);
     }
 

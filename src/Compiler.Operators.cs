@@ -126,9 +126,8 @@ internal sealed partial class Compiler
         var known = KnownTypeNames();
         if (!known.Contains(typeName))
         {
-            var listed = Suggest.BySimilarity(typeName, known);
             throw new RqlException("unknown-type", $"no known type is named '{typeName}'", o.Args[1].Span,
-                (listed.Count == 0 ? "no types are known from the sources" : "known types: " + string.Join(" ", listed.Take(Suggest.MaxListed)))
+                (known.Count == 0 ? "no types are known from the sources" : Suggest.MemberList(Suggest.BySimilarity(typeName, known)).Replace("members:", "known types:"))
                 + Suggest.TypeNameHint(typeName, known) + "; $type gives an item's type name");
         }
         var site = new IsSite(typeName, o.Span);

@@ -70,6 +70,7 @@ internal sealed partial class Compiler
         v is string s ? "the text \"" + s + "\""
         : V.IsNumber(v) ? "the number " + ToText(v)
         : v is bool b ? (b ? "true" : "false")
+        : v is ObjectValue ? "an object literal"
         : V.IsList(v) ? "a list"
         : V.Describe(v);
 

@@ -64,30 +64,21 @@ internal sealed partial class Pipeline
             }
             calls.Add(new PlannedCall(target, method, bound, new MutationRecord(item, target, null, null, null, method, null, bound)));
         }
-        var batch = calls.Select(c => c.Record).ToList();
-        ValidateBatch(batch);
-
         var results = new object?[calls.Count];
-        if (!_x.Options.DryRun && batch.Count > 0)
+        Commit(calls.Select(c => c.Record).ToList(), k =>
         {
-            var policy = _x.Engine.Mutations;
-            policy.BeforeWrite?.Invoke(batch);
-            for (int k = 0; k < calls.Count; k++)
+            try
             {
-                try
-                {
-                    results[k] = calls[k].Method.Invoke(calls[k].Target, calls[k].Args);
-                }
-                catch (Exception ex) when (ex is not OutOfMemoryException)
-                {
-                    // A call cannot be taken back: say how many ran, so the caller goes on from there.
-                    throw new RqlException("call-failed",
-                        $"{calls[k].Method.Name} on {Who(calls[k].Target)} threw {ex.GetType().Name}: {ex.Message}; it was call {k + 1} of {calls.Count}, and the {k} call(s) before it ran and stay done",
-                        call.Span, k > 0 ? $"do not repeat the calls that ran: fix the cause, then go on with … | skip {k} | call …" : "fix the cause, then repeat the change");
-                }
+                results[k] = calls[k].Method.Invoke(calls[k].Target, calls[k].Args);
             }
-            policy.Committed?.Invoke(batch);
-        }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                // A call cannot be taken back: say how many ran, so the caller goes on from there.
+                throw new RqlException("call-failed",
+                    $"{calls[k].Method.Name} on {Who(calls[k].Target)} threw {ex.GetType().Name}: {ex.Message}; it was call {k + 1} of {calls.Count}, and the {k} call(s) before it ran and stay done",
+                    call.Span, k > 0 ? $"do not repeat the calls that ran: fix the cause, then go on with … | skip {k} | call …" : "fix the cause, then repeat the change");
+            }
+        });
 
         var rows = new List<object?[]>();
         for (int k = 0; k < calls.Count; k++)

@@ -80,14 +80,21 @@ internal sealed partial class Pipeline
 
     private static string Verb(Stage stage) => stage is SetStage ? "set" : "call";
 
-    /// <summary>The host's check over the whole planned batch, the last one before anything is changed.</summary>
-    private void ValidateBatch(List<MutationRecord> batch)
+    /// <summary>The host's check over the whole planned batch, the last one before anything is changed; then, unless
+    /// this is a dry run, BeforeWrite, each planned write or call in order (<paramref name="step"/>), and Committed.</summary>
+    private void Commit(List<MutationRecord> batch, Action<int> step)
     {
-        if (batch.Count > 0 && _x.Engine.Mutations.ValidateBatch?.Invoke(batch) is { } refusal)
+        if (batch.Count == 0) return;
+        var policy = _x.Engine.Mutations;
+        if (policy.ValidateBatch?.Invoke(batch) is { } refusal)
         {
             throw new RqlException("invalid-value", refusal + "; nothing was changed", null,
                 "the host refused this change as a whole; change what it names, or fewer items at once");
         }
+        if (_x.Options.DryRun) return;
+        policy.BeforeWrite?.Invoke(batch);
+        for (int k = 0; k < batch.Count; k++) step(k);
+        policy.Committed?.Invoke(batch);
     }
 
     /// <summary>The receipt table; its noun ("assignments", "calls") tells a truncated receipt apart from a

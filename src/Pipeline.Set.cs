@@ -89,37 +89,28 @@ internal sealed partial class Pipeline
                 unchanged += PlanWrite(slot, value, item, a.Target.Span, writes);
             }
         }
-        var batch = writes.Select(w => w.Record).ToList();
-        ValidateBatch(batch);
-
-        if (!_x.Options.DryRun && batch.Count > 0)
+        Commit(writes.Select(w => w.Record).ToList(), k =>
         {
-            var policy = _x.Engine.Mutations;
-            policy.BeforeWrite?.Invoke(batch);
-            for (int k = 0; k < writes.Count; k++)
+            try
             {
-                try
-                {
-                    writes[k].Slot.Write(writes[k].New);
-                }
-                catch (Exception ex) when (ex is not OutOfMemoryException)
-                {
-                    // All or nothing: what was already written goes back, last first, so a struct written
-                    // twice ends as it began.
-                    int lost = 0;
-                    for (int j = k - 1; j >= 0; j--)
-                    {
-                        try { writes[j].Slot.Write(writes[j].Old); }
-                        catch (Exception) { lost++; }
-                    }
-                    throw new RqlException("write-failed",
-                        $"setting {writes[k].Slot.Text} on {Who(writes[k].Record.Item)} threw {ex.GetType().Name}: {ex.Message}; "
-                        + (lost == 0 ? $"the {k} write(s) before it were undone, so nothing changed" : $"{lost} of the {k} write(s) before it could not be undone"),
-                        set.Span, "leave this item out (where …) or give it a value its setter takes, then repeat the change");
-                }
+                writes[k].Slot.Write(writes[k].New);
             }
-            policy.Committed?.Invoke(batch);
-        }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                // All or nothing: what was already written goes back, last first, so a struct written
+                // twice ends as it began.
+                int lost = 0;
+                for (int j = k - 1; j >= 0; j--)
+                {
+                    try { writes[j].Slot.Write(writes[j].Old); }
+                    catch (Exception) { lost++; }
+                }
+                throw new RqlException("write-failed",
+                    $"setting {writes[k].Slot.Text} on {Who(writes[k].Record.Item)} threw {ex.GetType().Name}: {ex.Message}; "
+                    + (lost == 0 ? $"the {k} write(s) before it were undone, so nothing changed" : $"{lost} of the {k} write(s) before it could not be undone"),
+                    set.Span, "leave this item out (where …) or give it a value its setter takes, then repeat the change");
+            }
+        });
 
         // A streamed map entry has no reference of its own: the object its map hangs off stands for it.
         var rows = writes.Select(w => new object?[] { w.Record.Item is MapEntry me ? RefCell(me.Origin?.Root) : RefCell(w.Record.Item), w.Slot.Text, w.Old, w.New }).ToList();
@@ -175,10 +166,6 @@ internal sealed partial class Pipeline
                 "leave this member, or the items whose getter fails, out of the change");
         }
     }
-
-    /// <summary>A value in a message: numbers, flags and names as themselves, anything else by its kind.</summary>
-    private static string Shown(object? v) => v is ObjectValue ? "an object literal" : V.IsList(v) ? "a list"
-        : v is not string && IsPlain(v) ? Compiler.ToText(v) : V.Describe(v);
 
     private string Who(object? item) => RefCell(item) ?? V.Describe(item);
 
@@ -301,7 +288,7 @@ internal sealed partial class Pipeline
         {
             if (!Coerce.TryTo(_x.Kernel, key, args[0], out var typed, out var error))
             {
-                throw new RqlException("type-mismatch", $"the key {Shown(key)} does not fit this map: {error}", null,
+                throw new RqlException("type-mismatch", $"{Compiler.What(key)} is no key of this map: {error}", null,
                     $"its keys are {TypeModel.FriendlyName(args[0])}");
             }
             key = typed;
@@ -321,7 +308,7 @@ internal sealed partial class Pipeline
         string owner = _x.Types.Info(ownerType).ShortName;
         if (slot.Member is { } m)
         {
-            if (!m.CanWrite || m.IsDefined(typeof(RqlReadOnlyAttribute)))
+            if (!m.CanWrite)
             {
                 throw new RqlException("permission-denied", $"{owner}.{m.Name} is read-only; nothing was changed", span,
                     $"read-only members cannot be set ({_x.Engine.SchemaTool} marks them ro); look for a method that changes it");
@@ -358,14 +345,14 @@ internal sealed partial class Pipeline
                 throw new RqlException("permission-denied", $"cannot set {slot.Text}: {ex.Message}; nothing was changed", span,
                     "leave the members that may not be written out of the literal");
             }
-            throw new RqlException("type-mismatch", $"cannot set {slot.Text} to {Shown(value)}: {why}", span,
+            throw new RqlException("type-mismatch", $"cannot set {slot.Text} to {Compiler.What(value)}: {why}", span,
                 $"{slot.Text} takes {TypeModel.FriendlyName(slot.ValueType)}");
         }
         var rejection = slot.Member?.Validate?.Invoke(slot.Holder, result)
             ?? (slot.Holder is IVirtualMap vm && slot.Key is string key ? vm.ValidateEntry(key, result) : null);
         if (rejection is not null)
         {
-            throw new RqlException("invalid-value", $"{slot.Text} = {Shown(result)} refused: {rejection}; nothing was changed", span,
+            throw new RqlException("invalid-value", $"{Compiler.What(result)} for {slot.Text} was refused: {rejection}; nothing was changed", span,
                 "give a value the host accepts");
         }
         return result;

@@ -52,15 +52,12 @@ internal sealed partial class Pipeline
     /// (not as an engine bug).</summary>
     private object? ReadSource(SourceRegistration reg, TextSpan? span)
     {
-        try
+        var value = Compiler.ReadSource(_x, reg);
+        if (value is RqlError e)
         {
-            return _x.Types.Live(reg.Getter());
+            throw new RqlException(e.Code, e.Detail!, span, "the host could not give this source now; try again later or query another source");
         }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            throw new RqlException("getter-threw", $"the source '{reg.Name}' threw {ex.GetType().Name}: {ex.Message}", span,
-                "the host could not give this source now; try again later or query another source");
-        }
+        return value;
     }
 
     /// <summary>A source that came out as an error value fails the query with that error's code.</summary>

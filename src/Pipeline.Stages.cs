@@ -104,7 +104,7 @@ internal sealed partial class Pipeline
         {
             return (long)d;
         }
-        throw new RqlException("invalid-value", $"{what} takes a non-negative integer, got {(V.IsNumber(v) ? Compiler.ToText(v) : V.Describe(v))}",
+        throw new RqlException("invalid-value", $"{what} takes a non-negative integer, got {Compiler.What(v)}",
             expr.Span, $"write a whole number: {what} 10");
     }
 

@@ -213,7 +213,7 @@ public class PipelineTests
     [Theory]
     [InlineData("units | first -1", "invalid-value", "first takes a non-negative integer")]
     [InlineData("units | first \"2\"", "invalid-value", "first takes")]
-    [InlineData("unitz | count", "unknown-source", "did you mean units")]
+    [InlineData("unitz | count", "unknown-source", "did you mean 'units'")]
     [InlineData("units | t.nope(1)", "unknown-stage", "registered stages: t.times")]
     [InlineData("broken | count", "getter-threw", "InvalidOperationException: off")]
     public void QueryFaultsFailWithTheirOwnCode(string query, string code, string text)
