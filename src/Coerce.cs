@@ -300,7 +300,7 @@ internal static class Coerce
 
     /// <summary>The known, constructible type that <c>$type</c> names (by its short name, name or full name) and
     /// that is a <paramref name="target"/>: the types reachable from the target (its derived classes among them) and
-    /// the types the model has described for this engine's sources.</summary>
+    /// every type the model has described so far.</summary>
     private static Type? FindType(TypeModel model, string name, Type target) =>
         Describe.Reachable(model, new[] { target }, 1000).Concat(model.KnownTypes).FirstOrDefault(t =>
             (model.Info(t).ShortName == name || t.Name == name || t.FullName == name)

@@ -112,7 +112,7 @@ internal sealed partial class Compiler
         {
             case null:
                 return null;
-            case Missing or Unknown or RqlError:
+            case Missing or RqlError:
                 return owner;
             case RowValue row:
                 int c = ColumnOf(row.Columns, name);
@@ -216,18 +216,13 @@ internal sealed partial class Compiler
         return v is null || v is string || v.GetType().IsValueType ? v : x.Types.Live(v);
     }
 
-    /// <summary>A shallow copy: Clone() of an ICloneable (arrays too), a new list of the same type for other
-    /// lists, else the value itself.</summary>
+    /// <summary>A shallow copy: Clone() of an ICloneable (arrays too), a new list of the same type made from the
+    /// old for other lists, else the value itself.</summary>
     private static object? Copy(object? v)
     {
         if (v is null || v is string || v.GetType().IsValueType) return v;
         if (v is ICloneable c) return c.Clone();
-        if (V.IsList(v))
-        {
-            try { return Activator.CreateInstance(v.GetType(), v); }
-            catch (Exception ex) when (ex is not OutOfMemoryException) { return new List<object?>(V.Iterate(v)); }
-        }
-        return v;
+        return V.IsList(v) ? Activator.CreateInstance(v.GetType(), v) : v;
     }
 
     /// <summary>A map entry by key, the key first converted to the map's key type (so text meets an enum key

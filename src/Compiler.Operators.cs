@@ -71,7 +71,7 @@ internal sealed partial class Compiler
     }
 
     /// <summary>Missing (a map entry that is not there, a member this type lacks) compares as null.</summary>
-    private static object? Nullish(object? v) => v is Missing or Unknown ? null : v;
+    private static object? Nullish(object? v) => v is Missing ? null : v;
 
     private static object EqualOp(Exec x, object? l, object? r, bool negate)
     {

@@ -33,7 +33,8 @@ public sealed class Segment
     public string Name { get; }
     /// <summary>The index expression of an <see cref="SegmentKind.Index"/> step.</summary>
     public Expr? Index { get; init; }
-    /// <summary>True for a step written <c>?.name</c>: a null owner gives null instead of a miss.</summary>
+    /// <summary>True for a step written <c>?.name</c>. A null owner gives null either way; a guarded step ends a
+    /// dotted source or function name.</summary>
     public bool Guarded { get; init; }
     public TextSpan Span { get; init; }
 }

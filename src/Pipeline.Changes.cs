@@ -3,7 +3,8 @@ namespace Rql.Execution;
 /// <summary>The change stages: set and call.</summary>
 internal sealed partial class Pipeline
 {
-    /// <summary>In a change, a statement that does not end with set or call: the syntax-error to report, else null.</summary>
+    /// <summary>The syntax-error to report for set or call before the last stage (in a read or a change), or for a change
+    /// that does not end with set or call; else null.</summary>
     public static RqlException? MutationWithoutWrite(QueryPlan plan, QueryOptions options)
     {
         var stages = plan.Stages;
@@ -119,7 +120,7 @@ internal sealed partial class Pipeline
             throw new RqlException(e.Code, $"{what} is an error value{(e.Detail is null ? "" : ": " + e.Detail)}; nothing was changed", span,
                 "fix the expression; nothing is written while any value fails");
         }
-        if (value is Missing or Unknown)
+        if (value is Missing)
         {
             throw new RqlException("invalid-value", $"{what} is missing on {Who(_x.Current)}; nothing was changed", span,
                 "a member this item's type lacks reads as missing: filter the items first (where has(m)) or use a default (has(m) ? m : 0)");

@@ -200,7 +200,7 @@ internal sealed partial class Pipeline
         string text = "";
         for (int i = start; ; i++)
         {
-            if (holder is null or Missing or Unknown or RqlError)
+            if (holder is null or Missing or RqlError)
             {
                 throw new RqlException("invalid-value", $"{(text.Length > 0 ? text : "the item")} is {V.Describe(holder)} on {Who(item)}, so nothing under it can be set", path.Span,
                     "filter those items out first: where " + (text.Length > 0 ? text : "$") + " != null");

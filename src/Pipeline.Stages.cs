@@ -48,13 +48,11 @@ internal sealed partial class Pipeline
                 long depth = r.MaxDepth is null ? _x.Engine.Defaults.DefaultRecurseDepth : NonNegative(r.MaxDepth, "max-depth");
                 return Recurse(input, via, (int)Math.Min(depth, _x.MaxDepth));
             }
-            case GenericStage g:
-                columns = null;
-                return Extension(input, g);
             default:
-                // set and call end a change and are taken off before the chain is built, so one here stands mid-plan.
-                throw new RqlException("syntax-error", "set and call can only end a change", stages[i].Span,
-                    "end the statement with set or call; run what follows it as a statement of its own");
+                // set and call are refused anywhere but at the end, where they are taken off before the chain is
+                // built, so what is left is an extension stage.
+                columns = null;
+                return Extension(input, (GenericStage)stages[i]);
         }
     }
 
@@ -95,7 +93,8 @@ internal sealed partial class Pipeline
     private object?[] ValuesOf(Eval[] evals) => Array.ConvertAll(evals, e => (object?)e(_x));
 
     /// <summary>Evaluates first / skip / max-depth N, which must be a non-negative integer; no item is current and
-    /// <c>$count</c> is the number of items entering the stage.</summary>
+    /// <c>$count</c> is the count it is given: the items entering first or skip when the plan reads <c>$count</c>,
+    /// else -1 (always for max-depth).</summary>
     private long NonNegative(Expr expr, string what, long count = -1)
     {
         Enter(new Item(null, null, 0), 0, count);
@@ -137,8 +136,8 @@ internal sealed partial class Pipeline
         }
     }
 
-    /// <summary>A stable sort; with <paramref name="top"/> only that many items are kept while reading, ties in input
-    /// order, which gives the same rows as the full sort.</summary>
+    /// <summary>A stable sort; with <paramref name="top"/> at most twice that many items are held while reading and
+    /// only the top ones come out, ties in input order, which gives the same rows as the full sort.</summary>
     private IEnumerable<Item> Sort(IEnumerable<Item> input, Eval[] keys, SortComparer comparer, long? top)
     {
         var rows = new List<(object?[] Keys, Item It)>();
@@ -366,12 +365,7 @@ internal sealed partial class Pipeline
 
         static IEnumerable<Item> Handled(StageHandler handler, IEnumerable<Item> input, List<ArgEvaluator> args, Dictionary<string, ArgEvaluator> named)
         {
-            var output = handler(input.Select(it => it.Value), args, named);
-            if (output is null)
-            {
-                yield break;
-            }
-            foreach (var v in output)
+            foreach (var v in handler(input.Select(it => it.Value), args, named))
             {
                 yield return new Item(v, null, 0);
             }

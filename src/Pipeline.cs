@@ -70,7 +70,7 @@ internal sealed partial class Pipeline
         }
     }
 
-    /// <summary>Resolves the source and chains the read stages over it (nothing is read yet); a final set or call
+    /// <summary>Reads the source value and chains the read stages over its items (read lazily); a final set or call
     /// is returned apart, with the row columns in force and the last read stage.</summary>
     private (IEnumerable<Item> Stream, Stage? Change, string[]? Columns, Stage? Last) Build()
     {
@@ -164,17 +164,8 @@ internal sealed partial class Pipeline
         {
             SiteWarnings();
         }
-        foreach (var d in _x.Diagnostics)
-        {
-            if (!res.Diagnostics.Contains(d))
-            {
-                res.Diagnostics.Add(d);
-            }
-        }
-        if (res.CellErrors.Count == 0)
-        {
-            res.CellErrors = _x.CellErrors.ToList();
-        }
+        res.Diagnostics.AddRange(_x.Diagnostics);
+        res.CellErrors = _x.CellErrors.ToList();
         return res;
     }
 

@@ -53,7 +53,7 @@ public sealed class QueryResult
     /// <summary>How many assignments left their value as it was (and are not listed in the receipt).</summary>
     public int? Unchanged { get; set; }
     public List<Diagnostic> Diagnostics { get; } = [];
-    /// <summary>The cells that could not be read, by row and column.</summary>
+    /// <summary>The errors of the first cells that could not be read (three at most), as code and detail.</summary>
     public List<string> CellErrors { get; set; } = [];
     public IReadOnlyList<StatementResult>? Statements { get; set; }
     public QueryStats Stats { get; } = new();

@@ -117,7 +117,6 @@ public sealed partial class TypeModel
     private List<MemberAccessor> ReflectedMembers(Type t)
     {
         var members = new List<MemberAccessor>();
-        if (t.ContainsGenericParameters) return members;   // an open generic has nothing to read
         foreach (var level in Levels(t))
         {
             var declared = level.GetProperties(DeclaredPublic)
@@ -127,7 +126,7 @@ public sealed partial class TypeModel
             foreach (var m in declared)
             {
                 var type = m is PropertyInfo p ? p.PropertyType : ((FieldInfo)m).FieldType;
-                if (!Readable(type) || m.IsDefined(typeof(RqlIgnoreAttribute)) || IsExcluded(type)) continue;
+                if (m.IsDefined(typeof(RqlIgnoreAttribute)) || IsExcluded(type)) continue;
                 var slot = members.FindIndex(x => x.Name == m.Name);
                 if (slot >= 0) members[slot] = Reflected(m, type, members[slot].Order);
                 else members.Add(Reflected(m, type, members.Count));
@@ -138,9 +137,6 @@ public sealed partial class TypeModel
 
     private static IEnumerable<FieldInfo> PublicFields(Type level)
         => level.GetFields(DeclaredPublic).OrderBy(f => f.MetadataToken);
-
-    // By-ref, pointer and ref-struct values cannot be boxed into an object.
-    private static bool Readable(Type type) => !type.IsByRef && !type.IsPointer && !type.IsByRefLike;
 
     private bool IsExcluded(Type type)
     {
@@ -170,7 +166,7 @@ public sealed partial class TypeModel
         members.RemoveAll(m => m.Member is FieldInfo f && !include(f));
         foreach (var f in Levels(t).SelectMany(PublicFields))
         {
-            if (!include(f) || !Readable(f.FieldType) || f.IsDefined(typeof(RqlIgnoreAttribute)) || IsExcluded(f.FieldType)
+            if (!include(f) || f.IsDefined(typeof(RqlIgnoreAttribute)) || IsExcluded(f.FieldType)
                 || members.Any(m => m.Name == f.Name)) continue;
             members.Add(Reflected(f, f.FieldType, members.Count == 0 ? 0 : members.Max(m => m.Order) + 1));
         }

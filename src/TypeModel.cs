@@ -14,9 +14,6 @@ public sealed partial class TypeModel
     private readonly AdapterRegistry _registry = new();
     // Finished infos only: readers on other threads never see one mid-population.
     private readonly ConcurrentDictionary<Type, TypeInfo> _infos = new();
-    // Infos this thread is populating under _gate, so a type reached again while it is built
-    // (an adapter asking for it) gets the partial info instead of recursing without end.
-    private readonly Dictionary<Type, TypeInfo> _building = new();
     private readonly object _gate = new();
     private readonly List<Func<Type, bool>> _excluded = new();
     private Func<Type, string>? _typeDisplayName;
@@ -61,20 +58,15 @@ public sealed partial class TypeModel
         if (_infos.TryGetValue(type, out var info)) return info;
         lock (_gate)
         {
-            if (_infos.TryGetValue(type, out info) || _building.TryGetValue(type, out info)) return info;
+            if (_infos.TryGetValue(type, out info)) return info;
             info = new TypeInfo(type);
-            _building[type] = info;
-            try
-            {
-                Populate(info);
-                _infos[type] = info;
-            }
-            finally { _building.Remove(type); }
+            Populate(info);
+            _infos[type] = info;
             return info;
         }
     }
 
-    /// <summary>The types this model has described so far: what the engine's queries have reached.</summary>
+    /// <summary>The types this model has described so far, for any engine that uses it.</summary>
     internal IEnumerable<Type> KnownTypes => _infos.Keys;
 
     /// <summary>The shared model's info, for helpers that hold no model.</summary>
