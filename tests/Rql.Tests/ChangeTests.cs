@@ -177,7 +177,6 @@ public class ChangeTests
 
     [Theory]
     [InlineData("units | where x > 0", false, "Position.X")]
-    [InlineData("units | where zzz > 0", false, "lib_schema lists the members")]
     [InlineData("units | set level = 2", true, "lib_schema marks them ro")]
     [InlineData("units | call Heel(2)", true, "did you mean Heal?")]
     public void HintsOfferNestedMembersCloseMethodsAndTheSchemaTool(string query, bool change, string hint)

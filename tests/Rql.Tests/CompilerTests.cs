@@ -146,7 +146,7 @@ public class CompilerTests
     public void FaultsAreReported(string text, string expected) => Assert.Contains(expected, Fails(text));
 
     [Theory]
-    [InlineData("ship | where nmae == \"x\"", "member-unknown", "did you mean Name?")]
+    [InlineData("ship | where nmae == \"x\"", "member-unknown", "did you mean Name?; the schema tool lists the members")]
     [InlineData("ship | where type == \"x\"", "member-unknown", "did you mean $type")]
     [InlineData("ship | where $ is Shp", "unknown-type", "did you mean 'Ship'?")]
     [InlineData("ship | where name", "type-mismatch", "compare it")]
