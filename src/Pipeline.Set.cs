@@ -145,7 +145,7 @@ internal sealed partial class Pipeline
             return same;
         }
         var coerced = CheckWrite(slot, value, old, span);
-        if (Compiler.Equal(_x.Kernel, old, coerced) == true) return 1;
+        if (_x.Kernel.Equal(old, coerced) == true) return 1;
         var owners = new List<object?>();
         for (var s = slot; s is not null; s = s.Parent) owners.Add(s.Holder);
         writes.Add(new PlannedWrite(slot, old, coerced, new MutationRecord(item, slot.Holder, slot.Text, old, coerced, null, owners)));

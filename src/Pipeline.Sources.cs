@@ -86,8 +86,7 @@ internal sealed partial class Pipeline
             {
                 _x.Visit();
                 // A destroyed object is absent, as a destroyed source value is: it does not stream.
-                if (e.Value is not null && _x.Types.IsDead(e.Value)) continue;
-                yield return new Item(new MapEntry(e.Key, e.Value, from), root?.Key(e.Key), 0);
+                if (e.Value is null || !_x.Types.IsDead(e.Value)) yield return new Item(new MapEntry(e.Key, e.Value, from), root?.Key(e.Key), 0);
             }
         }
         else if (info.IsList)
