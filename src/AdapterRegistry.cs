@@ -32,10 +32,10 @@ internal sealed class AdapterRegistry {
             _adapters.Add(adapter);
             // Caps is only ever widened; an adapter's capabilities stay in the union once added.
             Caps |= adapter.Caps;
+            // Cleared under the lock that resolutions store under, so none running at the same
+            // time can cache a list without the new adapter after the clear.
+            _byType.Clear(); // cached resolutions are stale now
         }
-        // The cache is cleared after the lock is released, so a resolution running at the same
-        // time may cache a list without the new adapter.
-        _byType.Clear(); // cached resolutions are stale now
     }
 
     /// <summary>The adapters that apply to a type, best first - cached per type. RQL's own value types
@@ -43,7 +43,8 @@ internal sealed class AdapterRegistry {
     public RqlTypeAdapter[] For(Type type) {
         // Checking the count first keeps the no-adapter case free of dictionary lookups.
         if (_adapters.Count == 0 || Internal.Contains(type)) return Array.Empty<RqlTypeAdapter>();
-        return _byType.GetOrAdd(type, Resolve);
+        if (_byType.TryGetValue(type, out var cached)) return cached;
+        lock (_adapters) return _byType.GetOrAdd(type, Resolve);
     }
 
     private RqlTypeAdapter[] Resolve(Type type) {

@@ -100,7 +100,7 @@ internal static class EnumNames
             ulong bits = 0;
             foreach (var part in s.Split(','))
             {
-                var r = ResolveName(type, e, part.Trim(), aliases);
+                var r = Compute(type, part, aliases);
                 // The first part that is not found or is ambiguous rejects the whole list.
                 if (r.Outcome != Outcome.Found) return r;
                 bits |= ToBits(r.Value!);
@@ -220,13 +220,13 @@ internal static class EnumNames
                ?? Step(e, null, tail, StringComparison.OrdinalIgnoreCase, prefix: true);
     }
 
-    /// <summary>The real names without their ordinal prefix ('08_InProgress' → 'InProgress') — for the prefix matcher only; only spellings with an underscore qualify.</summary>
+    /// <summary>The real names without their ordinal prefix ('08_InProgress' → 'InProgress') — for the prefix matcher only; only spellings with digits before their first underscore qualify.</summary>
     private static string? WithoutPrefix(string name)
     {
         int i = name.IndexOf('_');
         // An underscore at the start or end gives no unprefixed form, e.g. "_X" or "X_" return
-        // null.
-        return i > 0 && i < name.Length - 1 ? name.Substring(i + 1) : null;
+        // null, and neither does a word before it ("Not_Deleted").
+        return i > 0 && i < name.Length - 1 && name.Take(i).All(char.IsAsciiDigit) ? name.Substring(i + 1) : null;
     }
 
     private static ulong ToBits(object e)
