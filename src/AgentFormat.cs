@@ -263,7 +263,7 @@ public static class AgentFormat
             {
                 // Reads the source's current value only to name its runtime type; a throwing or
                 // null getter shows "?".
-                object? current; try { current = s.Getter(); } catch { current = null; }   // resting probe
+                object? current; try { current = s.Getter(); } catch { current = null; }
                 sb.Append("  ").Append(s.Name).Append(": ").Append(current == null ? "?" : SourceTypeName(engine, current.GetType()));
                 if (s.Description != null) sb.Append(" — ").Append(s.Description);
                 sb.Append('\n');

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace Rql.Execution;
 
 /// <summary>
-/// The one place live values become data (principle 2). Atoms become JSON;
+/// The one place live values become data. Atoms become JSON;
 /// anything else becomes a <b>reference</b> — an opaque token to pass back
 /// as <c>$ref</c>.
 /// </summary>
@@ -43,7 +43,7 @@ internal sealed class Encoder
     {
         // `total` is the WORK COUNT — how many records the plan moved — so a
         // caller who did not select the id can still say "which 12 tasks"
-        // without selecting name (mutations, v0.2 dogfood).
+        // without selecting name.
         var res = new QueryResult { Ok = true, Kind = ResultKind.Table, Columns = columns.ToList(), Rows = [], Receipt = receipt is not null };
         // Running estimate in characters of serialized JSON, not exact bytes; a null cell counts 4
         // for "null", plus one per column for separators.
@@ -97,7 +97,7 @@ internal sealed class Encoder
     public JsonNode? Encode(object? v, int depth = 0)
     {
         // Checked before adapters, so no adapter ever sees a disposed value.
-        if (v is not null && _x.Types.IsDead(v)) return null;  // a disposed live object IS absence (obj-dispose, v0.5)
+        if (v is not null && _x.Types.IsDead(v)) return null;  // a disposed live object IS absence
         // Host adapters first (registry, cap-gated): try each adapter whose
         // type matches; a null return falls through to the generic encoder.
         if (v is not null && (_x.Types.Caps & AdapterCaps.Encode) != 0)
@@ -145,7 +145,7 @@ internal sealed class Encoder
             case Guid g: return JsonValue.Create(g.ToString());
             // Rows and entries have no cycle guard of their own and rely on nested collections
             // hitting Open.
-            case RowValue r:                       // compose result: named shape (§11)
+            case RowValue r:                       // compose result: named shape
             {
                 var o = new JsonObject();
                 for (int i = 0; i < r.Columns.Length; i++) o[r.Columns[i]] = Encode(r.Values[i], depth + 1);
@@ -155,7 +155,7 @@ internal sealed class Encoder
         }
 
         // Not an atom, not a core collection: route by the host capability
-        // table (chain P3) — numeric, list- or map-likeness by the type's
+        // table — numeric, list- or map-likeness by the type's
         // verb axes.
         if (V.TryNumber(v, out var num)) return Number(num);
         var info = this._x.Types.Info(v.GetType());
@@ -206,8 +206,8 @@ internal sealed class Encoder
                 finally { this._open.Remove(v); }
             case TypeKind.Struct:
                 // Structs inline their declared fields — the host value's own
-                // definition, symmetric with request literals (t-structs A.3).
-                if (depth > 2) return JsonValue.Create("…");   // cycle cutoff (iteration-45)
+                // definition, symmetric with request literals.
+                if (depth > 2) return JsonValue.Create("…");   // cycle cutoff
                 {
                     var so = new JsonObject();
                     foreach (var sm in info.ImplicitMembers)
@@ -221,14 +221,14 @@ internal sealed class Encoder
                 }
             case TypeKind.Object:
                 // Host objects expand one level inline — the identified refs
-                // they carry FED THE AGENT A DEAD-END in every dogfood (slot
-                // Rq-embed); list naturalness applies at depth 0 (the level an
+                // they carry would leave the caller at a dead end; list naturalness
+                // applies at depth 0 (the level an
                 // object appears as a CELL), while inside an expanded object
                 // every scalar and member-bearing ref sits at depth ≥ 1.
                 // Objects without useful expansion or beyond the depth gate
                 // stay summaries.
                 if (v is not string and not RqlError and not Missing && info.IdMember is null
-                    && (info.DisplayMember is null || _expand > 0) && depth <= Math.Max(1, _expand))   // o-expansion: --expand N deepens by one
+                    && (info.DisplayMember is null || _expand > 0) && depth <= Math.Max(1, _expand))   // --expand N deepens by one
                     return Inline(v, info, depth);
                 // Anything with an identity or a name, or past the depth gate, becomes a $ref
                 // token.
@@ -260,12 +260,12 @@ internal sealed class Encoder
                 if (vi.IsObject)
                     obj[m.Name] = vi.IdMember is null && (vi.DisplayMember is null || this._expand > 0) && depth < Math.Max(1, this._expand) ? Inline(val, vi, depth + 1) : Summary(val, vi);
                 else
-                    obj[m.Name] = Encode(val, depth + 1);   // structs/primitive maps inline fully (t-structs A.3)
+                    obj[m.Name] = Encode(val, depth + 1);   // structs/primitive maps inline fully
                 continue;
             }
             // Null, string, error and missing values reach here and go through the normal atom
             // encoding.
-            obj[m.Name] = Encode(val, depth + 1);   // structs/primitive maps inline fully (t-structs A.3)
+            obj[m.Name] = Encode(val, depth + 1);
         }
         return obj;
     }
@@ -274,8 +274,8 @@ internal sealed class Encoder
     {
         // The reference is always present; the name is optional.
         var obj = new JsonObject { ["$ref"] = _x.Engine.RefOf(o) };
-        // Only a genuine name-like display member rides along (slot Rq-embed:
-        // the first string member was often a status or checksum).
+        // Only a genuine name-like display member rides along (the first string
+        // member was often a status or checksum).
         if (info.DisplayMember is not null)
         {
             // A throwing display getter just drops the name instead of failing the summary.
@@ -292,7 +292,7 @@ internal sealed class Encoder
         Math.Abs(d) < 9007199254740992d && Math.Floor(d) == d
             ? JsonValue.Create((long)d)
             : double.IsNaN(d) || double.IsInfinity(d)
-                // JSON has no Infinity/NaN; serialize as strings (dogfood 2026-06-23).
+                // JSON has no Infinity/NaN; serialize as strings.
                 ? JsonValue.Create(V.FormatNumber(d))
                 : JsonNode.Parse(V.FormatNumber(d));
 }
