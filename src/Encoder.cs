@@ -214,7 +214,7 @@ internal sealed class Encoder
                     {
                         // A throwing getter becomes an error cell for that field instead of
                         // failing the whole row.
-                        object? sval; try { sval = sm.Getter!(v); } catch (Exception sex) { sval = new RqlError("getter-threw", sex.Message); }
+                        object? sval; try { sval = sm.Getter!(v); } catch (Exception ex) { sval = new RqlError("getter-threw", ex.Message); }
                         so[sm.Name] = Encode(sval, depth + 1);
                     }
                     return so;

@@ -32,11 +32,11 @@ public sealed partial class RqlEngine
     internal string RefHint(string reference)
     {
         string text = reference.Trim();
-        int hash = text.IndexOfAny(new[] { '#', '@' });
+        int sep = text.IndexOfAny(new[] { '#', '@' });
         string find = FindHint != null ? "look it up with " + FindHint : "look it up by name: … | where Name == \"…\"";
         // A separator after the first character with text after it looks like a real ref, so it is
         // treated as stale; otherwise the caller probably passed a name.
-        if (hash > 0 && hash != text.Length - 1)
+        if (sep > 0 && sep != text.Length - 1)
         {
             return "the object may be gone or its $ref stale; re-query it (" + find + ") to get a fresh $ref";
         }
@@ -101,7 +101,7 @@ public sealed partial class RqlEngine
     }
 
     // Searches are cached per query execution.
-    private object SearchSources(string type, string id, string display, Exec x)
+    private object SearchSources(string type, string id, string head, Exec x)
     {
         string key = type + "#" + id;
         // Misses are cached as null as well, so a failed lookup is not repeated in the same query.
@@ -109,7 +109,7 @@ public sealed partial class RqlEngine
         {
             return cached;
         }
-        object found = SearchSourcesCore(type, id, display, x);
+        object found = SearchSourcesCore(type, id, head, x);
         if (x != null)
         {
             x.RefCache[key] = found;
@@ -119,10 +119,10 @@ public sealed partial class RqlEngine
 
     // Depth-first walk from every source through lists, maps and owning
     // members, bounded by the visit budget; an exact id match wins, else the
-    // first object matching the display id.
-    private object SearchSourcesCore(string type, string id, string display, Exec x)
+    // first object matching the head of the id.
+    private object SearchSourcesCore(string type, string id, string head, Exec x)
     {
-        object byDisplay = null;
+        object byHead = null;
         var seen = new HashSet<object>(RefEq.Instance);
         var stack = new Stack<(object Value, int Depth)>();
         foreach (SourceRegistration s in _sources.Values)
@@ -156,9 +156,9 @@ public sealed partial class RqlEngine
                 {
                     string stable = StableIdOf(current, info);
                     if (stable == id) return current;
-                    // The first display match is kept, but the walk continues in case an exact id
+                    // The first head match is kept, but the walk continues in case an exact id
                     // match appears later.
-                    if (display != null && byDisplay == null && stable == display) byDisplay = current;
+                    if (head != null && byHead == null && stable == head) byHead = current;
                 }
                 if (depth < 32)
                 {
@@ -177,6 +177,6 @@ public sealed partial class RqlEngine
                 }
             }
         }
-        return byDisplay;
+        return byHead;
     }
 }

@@ -322,7 +322,7 @@ public sealed partial class RqlEngine
 
     private List<string> SourceNamesWithCallable(string method)
     {
-        var out0 = new List<string>();
+        var names = new List<string>();
         foreach (SourceRegistration s in _sources.Values)
         {
             object v;
@@ -333,9 +333,9 @@ public sealed partial class RqlEngine
             // Lists and maps are skipped, since their items carry the method, not the collection;
             // names compare case-insensitively.
             if (!info.IsList && !info.IsMap && info.Callable.Any(m => string.Equals(m.Name, method, StringComparison.OrdinalIgnoreCase)))
-                out0.Add(s.Name);
+                names.Add(s.Name);
         }
-        return out0;
+        return names;
     }
 
     /// <summary>The hint for a <c>call</c> whose items lack the method: the
