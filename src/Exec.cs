@@ -146,10 +146,10 @@ internal sealed class Exec
         {
             return;
         }
-        var host = LimitArgument ?? "the target limit";
+        var limitName = LimitArgument ?? "the target limit";
         throw new RqlException(
             "invalid-value",
-            $"{host} must be from 1 to {ceiling} (the host ceiling), got {requested}; nothing was run",
+            $"{limitName} must be from 1 to {ceiling} (the host ceiling), got {requested}; nothing was run",
             null,
             $"omit it for the host default of {Engine.Mutations.MaxTargets}, pass at most {ceiling}, or split a larger change into batches "
             + $"(… | first {ceiling} | set …, then … | skip {ceiling} | first {ceiling} | set …)");
@@ -187,12 +187,12 @@ internal sealed class Exec
         if (matched is not int size)
         {
             // Matched is unknown: say what to pass without claiming an exact N fits.
-            return $"pass {argument} = {ceiling} (the host ceiling) and {Batches(ceiling)}; or {"narrow the query (where / ref(...))"}";
+            return $"pass {argument} = {ceiling} (the host ceiling) and {Batches(ceiling)}; or narrow the query (where / ref(...))";
         }
         // Reached only when ceiling > limit; size can still exceed the ceiling, because nothing
         // here compares them.
         return $"pass {argument} = {size} (host ceiling {ceiling}) to change all {size} in one all-or-nothing call "
-            + $"(a dry run previews it); or {"narrow the query (where / ref(...))"}";
+            + $"(a dry run previews it); or narrow the query (where / ref(...))";
     }
 
     public void Visit()
@@ -252,7 +252,7 @@ internal sealed class Exec
 /// <summary>
 /// A tree-path node: the parent chain plus the point this node added. Paths are built by join
 /// on every descent, but almost no item's path is ever read; rendering lazily turns every-item
-/// string building into cheap reference linking (perf: query execution).
+/// string building into cheap reference linking.
 /// </summary>
 internal sealed class PathNode
 {
