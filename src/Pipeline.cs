@@ -107,8 +107,7 @@ internal sealed partial class Pipeline
         var encoder = new Encoder(_x, _x.Options.Expand);
         if (last is ExprStage { Verb: "count" })
         {
-            var n = stream.First().Value;
-            return new QueryResult { Ok = true, Kind = ResultKind.Value, HasValue = true, Value = encoder.Encode(n) };
+            return new QueryResult { Ok = true, Kind = ResultKind.Value, HasValue = true, Value = encoder.Encode(stream.First().Value) };
         }
         if (last is ExprStage { Verb: "describe" })
         {

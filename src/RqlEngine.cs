@@ -125,7 +125,7 @@ public sealed partial class RqlEngine
 
     public RqlEngine AddSource(string name, Func<object> getter, string description = null)
     {
-        return AddSource(name, getter, description, (Type)null);
+        return AddSource(name, getter, description, null);
     }
 
     public RqlEngine AddSource(string name, Func<object> getter, string description, Type declaredType)
@@ -162,6 +162,6 @@ public sealed partial class RqlEngine
         bool opaque = element == typeof(object) || element.IsInterface;
         // A null declared type makes EnsureSourceType probe the getter later to learn the concrete
         // type.
-        return AddSource(name, () => (object)getter(), description, opaque ? null : declared);
+        return AddSource(name, () => getter(), description, opaque ? null : declared);
     }
 }

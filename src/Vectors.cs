@@ -24,15 +24,13 @@ internal static class Vectors
     /// <summary>Apply a vector intrinsic: <c>vals[0]</c> is the vector, <c>vals[1]</c> (if any) the other.</summary>
     public static object? Apply(TypeModel model, string name, object[] vals)
     {
-        bool lerpForm = name == "lerp";
-
         // `lerp(a, b, t)` over plain numbers is ordinary interpolation; over components it is vector interpolation.
-        if (lerpForm && V.TryNumber(vals[0], out double x0) && V.TryNumber(vals[1], out double x1))
+        if (name == "lerp" && V.TryNumber(vals[0], out double x0) && V.TryNumber(vals[1], out double x1))
         {
             // t is validated only after both ends are known to be numbers; a non-numeric t on
             // vectors is caught in the default branch instead.
             if (!V.TryNumber(vals[2], out double t0)) return BadT(vals[2]);
-            return Lerp1(x0, x1, t0);
+            return Lerp(x0, x1, t0);
         }
 
         Vec? a = Of(model, vals[0]);
@@ -86,7 +84,7 @@ internal static class Vectors
             default: // lerp over vectors: t must still be a number.
                 if (!V.TryNumber(vals[2], out double t)) return BadT(vals[2]);
                 var mixed = new double[a.Parts.Length];
-                for (int i = 0; i < mixed.Length; i++) mixed[i] = Lerp1(a.Parts[i], b!.Parts[i], t);
+                for (int i = 0; i < mixed.Length; i++) mixed[i] = Lerp(a.Parts[i], b!.Parts[i], t);
                 return Build(name, a, mixed);
         }
     }
@@ -94,12 +92,12 @@ internal static class Vectors
     private static RqlError BadT(object? t) => new("type-mismatch", "lerp() expects a number t, got " + V.Describe(t));
 
     /// <summary>Linear interpolation between two numbers.</summary>
-    private static double Lerp1(double a, double b, double t) { double d = (b - a) * t; return a + d; }
+    private static double Lerp(double a, double b, double t) => a + (b - a) * t;
 
     private static double Dot(double[] p, double[] q)
     {
         double sum = 0;
-        for (int i = 0; i < p.Length; i++) { double p2 = p[i] * q[i]; sum += p2; }
+        for (int i = 0; i < p.Length; i++) sum += p[i] * q[i];
         return sum;
     }
 
